@@ -1,0 +1,8 @@
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+
+namespace Oblerio.ToolCommunicationServer.RestService {
+	public interface IServiceEndpoint {
+		void AddBehavior(IEndpointBehavior behavior);
+	}
+}

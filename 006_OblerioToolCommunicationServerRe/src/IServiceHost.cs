@@ -1,0 +1,9 @@
+using System;
+using System.ServiceModel.Channels;
+
+namespace Oblerio.ToolCommunicationServer.RestService {
+	public interface IServiceHost : IDisposable {
+		void Open();
+		IServiceEndpoint AddServiceEndpoint(Type type, Binding binding, Uri address, bool withPreflight);
+	}
+}
