@@ -41,6 +41,22 @@ namespace MBX_2_0
         #endregion        
 
         /// <summary>
+        /// Bytes and nibbles of the mailbox handshake outside the sync exchange: the sync commands,
+        /// the idle HOLD nibble of the READY state and the reset and error signals.
+        /// </summary>
+        internal enum enmMBXCommunicationCommand
+        {
+            HOLD_ACK = 0x00,
+            HOLD_REQ = 0x00,
+            ACK_0 = 0x01,
+            LEN_REQ = 0x04,
+            MUX_REQ = 0x06,
+            PRIO_REQ = 0x07,
+            PREPARE = 0x32,
+            RESET_ACK = 0x33
+        };
+
+        /// <summary>
         /// SENT sent data to a connected mailbox
         /// RECEIVED received data from a connected mailbox
         /// </summary>
