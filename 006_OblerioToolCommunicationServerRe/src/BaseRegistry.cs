@@ -169,7 +169,7 @@ namespace Oblerio.ToolCommunicationServer.RestService
         /// Create the registry for this utility.
         /// </summary>
         /// <returns>The utility's requested services-to-instances mapping. Might be new.</returns>
-        protected static RegistryKey CreateRegistryRoot() => Registry.CurrentUser.CreateSubKey(
+        protected static RegistryKey CreateRegistryRoot() => Microsoft.Win32.Registry.CurrentUser.CreateSubKey(
             SubKeyBaseName,
             RegistryKeyPermissionCheck.ReadWriteSubTree,
             RegistryOptions.None);
