@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -52,7 +54,9 @@ namespace Oblerio.ToolCommunicationServer.RestService {
 					_host.Open();
 					OpenedPort = port;
 					Uri = baseUri.ToString();
-				} catch (AddressAlreadyInUseException) {
+				} catch (Exception e) when (e is AddressAlreadyInUseException || e is HttpListenerException
+						|| (e as SocketException)?.SocketErrorCode == SocketError.AddressAlreadyInUse) {
+					// Under Mono a port taken in this process raises HttpListenerException, one taken by another process SocketException.
 					continue;
 				}
 				break;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
-using System.ServiceModel.Web;
 
 namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 	public class PreflightOperationBehavior : IOperationBehavior {
@@ -12,9 +12,8 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 
 		public PreflightOperationBehavior(OperationDescription preflightOperation) {
 			this._preflightOperation = preflightOperation;
-			// No service method stands behind the preflight operation, but Mono's dispatcher builds the
-			// default invoker and formatter from the SyncMethod of every operation before the behaviors run;
-			// the invoker is replaced in ApplyDispatchBehavior.
+			// No service method stands behind the preflight operation, but Mono's dispatcher builds the default
+			// invoker and formatter from the SyncMethod of every operation before the behaviors run.
 			this._preflightOperation.SyncMethod = typeof(PreflightOperationInvoker).GetMethod(nameof(PreflightOperationInvoker.Preflight));
 		}
 
@@ -28,42 +27,51 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 		public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation) {
 		}
 
+		// The invoker takes the request message and gives the reply message as they are.
 		public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation) {
-			dispatchOperation.Invoker = new PreflightOperationInvoker(this._allowedMethods,
-					operationDescription.Messages[0].Body.Parts.Count);
+			dispatchOperation.DeserializeRequest = false;
+			dispatchOperation.SerializeReply = false;
+			dispatchOperation.Invoker = new PreflightOperationInvoker(this._preflightOperation.Messages[1].Action, this._allowedMethods);
 		}
 
 		public void Validate(OperationDescription operationDescription) {
 		}
 
-		// Answers the OPTIONS request itself with an empty reply; CorsEnabledMessageInspector adds the allowed origin.
 		private class PreflightOperationInvoker : IOperationInvoker {
+			private readonly string _replyAction;
 			private readonly List<string> _allowedMethods;
-			private readonly int _inputCount;
 
-			public PreflightOperationInvoker(List<string> allowedMethods, int inputCount) {
+			public PreflightOperationInvoker(string replyAction, List<string> allowedMethods) {
+				this._replyAction = replyAction;
 				this._allowedMethods = allowedMethods;
-				this._inputCount = inputCount;
 			}
 
 			public bool IsSynchronous { get { return true; } }
 
 			public object[] AllocateInputs() {
-				return new object[this._inputCount];
+				return new object[1];
 			}
 
 			public object Invoke(object instance, object[] inputs, out object[] outputs) {
-				outputs = new object[0];
-				Preflight();
-				return null;
+				outputs = null;
+				return Preflight((Message)inputs[0]);
 			}
 
-			public void Preflight() {
-				string requestHeaders = WebOperationContext.Current.IncomingRequest.Headers[CorsConstants.AccessControlRequestHeaders];
-				WebOperationContext.Current.OutgoingResponse.Headers.Add(CorsConstants.AccessControlAllowMethods, String.Join(", ", this._allowedMethods));
+			// Answers the OPTIONS request with an empty reply; CorsEnabledMessageInspector adds the allowed origin.
+			public Message Preflight(Message request) {
+				HttpRequestMessageProperty httpRequest = (HttpRequestMessageProperty)request.Properties[HttpRequestMessageProperty.Name];
+				string requestHeaders = httpRequest.Headers[CorsConstants.AccessControlRequestHeaders];
+
+				Message reply = Message.CreateMessage(MessageVersion.None, this._replyAction);
+				HttpResponseMessageProperty httpResponse = new HttpResponseMessageProperty();
+				reply.Properties.Add(HttpResponseMessageProperty.Name, httpResponse);
+				httpResponse.StatusCode = HttpStatusCode.OK;
+				httpResponse.SuppressEntityBody = true;
+				httpResponse.Headers.Add(CorsConstants.AccessControlAllowMethods, String.Join(", ", this._allowedMethods));
 				if (requestHeaders != null) {
-					WebOperationContext.Current.OutgoingResponse.Headers.Add(CorsConstants.AccessControlAllowHeaders, requestHeaders);
+					httpResponse.Headers.Add(CorsConstants.AccessControlAllowHeaders, requestHeaders);
 				}
+				return reply;
 			}
 
 			public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) {

@@ -28,12 +28,10 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 						operation.Behaviors.Find<DataContractSerializerOperationBehavior>() as
 								DataContractSerializerOperationBehavior;
 
-				if (dataContractBehavior == null) {
-					dataContractBehavior = new DataContractSerializerOperationBehavior(operation);
-					operation.Behaviors.Add(dataContractBehavior);
+				// Under Mono the contract has none, and one added here would replace the web formatter.
+				if (dataContractBehavior != null) {
+					dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
 				}
-
-				dataContractBehavior.MaxItemsInObjectGraph = Int32.MaxValue;
 				collectionCorsPreflights.Add(operation);
 			}
 			#endregion
