@@ -87,8 +87,7 @@ namespace MBX_2_0
             //using simple messages
             if (ProtokollID == 0)
             {
-                // A simple header has only 7 length bits, but 128 passes this check and writes
-                // 0x80, which would be read back as an extended header.
+                // A simple header has only 7 length bits, so at most 127 bytes pass this check.
                 if (Count > MAX_LEN_SIMPLE_MESSAGE)
                     return null;
 
@@ -163,10 +162,9 @@ namespace MBX_2_0
         }
 
         /// <summary>
-        /// This checks Count &gt; limit, so 128 payload bytes are allowed even though 127 is the
-        /// largest value the 7-bit length field can hold.
+        /// 127 is the largest value the 7-bit length field can hold.
         /// </summary>
-        public static int MAX_LEN_SIMPLE_MESSAGE = 128;      //127 Bytes
+        public static int MAX_LEN_SIMPLE_MESSAGE = 127;      //127 Bytes
         /// <summary>
         /// 16384 needs 15 bits, but parsing reads only 13 (0x1f &lt;&lt; 8 | low byte, at most
         /// 8191), so longer messages do not round-trip.
