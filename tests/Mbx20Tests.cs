@@ -130,11 +130,19 @@ public class Mbx20Tests
         public static Pair Ready(MbxConfig rxA, MbxConfig txA, MbxConfig rxB, MbxConfig txB)
         {
             var pair = new Pair();
-            Assert.True(pair.A.InitMailbox(rxA, txA));
-            Assert.True(pair.B.InitMailbox(rxB, txB));
-            Assert.True(pair.A.WaitForState(MbxEnumerations.enmMBXState.MBX_READY), "A not READY");
-            Assert.True(pair.B.WaitForState(MbxEnumerations.enmMBXState.MBX_READY), "B not READY");
-            return pair;
+            try
+            {
+                Assert.True(pair.A.InitMailbox(rxA, txA));
+                Assert.True(pair.B.InitMailbox(rxB, txB));
+                Assert.True(pair.A.WaitForState(MbxEnumerations.enmMBXState.MBX_READY), "A not READY");
+                Assert.True(pair.B.WaitForState(MbxEnumerations.enmMBXState.MBX_READY), "B not READY");
+                return pair;
+            }
+            catch
+            {
+                pair.Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
