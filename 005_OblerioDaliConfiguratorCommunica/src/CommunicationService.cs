@@ -147,16 +147,15 @@ namespace Oblerio.DaliConfigurator.Communication {
         private void OnMailBoxEvent(MBX_2_0.MailboxEvent eventObject) {
             StringBuilder debugOutStr = new StringBuilder();
             switch (eventObject.EventType) {
-                // An MBL_SYNC event is treated as a mailbox error. It raises OnMailBoxError and
-                // shuts the mailbox down.
-                case MBX_2_0.MbxEnumerations.enmMBXEventID.MBL_SYNC:
+                // An ERROR event raises OnMailBoxError and shuts the mailbox down.
+                case MBX_2_0.MbxEnumerations.enmMBXEventID.ERROR:
                     WriteResultLine("Error in Mailbox (closing now)!");
                     if (OnMailBoxError != null)
                         OnMailBoxError(this, new EventArgs());
                     StopMailBox();
                     break;
-                case MBX_2_0.MbxEnumerations.enmMBXEventID.MBL_MSG:
-                    if (eventObject.Info == (int)MBX_2_0.MbxEnumerations.enmMBXMsgInfo.MBX_MSG_RCVD) {
+                case MBX_2_0.MbxEnumerations.enmMBXEventID.MESSAGE:
+                    if (eventObject.Info == (int)MBX_2_0.MbxEnumerations.enmDirection.RECEIVED) {
                         if (OnMailBoxMessageRcvd != null)
                             OnMailBoxMessageRcvd(this, new MbxRcvMessage(eventObject));
                         debugOutStr.AppendLine("MESSAGE received");
@@ -178,31 +177,31 @@ namespace Oblerio.DaliConfigurator.Communication {
                         WriteResultLine(debugOutStr.ToString());
                     }
                     break;
-                case MBX_2_0.MbxEnumerations.enmMBXEventID.MBS_SYNC:
+                case MBX_2_0.MbxEnumerations.enmMBXEventID.STATE:
                     if (OnMailBoxSynchronize != null)
                         OnMailBoxSynchronize(this, new MbxSync(eventObject.Info));
 
                     switch ((MBX_2_0.MbxEnumerations.enmMBXState)eventObject.Info) {
-                        case MBX_2_0.MbxEnumerations.enmMBXState.MBS_WAIT_RESET:
+                        case MBX_2_0.MbxEnumerations.enmMBXState.MBX_WAIT_RESET:
                             WriteResultLine("Mailbox Status: Wait Reset.");
                             break;
-                        case MBX_2_0.MbxEnumerations.enmMBXState.MBS_ERR_INIT:
+                        case MBX_2_0.MbxEnumerations.enmMBXState.MBX_ERROR:
                             WriteResultLine("Mailbox Status: Error during initalization.");
                             break;
-                        case MBX_2_0.MbxEnumerations.enmMBXState.MBS_INIT:
+                        case MBX_2_0.MbxEnumerations.enmMBXState.MBX_INIT:
                             WriteResultLine("Mailbox Status: Initalization.");
                             break;
-                        case MBX_2_0.MbxEnumerations.enmMBXState.MBS_READY:
+                        case MBX_2_0.MbxEnumerations.enmMBXState.MBX_READY:
                             WriteResultLine("Mailbox Status: Ready.");
                             break;
-                        case MBX_2_0.MbxEnumerations.enmMBXState.MBS_SYNC:
+                        case MBX_2_0.MbxEnumerations.enmMBXState.MBX_SYNC:
                             WriteResultLine("Mailbox Status: Synchronization.");
                             break;
                         default:
                             break;
                     }
                     break;
-                case MBX_2_0.MbxEnumerations.enmMBXEventID.MBS_UNKNOWN:
+                case MBX_2_0.MbxEnumerations.enmMBXEventID.FRAGMENT:
                     break;
                 default:
                     debugOutStr.AppendLine("Unknown EventType received.");

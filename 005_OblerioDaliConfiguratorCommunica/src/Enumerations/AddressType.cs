@@ -11,6 +11,7 @@ namespace Oblerio.DaliConfigurator.Communication.Enumerations
         BcastAddressCmd,
         ShortAddressDapc,
         GroupAddressDapc,
-        BcastAddressDapc
+        BcastAddressDapc,
+        PlugAndPlayOsram
     }
 }

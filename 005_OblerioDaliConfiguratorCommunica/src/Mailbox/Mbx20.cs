@@ -67,7 +67,7 @@ namespace Oblerio.DaliConfigurator.Communication.Mailbox
             if (this.on_MBX_Evt != null)
             {
                 var mbx = new MbxMessage(this._protocolId, this._priority);
-                this.on_MBX_Evt(new MailboxEvent(MbxEnumerations.enmMBXEventID.evMBXINIT_ERROR, 0, mbx));
+                this.on_MBX_Evt(new MailboxEvent(MbxEnumerations.enmMBXEventID.STATE, 0, mbx));
             }
             return true;
         }

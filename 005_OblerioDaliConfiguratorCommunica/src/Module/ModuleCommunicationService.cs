@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Oblerio.DaliConfigurator.Communication.Enumerations;
-using Oblerio.DaliConfigurator.Communication.Exceptions;
 using Oblerio.DaliConfigurator.Communication.Extensions;
 using Oblerio.DaliConfigurator.Communication.Mailbox;
-using Oblerio.DaliConfigurator.Communication.Module.ModbusFile;
 namespace Oblerio.DaliConfigurator.Communication.Module
 {
     public class ModuleCommunicationService :IModuleCommunicationService
@@ -355,7 +353,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.SynchronizeDB,
+                                    (byte)MacroCode.SynchonizeDatabase,
                                     (byte)(withResponse ? 1 : 0)
                                 });
 
@@ -380,7 +378,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.StartBlink,
+                                    (byte)MacroCode.StartBlinking,
                                     address,
                                     count
                                 });
@@ -399,7 +397,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.StopBlink,
+                                    (byte)MacroCode.StopBlinking,
                                     address
                                 });
                 IsAwaitingResponse = true;
@@ -569,7 +567,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.ReloadLine
+                                    (byte)MacroCode.RestoreLine
                                 });
                 return CommunicationService.Mailbox.SendData(message);
             }
@@ -614,7 +612,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.GetOperatingTimeFromDevice,
+                                    (byte)MacroCode.GetOperationTimeGear,
                                     shortAddress
                                 });
                 IsAwaitingResponse = true;
@@ -636,7 +634,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.EraseOperatingTime,
+                                    (byte)MacroCode.EraseOperationTimeGear,
                                     shortAddress
                                 });
 
@@ -672,7 +670,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 byte sid = InkrementSequenceId(ProtocolId.MacroGear);
                 // The response is awaited with this same code, because AwaitMacroResponse matches
                 // on the echoed macro code.
-                byte macroCode = (byte)(add ? MacroCode.AddToVirtualGroup : MacroCode.RemoveFromVirtualGroup);
+                byte macroCode = (byte)(add ? MacroCode.AddToVirtualGroupGear : MacroCode.RemoveFromVirtualGroupGear);
                 message.Enqueue(new byte[]
                                 {
                                     sid,
@@ -703,7 +701,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)MacroCode.QueryVirtualGroup,
+                                    (byte)MacroCode.QueryVirtualGroupGear,
                                     shortAddress
                                 });
 
@@ -857,7 +855,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                  g,
                                  b,
                                  adr,
-                                 (byte)GearExtendedCommand.DtrAsRgbColour,
+                                 (byte)GearCommand.SetTemporaryRgbDimlevel,
                                  DtrMode.WithAllDtr,
                                  true);
             return ExtGearConfiguration(8,
@@ -865,7 +863,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                         a,
                                         f,
                                         adr,
-                                        (byte)GearExtendedCommand.DtrAsRgbwafColour,
+                                        (byte)GearCommand.SetTemporaryWafDimlevel,
                                         DtrMode.WithAllDtr,
                                         true) == null ? false : true;
         }
@@ -895,7 +893,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                  g,
                                  0,
                                  adr,
-                                 (byte)GearExtendedCommand.DtrAsXCoordinate,
+                                 (byte)GearCommand.SetTemporaryXCoordinate,
                                  DtrMode.WithoutDtr2,
                                  true);
             r = (byte)(yCoordinate &0xFF);
@@ -905,7 +903,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                  g,
                                  0,
                                  adr,
-                                 (byte)GearExtendedCommand.DtrAsYCoordinate,
+                                 (byte)GearCommand.SetTemporaryYCoordinate,
                                  DtrMode.WithoutDtr2,
                                  true);
 
@@ -933,7 +931,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                  g,
                                  0,
                                  adr,
-                                 (byte)GearExtendedCommand.DtrAsColourTemperature,
+                                 (byte)GearCommand.SetTemporaryColourTemperatureTc,
                                  DtrMode.WithoutDtr2,
                                  true);
 
@@ -1071,7 +1069,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     sid,
                                     0x00,
                                     0xFF,
-                                    (byte)(on ? GearCommand.DirectArcPowerOn : GearCommand.DirectArcPowerOff)
+                                    (byte)(on ? GearCommand.RecallMaxLevel : GearCommand.Off)
                                 });
                 return CommunicationService.Mailbox.SendData(message);
             }
@@ -1629,7 +1627,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             }
             // The control-device silence or shut-down is sent in both directions, after the
             // kind-specific commands.
-            result &= ControlDeviceConfig(0xFF, 0xFE, null, (shutUp ? (byte)ControlDeviceCommmand.ShutDown : (byte)ControlDeviceCommmand.Silence), true);
+            result &= ControlDeviceConfig(0xFF, 0xFE, null, (shutUp ? (byte)ControlDeviceCommmand.StartQuiesenceMode : (byte)ControlDeviceCommmand.StopQuiesenceMode), true);
             // Waits 150 ms after the broadcasts before returning.
             Thread.Sleep(150);
             return result;
@@ -1688,11 +1686,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             bool result = false;
             if (kod == KindOfControl.ControlGear)
             {
-                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x80, 0x00, waitForResponse).IsValid();
+                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x80, 0x00, waitForResponse).IsValid(0);
             }
             else if (kod == KindOfControl.ControlOsram)
             {
-                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0xC0, 0x80, waitForResponse).IsValid();
+                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0xC0, 0x80, waitForResponse).IsValid(0);
             }
             else if (kod == KindOfControl.ControlDevice)
             {
@@ -1707,12 +1705,12 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                     // send three times!
                     for (byte i = 0x03; i < 0x06; i++)
                     {
-                        result = MacroDeviceConfig(kod, 0x00, 0xFF, i, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x21, waitForResponse).IsValid();
+                        result = MacroDeviceConfig(kod, 0x00, 0xFF, i, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x21, waitForResponse).IsValid(0);
                     }
                 }
                 else
                 {
-                    result = MacroDeviceConfig(kod, 0x00, 0xFF, eDaliClass, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x21, waitForResponse).IsValid();
+                    result = MacroDeviceConfig(kod, 0x00, 0xFF, eDaliClass, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x21, waitForResponse).IsValid(0);
                 }
             }
             return result;
@@ -1854,7 +1852,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 {
                     if (address > 15)       // Virtuelle Gruppen
                     {
-                        return VirtualGroupCommand(address, (on ? GearCommand.DirectArcPowerOn : GearCommand.DirectArcPowerOff));
+                        return VirtualGroupCommand(address, (on ? GearCommand.RecallMaxLevel : GearCommand.Off));
                     }
                 }
 
@@ -1865,7 +1863,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     sid,
                                     0x00,
                                     DaliCommandExtension.GetAddressByte(adrt, address),
-                                    (byte)(on ? GearCommand.DirectArcPowerOn : GearCommand.DirectArcPowerOff)
+                                    (byte)(on ? GearCommand.RecallMaxLevel : GearCommand.Off)
                                 });
                 return CommunicationService.Mailbox.SendData(message);
             }
@@ -2142,11 +2140,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if (controlType == KindOfControl.ControlGear)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { (byte)GearSpecialCommand.QueryMemoryLocation }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { (byte)GearCommand.ReadMemoryLocation }, 0);
             }
             if (controlType == KindOfControl.ControlDevice)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, (byte)ControlDeviceCommmand.QueryMemoryLocation }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, (byte)ControlDeviceCommmand.ReadMemoryLocation }, 0);
             }
             return null;
         }
@@ -2248,7 +2246,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 switch (deviceType)
                 {
                     case KindOfControl.ControlGear:
-                        cmd = (byte)GearExtendedCommand.SavePersistentVariables;
+                        cmd = (byte)GearCommand.SavePersistentVariables;
                         message.Enqueue(new byte[]
                                         {
                                             sid,
@@ -2294,7 +2292,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             {
                 MBX_2_0.MbxMessage message = new MBX_2_0.MbxMessage((UInt32)ProtocolId.MacroDevice, 0);
                 byte sid = InkrementSequenceId(ProtocolId.MacroDevice);
-                message.Enqueue(new byte[] { sid, 0x00, (byte)MacroCode.ReadShortAddress1 });
+                message.Enqueue(new byte[] { sid, 0x00, (byte)MacroCode.QueryModuleShortAddress });
                 IsAwaitingResponse = true;
                 if (!CommunicationService.Mailbox.SendData(message)) return null;
                 QueryResult result = AwaitResponse(ProtocolId.MacroDevice, sid, InternalTimeout);
