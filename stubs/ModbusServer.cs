@@ -1,0 +1,263 @@
+// Stands in for the controller's Modbus TCP server (part of the device): serves a ControllerNode's
+// process images on a loopback address and port.
+namespace Stubs
+{
+    using System;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Threading;
+
+    /// <summary>
+    /// Modbus TCP server over a node. Input registers (4) read the input image, holding registers
+    /// (3, 6, 16, 23) the output image; discrete inputs (2) and coils (1, 5, 15) are the bits of
+    /// the input and output image. The unit id is not checked.
+    /// </summary>
+    public class ModbusServer
+    {
+        private const byte IllegalFunction = 1;
+        private const byte IllegalDataAddress = 2;
+        private const byte IllegalDataValue = 3;
+
+        private TcpListener m_Listener;
+
+        public ModbusServer(ControllerNode node)
+        {
+            this.Node = node;
+        }
+
+        public ControllerNode Node { get; private set; }
+
+        /// <summary>
+        /// The port listened on (the one the OS chose if Start was given 0).
+        /// </summary>
+        public int Port
+        {
+            get { return ((IPEndPoint)this.m_Listener.LocalEndpoint).Port; }
+        }
+
+        public void Start(IPAddress address, int port)
+        {
+            this.m_Listener = new TcpListener(address, port);
+            this.m_Listener.Start();
+            new Thread(this.Accept) { IsBackground = true, Name = "Modbus server" }.Start();
+        }
+
+        /// <summary>
+        /// Stops listening; clients already connected are served until they close.
+        /// </summary>
+        public void Stop()
+        {
+            this.m_Listener.Stop();
+        }
+
+        private void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = this.m_Listener.AcceptTcpClient();
+                    new Thread(() => this.Serve(client)) { IsBackground = true, Name = "Modbus client" }.Start();
+                }
+            }
+            catch (SocketException)
+            {
+                // Stop ends the listener.
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    NetworkStream stream = client.GetStream();
+                    while (true)
+                    {
+                        byte[] header = ReadExactly(stream, 7);
+                        int length = (header[4] << 8) | header[5];
+                        if (length < 2)
+                            return;
+                        byte[] pdu = ReadExactly(stream, length - 1);
+                        byte[] reply = this.Handle(pdu);
+                        byte[] frame = new byte[7 + reply.Length];
+                        Array.Copy(header, frame, 4);
+                        frame[4] = (byte)((reply.Length + 1) >> 8);
+                        frame[5] = (byte)(reply.Length + 1);
+                        frame[6] = header[6];
+                        Array.Copy(reply, 0, frame, 7, reply.Length);
+                        stream.Write(frame, 0, frame.Length);
+                    }
+                }
+                catch (IOException)
+                {
+                    // The client closed the connection.
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
+        }
+
+        /// <summary>
+        /// Answers one request PDU with its reply PDU, or with an exception reply.
+        /// </summary>
+        private byte[] Handle(byte[] pdu)
+        {
+            byte functionCode = pdu[0];
+            byte[] input = this.Node.InputImage;
+            byte[] output = this.Node.OutputImage;
+            try
+            {
+                int address = Word(pdu, 1);
+                int count = Word(pdu, 3);
+                switch (functionCode)
+                {
+                    case 1:
+                    case 2:
+                        {
+                            if (count < 1 || count > 2000)
+                                return Exception(functionCode, IllegalDataValue);
+                            bool[] bits = new bool[count];
+                            if (!this.Node.ReadBits(functionCode == 1 ? output : input, address, bits))
+                                return Exception(functionCode, IllegalDataAddress);
+                            byte[] reply = new byte[2 + (count + 7) / 8];
+                            reply[0] = functionCode;
+                            reply[1] = (byte)((count + 7) / 8);
+                            for (int i = 0; i < count; i++)
+                            {
+                                if (bits[i])
+                                    reply[2 + i / 8] |= (byte)(1 << (i % 8));
+                            }
+                            return reply;
+                        }
+                    case 3:
+                    case 4:
+                        {
+                            if (count < 1 || count > 125)
+                                return Exception(functionCode, IllegalDataValue);
+                            ushort[] words = new ushort[count];
+                            byte[] image = functionCode == 3 ? output : input;
+                            if (!this.Node.ReadWords(image, 0, image.Length, (uint)address, words))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return WordsReply(functionCode, words);
+                        }
+                    case 5:
+                        {
+                            if (count != 0xFF00 && count != 0)
+                                return Exception(functionCode, IllegalDataValue);
+                            if (!this.Node.WriteBits(output, address, new[] { count == 0xFF00 }))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return Echo(pdu, 5);
+                        }
+                    case 6:
+                        {
+                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)address, new[] { (ushort)count }))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return Echo(pdu, 5);
+                        }
+                    case 15:
+                        {
+                            if (count < 1 || count > 1968 || pdu[5] != (count + 7) / 8)
+                                return Exception(functionCode, IllegalDataValue);
+                            bool[] bits = new bool[count];
+                            for (int i = 0; i < count; i++)
+                            {
+                                bits[i] = (pdu[6 + i / 8] & (1 << (i % 8))) != 0;
+                            }
+                            if (!this.Node.WriteBits(output, address, bits))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return Echo(pdu, 5);
+                        }
+                    case 16:
+                        {
+                            if (count < 1 || count > 123 || pdu[5] != 2 * count)
+                                return Exception(functionCode, IllegalDataValue);
+                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)address, Words(pdu, 6, count)))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return Echo(pdu, 5);
+                        }
+                    case 23:
+                        {
+                            // The write goes first, then the read.
+                            int writeAddress = Word(pdu, 5);
+                            int writeCount = Word(pdu, 7);
+                            if (count < 1 || count > 125 || writeCount < 1 || writeCount > 121 || pdu[9] != 2 * writeCount)
+                                return Exception(functionCode, IllegalDataValue);
+                            ushort[] words = new ushort[count];
+                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)writeAddress, Words(pdu, 10, writeCount)) ||
+                                !this.Node.ReadWords(output, 0, output.Length, (uint)address, words))
+                                return Exception(functionCode, IllegalDataAddress);
+                            return WordsReply(functionCode, words);
+                        }
+                    default:
+                        return Exception(functionCode, IllegalFunction);
+                }
+            }
+            catch (IndexOutOfRangeException)
+            {
+                // A request shorter than its function code needs.
+                return Exception(functionCode, IllegalDataValue);
+            }
+        }
+
+        private static byte[] Exception(byte functionCode, byte exceptionCode)
+        {
+            return new byte[] { (byte)(functionCode | 0x80), exceptionCode };
+        }
+
+        private static byte[] Echo(byte[] pdu, int length)
+        {
+            byte[] reply = new byte[length];
+            Array.Copy(pdu, reply, length);
+            return reply;
+        }
+
+        private static byte[] WordsReply(byte functionCode, ushort[] words)
+        {
+            byte[] reply = new byte[2 + 2 * words.Length];
+            reply[0] = functionCode;
+            reply[1] = (byte)(2 * words.Length);
+            for (int i = 0; i < words.Length; i++)
+            {
+                reply[2 + 2 * i] = (byte)(words[i] >> 8);
+                reply[3 + 2 * i] = (byte)words[i];
+            }
+            return reply;
+        }
+
+        private static int Word(byte[] bytes, int index)
+        {
+            return (bytes[index] << 8) | bytes[index + 1];
+        }
+
+        private static ushort[] Words(byte[] bytes, int index, int count)
+        {
+            ushort[] words = new ushort[count];
+            for (int i = 0; i < count; i++)
+            {
+                words[i] = (ushort)Word(bytes, index + 2 * i);
+            }
+            return words;
+        }
+
+        private static byte[] ReadExactly(NetworkStream stream, int count)
+        {
+            byte[] buffer = new byte[count];
+            int read = 0;
+            while (read < count)
+            {
+                int n = stream.Read(buffer, read, count - read);
+                if (n <= 0)
+                    throw new IOException("Connection closed.");
+                read += n;
+            }
+            return buffer;
+        }
+    }
+}
