@@ -205,7 +205,11 @@ public class CommunicationTests
                 ready.Set();
         };
         Assert.True(service.StartMailBox());
-        Assert.True(ready.Wait(WaitMs));
+        // The mailbox thread keeps a process alive, so it is stopped before a failing assert.
+        bool synced = ready.Wait(WaitMs);
+        if (!synced)
+            service.CloseConnection();
+        Assert.True(synced);
         return service;
     }
 
@@ -213,31 +217,44 @@ public class CommunicationTests
     public void Mailbox_StartMailBox_SyncsWithTheModule_StopMailBoxStopsIt()
     {
         CommunicationService service = StartSyncedMailbox(1);
-        Assert.True(service.MbxIsConnected);
+        try
+        {
+            Assert.True(service.MbxIsConnected);
 
-        service.StopMailBox();
+            service.StopMailBox();
 
-        Assert.Null(service.Mailbox);
-        Assert.False(service.MbxIsConnected);
-        service.CloseConnection();
+            Assert.Null(service.Mailbox);
+            Assert.False(service.MbxIsConnected);
+            Assert.Null(service.ModuleCommunicationService.GetSerialNumber(KindOfControl.ControlGear, 5, false));
+        }
+        finally
+        {
+            service.CloseConnection();
+        }
+    }
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.ElapsedMilliseconds < WaitMs);
+            Thread.Sleep(10);
+        }
     }
 
     // A request may miss the service's own one-second reply wait on a loaded machine; it is sent
     // again until a reply comes back.
     private static QueryResult UntilReplied(Func<QueryResult> request)
     {
-        var watch = Stopwatch.StartNew();
-        QueryResult result;
-        while ((result = request()) == null && watch.ElapsedMilliseconds < WaitMs)
-        {
-        }
-        Assert.NotNull(result);
+        QueryResult result = null;
+        WaitFor(() => (result = request()) != null);
         return result;
     }
 
-    private static byte[][] LoggedSince(DaliModule module, int count, ProtocolId pid)
+    private static bool Logged(DaliModule module, int since, ProtocolId pid, params byte[] bytes)
     {
-        return module.ReceivedRequests.Skip(count).Where(m => m.ProtokollID == (uint)pid).Select(m => m.ToArray()).ToArray();
+        return module.ReceivedRequests.Skip(since).Any(m => m.ProtokollID == (uint)pid && m.ToArray().SequenceEqual(bytes));
     }
 
     [Fact]
@@ -245,35 +262,38 @@ public class CommunicationTests
     {
         DaliModule module = ControllerNode.Get(WbcAddress).DaliModules[0];
         CommunicationService service = StartSyncedMailbox(0);
-        var dali = service.ModuleCommunicationService;
-        int logged = module.ReceivedRequests.Length;
-
-        QueryResult serial = UntilReplied(() => dali.GetSerialNumber(KindOfControl.ControlGear, 5, false));
-        Assert.Equal(0, serial.ResultCode);
-        Assert.Equal(new byte[] { (byte)MacroCode.GetSerialNumber, 5, 0 }, serial.ResponseData);
-        Assert.Contains(new byte[] { serial.SequenceId, 0, (byte)MacroCode.GetSerialNumber, 5, 0 }, LoggedSince(module, logged, ProtocolId.MacroGear));
-
-        QueryResult group = UntilReplied(() => dali.GroupAssignementStandard(KindOfControl.ControlGear, 5, AddressType.ShortAddressCmd, 2, true, true));
-        Assert.Equal(new byte[] { 0x0B, 0x62 }, group.ResponseData);
-
-        QueryResult scene = UntilReplied(() => dali.SceneAssignement(5, AddressType.ShortAddressCmd, 3, 200, true, true));
-        Assert.Equal(new byte[] { 0x0B, 0x43 }, scene.ResponseData);
-        byte[][] commands = LoggedSince(module, logged, ProtocolId.CommandGear);
-        Assert.Contains(commands, m => m.Skip(1).SequenceEqual(new byte[] { 0, (byte)GearSpecialCommand.Dtr0, 200 }));
-        Assert.Contains(new byte[] { scene.SequenceId, 0, 0x0B, 0x43 }, commands);
-
-        QueryResult query = dali.QueryCommand(KindOfControl.ControlGear, 5, 0, new byte[] { (byte)GearCommand.QueryActualLevel }, 30);
-        Assert.NotNull(query);
-        Assert.Equal(new byte[] { 0x0B, (byte)GearCommand.QueryActualLevel }, query.ResponseData);
-
-        Assert.True(dali.SendBroadcastOnOff(true));
-        var watch = Stopwatch.StartNew();
-        while (!LoggedSince(module, logged, ProtocolId.CommandGear).Any(m => m.Skip(1).SequenceEqual(new byte[] { 0, 0xFF, (byte)GearCommand.RecallMaxLevel })))
+        try
         {
-            Assert.True(watch.ElapsedMilliseconds < WaitMs);
-            Thread.Sleep(10);
+            var dali = service.ModuleCommunicationService;
+            int since = module.ReceivedRequests.Length;
+
+            QueryResult serial = UntilReplied(() => dali.GetSerialNumber(KindOfControl.ControlGear, 5, false));
+            Assert.Equal(0, serial.ResultCode);
+            Assert.Equal(new byte[] { (byte)MacroCode.GetSerialNumber, 5, 0 }, serial.ResponseData);
+            Assert.True(Logged(module, since, ProtocolId.MacroGear, serial.SequenceId, 0, (byte)MacroCode.GetSerialNumber, 5, 0));
+
+            QueryResult group = UntilReplied(() => dali.GroupAssignementStandard(KindOfControl.ControlGear, 5, AddressType.ShortAddressCmd, 2, true, true));
+            Assert.Equal(new byte[] { 0x0B, 0x62 }, group.ResponseData);
+            Assert.True(Logged(module, since, ProtocolId.CommandGear, group.SequenceId, 0, 0x0B, 0x62));
+
+            // The level goes to DTR0 first, with the sequence id before the scene command's.
+            QueryResult scene = UntilReplied(() => dali.SceneAssignement(5, AddressType.ShortAddressCmd, 3, 200, true, true));
+            Assert.Equal(new byte[] { 0x0B, 0x43 }, scene.ResponseData);
+            Assert.True(Logged(module, since, ProtocolId.CommandGear, (byte)(scene.SequenceId - 1), 0, (byte)GearSpecialCommand.Dtr0, 200));
+            Assert.True(Logged(module, since, ProtocolId.CommandGear, scene.SequenceId, 0, 0x0B, 0x43));
+
+            QueryResult query = dali.QueryCommand(KindOfControl.ControlGear, 5, 0, new byte[] { (byte)GearCommand.QueryActualLevel }, 60);
+            Assert.NotNull(query);
+            Assert.Equal(new byte[] { 0x0B, (byte)GearCommand.QueryActualLevel }, query.ResponseData);
+            Assert.True(Logged(module, since, ProtocolId.QueryCommandGear, query.SequenceId, 0, 0x0B, (byte)GearCommand.QueryActualLevel));
+
+            Assert.True(dali.SendBroadcastOnOff(true));
+            WaitFor(() => Logged(module, since, ProtocolId.CommandGear, (byte)(scene.SequenceId + 1), 0, 0xFF, (byte)GearCommand.RecallMaxLevel));
         }
-        service.CloseConnection();
+        finally
+        {
+            service.CloseConnection();
+        }
     }
 
     [Fact]
