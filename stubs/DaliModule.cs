@@ -2,6 +2,7 @@
 // mailbox, run with the project's own MailboxBase, answering every request it receives.
 namespace Stubs
 {
+    using System;
     using System.Collections.Generic;
     using System.Threading;
     using MBX_2_0;
@@ -14,18 +15,10 @@ namespace Stubs
     /// </summary>
     public class DaliModule : NodeModule
     {
-        private const byte MailboxStartOffset = 1;
-        private const byte MailboxSize = 23;
-        private const byte MuxChannels = 4;
-        private const byte Priority = 1;
-
-        /// <summary>
-        /// The pause before each read of the output image, as a device's cycle.
-        /// </summary>
-        private const int CyclePauseMs = 1;
+        private const int MailboxStartOffset = 1;
 
         private readonly List<MbxMessage> m_ReceivedRequests = new List<MbxMessage>();
-        private ModuleMailbox m_Mailbox;
+        private ControllerNode m_Node;
 
         internal DaliModule()
             : base(647, "DALI multi-master module 753-647 (stand-in)", 24, 24)
@@ -46,50 +39,119 @@ namespace Stubs
             }
         }
 
+        /// <summary>
+        /// Starts the module's mailbox in an application domain of its own, as on a device of its
+        /// own: MailboxBase holds one lock per domain over each cycle, and sharing it with the
+        /// controller side's mailbox would stall the module while the controller waits on its link.
+        /// The mailbox is closed and its domain unloaded before the node's domain unloads.
+        /// </summary>
         internal void Start(ControllerNode node)
         {
-            this.m_Mailbox = new ModuleMailbox(node, this);
-            this.m_Mailbox.on_MBX_Evt += this.OnMailboxEvent;
-            var config = new MbxConfig(Priority, MuxChannels, MailboxSize);
-            this.m_Mailbox.InitMailbox(config, new MbxConfig(Priority, MuxChannels, MailboxSize));
-        }
-
-        private void OnMailboxEvent(MailboxEvent mailboxEvent)
-        {
-            if (mailboxEvent.EventType != MbxEnumerations.enmMBXEventID.MESSAGE ||
-                mailboxEvent.Info != (int)MbxEnumerations.enmDirection.RECEIVED)
-                return;
-
-            MbxMessage request = mailboxEvent.Message;
-            lock (this.m_ReceivedRequests)
+            this.m_Node = node;
+            AppDomain domain = AppDomain.CreateDomain("DALI module", null, AppDomain.CurrentDomain.SetupInformation);
+            var host = (ModuleMailboxHost)domain.CreateInstanceAndUnwrap(typeof(ModuleMailboxHost).Assembly.FullName, typeof(ModuleMailboxHost).FullName);
+            host.Start(this);
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
             {
-                this.m_ReceivedRequests.Add(new MbxMessage(request));
-            }
-
-            byte[] bytes = request.ToArray();
-            var reply = new MbxMessage(request.ProtokollID, request.Priority);
-            reply.Enqueue(bytes.Length > 0 ? bytes[0] : (byte)0);
-            reply.Enqueue((byte)0);
-            for (int i = 2; i < bytes.Length; i++)
-            {
-                reply.Enqueue(bytes[i]);
-            }
-            this.m_Mailbox.SendData(reply);
+                host.Close();
+                AppDomain.Unload(domain);
+            };
         }
 
         /// <summary>
-        /// The module side of the mailbox: reads what the controller writes into the output image
-        /// and writes into the input image, each from byte 1 of the module's slice.
+        /// What the controller wrote for the mailbox: the output image from byte 1 of the slice.
+        /// </summary>
+        internal byte[] ReadMailbox(int count)
+        {
+            byte[] bytes = new byte[count];
+            this.m_Node.ReadBytes(this.m_Node.OutputImage, this.OutputByteOffset + MailboxStartOffset, bytes);
+            return bytes;
+        }
+
+        internal void WriteMailbox(byte[] bytes)
+        {
+            this.m_Node.WriteBytes(this.m_Node.InputImage, this.InputByteOffset + MailboxStartOffset, bytes);
+        }
+
+        internal void LogRequest(uint protocolId, uint priority, byte[] bytes)
+        {
+            var request = new MbxMessage(protocolId, priority);
+            request.Enqueue(bytes);
+            lock (this.m_ReceivedRequests)
+            {
+                this.m_ReceivedRequests.Add(request);
+            }
+        }
+
+        /// <summary>
+        /// Lives in the module's domain and starts the mailbox there.
+        /// </summary>
+        private class ModuleMailboxHost : MarshalByRefObject
+        {
+            private ModuleMailbox m_Mailbox;
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
+
+            public void Start(DaliModule module)
+            {
+                this.m_Mailbox = new ModuleMailbox(module);
+                this.m_Mailbox.Start();
+            }
+
+            public void Close()
+            {
+                this.m_Mailbox.CloseMBX();
+            }
+        }
+
+        /// <summary>
+        /// The module side of the mailbox, reading and writing through the module.
         /// </summary>
         private class ModuleMailbox : MailboxBase
         {
-            private readonly ControllerNode m_Node;
+            private const byte MailboxSize = 23;
+            private const byte MuxChannels = 4;
+            private const byte Priority = 1;
+
+            /// <summary>
+            /// The pause before each read, as a device's cycle.
+            /// </summary>
+            private const int CyclePauseMs = 1;
+
             private readonly DaliModule m_Module;
 
-            public ModuleMailbox(ControllerNode node, DaliModule module)
+            public ModuleMailbox(DaliModule module)
             {
-                this.m_Node = node;
                 this.m_Module = module;
+            }
+
+            public void Start()
+            {
+                this.on_MBX_Evt += this.OnMailboxEvent;
+                this.InitMailbox(new MbxConfig(Priority, MuxChannels, MailboxSize), new MbxConfig(Priority, MuxChannels, MailboxSize));
+            }
+
+            private void OnMailboxEvent(MailboxEvent mailboxEvent)
+            {
+                if (mailboxEvent.EventType != MbxEnumerations.enmMBXEventID.MESSAGE ||
+                    mailboxEvent.Info != (int)MbxEnumerations.enmDirection.RECEIVED)
+                    return;
+
+                MbxMessage request = mailboxEvent.Message;
+                byte[] bytes = request.ToArray();
+                this.m_Module.LogRequest(request.ProtokollID, request.Priority, bytes);
+
+                var reply = new MbxMessage(request.ProtokollID, request.Priority);
+                reply.Enqueue(bytes.Length > 0 ? bytes[0] : (byte)0);
+                reply.Enqueue((byte)0);
+                for (int i = 2; i < bytes.Length; i++)
+                {
+                    reply.Enqueue(bytes[i]);
+                }
+                this.SendData(reply);
             }
 
             protected override bool ReadInputBytes(ref byte[] bytes)
@@ -97,13 +159,13 @@ namespace Stubs
                 // A module keeps no process alive; the mailbox thread is the base's own.
                 Thread.CurrentThread.IsBackground = true;
                 Thread.Sleep(CyclePauseMs);
-                this.m_Node.ReadBytes(this.m_Node.OutputImage, this.m_Module.OutputByteOffset + MailboxStartOffset, bytes);
+                bytes = this.m_Module.ReadMailbox(bytes.Length);
                 return true;
             }
 
             protected override bool WriteOutputBytes(byte[] bytes)
             {
-                this.m_Node.WriteBytes(this.m_Node.InputImage, this.m_Module.InputByteOffset + MailboxStartOffset, bytes);
+                this.m_Module.WriteMailbox(bytes);
                 return true;
             }
 

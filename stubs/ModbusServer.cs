@@ -19,6 +19,8 @@ namespace Stubs
         private const byte IllegalDataAddress = 2;
         private const byte IllegalDataValue = 3;
 
+        private static readonly byte[] FunctionCodes = { 1, 2, 3, 4, 5, 6, 15, 16, 23 };
+
         private TcpListener m_Listener;
 
         public ModbusServer(ControllerNode node)
@@ -110,6 +112,8 @@ namespace Stubs
         private byte[] Handle(byte[] pdu)
         {
             byte functionCode = pdu[0];
+            if (Array.IndexOf(FunctionCodes, functionCode) < 0)
+                return Exception(functionCode, IllegalFunction);
             byte[] input = this.Node.InputImage;
             byte[] output = this.Node.OutputImage;
             try
@@ -182,9 +186,9 @@ namespace Stubs
                                 return Exception(functionCode, IllegalDataAddress);
                             return Echo(pdu, 5);
                         }
-                    case 23:
+                    default:
                         {
-                            // The write goes first, then the read.
+                            // 23: the write goes first, then the read.
                             int writeAddress = Word(pdu, 5);
                             int writeCount = Word(pdu, 7);
                             if (count < 1 || count > 125 || writeCount < 1 || writeCount > 121 || pdu[9] != 2 * writeCount)
@@ -195,8 +199,6 @@ namespace Stubs
                                 return Exception(functionCode, IllegalDataAddress);
                             return WordsReply(functionCode, words);
                         }
-                    default:
-                        return Exception(functionCode, IllegalFunction);
                 }
             }
             catch (IndexOutOfRangeException)

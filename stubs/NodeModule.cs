@@ -7,7 +7,7 @@ namespace Stubs
     /// <summary>
     /// A module of the node (or its coupler). Offsets are byte offsets into the node's images.
     /// </summary>
-    public class NodeModule
+    public class NodeModule : System.MarshalByRefObject
     {
         private const int RegistersPerTable = 64;
 
@@ -19,6 +19,14 @@ namespace Stubs
             this.Description = description;
             this.InputByteCount = inputByteCount;
             this.OutputByteCount = outputByteCount;
+        }
+
+        /// <summary>
+        /// Reached from a DALI module's mailbox domain for as long as the node lives.
+        /// </summary>
+        public override object InitializeLifetimeService()
+        {
+            return null;
         }
 
         public uint SubbusId { get; private set; }
