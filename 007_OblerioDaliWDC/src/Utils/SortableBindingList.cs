@@ -1,0 +1,11 @@
+using System.ComponentModel;
+
+namespace Oblerio.Dali.WDC.Utils
+{
+    /// <summary>
+    /// The binding list that holds the devices of a project.
+    /// </summary>
+    public class SortableBindingList<T> : BindingList<T>
+    {
+    }
+}
