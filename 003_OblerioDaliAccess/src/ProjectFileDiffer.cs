@@ -5,6 +5,7 @@ using Oblerio.Dali.DaliDifferencesFile;
 using Oblerio.Dali.WDC;
 using Oblerio.Dali.WDC.Data;
 using Oblerio.Dali.WDC.Devices;
+using DeviceParameter = Oblerio.Dali.WDC.Devices.DeviceParameter;
 using Oblerio.Dali.WDC.Utils;
 
 namespace Oblerio.Dali.Access
@@ -35,7 +36,7 @@ namespace Oblerio.Dali.Access
                 Module647 newModule = newSolution.Modules.FirstOrDefault(m => m.PositionRelative == oldModule.PositionRelative);
                 if (newModule == null)
                 {
-                    diff.Modules.Add(new DifferencesModule(oldModule.PositionRelative) {Change = ChangeType.DeviceRemoved, LastId = oldModule.Project.LastId});
+                    diff.Modules.Add(new DifferencesModule(oldModule.PositionRelative) {Change = ChangeType.Removed, LastId = oldModule.Project.LastId});
                 }
             }
 
@@ -122,15 +123,15 @@ namespace Oblerio.Dali.Access
             }
             else if (device is ControlDeviceMultiControl)
             {
-                return DifferencesDeviceBaseType.StandardEMControl;
+                return DifferencesDeviceBaseType.ControlDeviceMultiControl;
             }
             else if (device is OsramMultiControl)
             {
-                return DifferencesDeviceBaseType.OsramEMControl;
+                return DifferencesDeviceBaseType.OsramMultiControl;
             }
             else if (device is TridonicMultiControl)
             {
-                return DifferencesDeviceBaseType.TridonicEMControl;
+                return DifferencesDeviceBaseType.TridonicMultiControl;
             }
 
             // Reached for any device class not listed above.
@@ -143,7 +144,7 @@ namespace Oblerio.Dali.Access
 
             if (oldProject == null)
             {
-                module.Change = ChangeType.DeviceAdded;
+                module.Change = ChangeType.Added;
             }
 
             // Groups, scenes and the line are always written in full from the new project, whether
@@ -158,7 +159,7 @@ namespace Oblerio.Dali.Access
 
                 if (other == null)
                 {
-                    module.AddDevice(AddNewDevice(device, ChangeType.DeviceAdded));
+                    module.AddDevice(AddNewDevice(device, ChangeType.Added));
                     continue;
                 }
 
@@ -170,7 +171,7 @@ namespace Oblerio.Dali.Access
                 // marker rather than field-by-field.
                 if (other.GetType() != device.GetType())
                 {
-                    module.AddDevice(AddNewDevice(device, ChangeType.BaseTypeChanged));
+                    module.AddDevice(AddNewDevice(device, ChangeType.BaseType));
                     continue;
                 }
 
@@ -179,7 +180,7 @@ namespace Oblerio.Dali.Access
                 // comma-joined DeviceTypes string.
                 if (other.DeviceType != device.DeviceType || device.DeviceType == 0xFF || other.DeviceType == 0xFF)
                 {
-                    module.AddDevice(AddNewDevice(device, ChangeType.DeviceTypeChanged));
+                    module.AddDevice(AddNewDevice(device, ChangeType.DeviceType));
                     continue;
                 }
 
@@ -305,7 +306,7 @@ namespace Oblerio.Dali.Access
 
         /// <summary>
         /// Writes a full device record: marker for the reason, then type, name, address, all
-        /// parameters, groups and all 16 scenes. DeviceTypeChanged adds no marker of its own; any
+        /// parameters, groups and all 16 scenes. DeviceType adds no marker of its own; any
         /// other change type throws.
         /// </summary>
         protected DifferencesDevice AddNewDevice(Device device, ChangeType change)
@@ -314,15 +315,15 @@ namespace Oblerio.Dali.Access
 
             switch (change)
             {
-                case ChangeType.DeviceAdded:
+                case ChangeType.Added:
                     diffDevice.AddChange(new ChangeAdded());
                     break;
 
-                case ChangeType.BaseTypeChanged:
+                case ChangeType.BaseType:
                     diffDevice.AddChange(new ChangeBaseType());
                     break;
 
-                case ChangeType.DeviceTypeChanged:
+                case ChangeType.DeviceType:
                     break;
 
                 default:
@@ -367,7 +368,7 @@ namespace Oblerio.Dali.Access
                     device.AddChange(AddParameterChange(changed));
                 }
 
-                foreach (ControlDeviceChildControl child in controlDevice.Children)
+                foreach (ControlDeviceChildControl child in controlDevice.Children.OfType<ControlDeviceChildControl>())
                 {
                     int index = (sourceDevice as MultiControl).IndexOf(child);
 

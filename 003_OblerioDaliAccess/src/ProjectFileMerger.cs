@@ -7,6 +7,7 @@ using Oblerio.Dali.DaliDifferencesFile;
 using Oblerio.Dali.WDC;
 using Oblerio.Dali.WDC.Data;
 using Oblerio.Dali.WDC.Devices;
+using DeviceParameter = Oblerio.Dali.WDC.Devices.DeviceParameter;
 using Oblerio.Dali.WDC.Utils;
 
 namespace Oblerio.Dali.Access
@@ -140,7 +141,7 @@ namespace Oblerio.Dali.Access
                             var originalDevice = originalModule.Project.Devices.FirstOrDefault(d => d.Id == device.Id);
                             if (originalDevice == null)
                             {
-                                throw new WdcAccessMergerDataException("Device with ID {0} for group {1} not found.", device, group.Name);
+                                throw new WdcAccessMergerDataException("Device with ID {0} for group {1} not found.", device.Id, group.Name);
                             }
 
                             originalModule.Project.AddDeviceToGroup(originalDevice, originalGroup, null);
@@ -164,7 +165,7 @@ namespace Oblerio.Dali.Access
                             var originalDevice = originalModule.Project.Devices.FirstOrDefault(d => d.Id == device.Id);
                             if (originalDevice == null)
                             {
-                                throw new WdcAccessMergerDataException("Device with ID {0} for scene {1} not found.", device, scene.Name);
+                                throw new WdcAccessMergerDataException("Device with ID {0} for scene {1} not found.", device.Id, scene.Name);
                             }
 
                             originalModule.Project.AddDeviceToScene(originalDevice, originalScene);
@@ -343,7 +344,7 @@ namespace Oblerio.Dali.Access
                 newDevice = new ControlGear(null, name, null, shortAddress, 0x00, null);
                 AddDeviceTypes(newDevice, GetDeviceTypes(diffDevice));
             }
-            else if (diffDevice.BaseType == DifferencesDeviceBaseType.DaliMultiControl)
+            else if (diffDevice.BaseType == DifferencesDeviceBaseType.ControlDeviceMultiControl)
             {
                 newDevice = new ControlDeviceMultiControl(null, name, null, shortAddress, 0xFE, null);
 
@@ -455,7 +456,7 @@ namespace Oblerio.Dali.Access
                 }
 
                 // Features are hidden in the childcontols
-                if (change.Type == ChangeType.Feature)
+                if (change.Type == ChangeType.FeatureParameter)
                 {
                     dev = ((Item)dev).GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
                 }
