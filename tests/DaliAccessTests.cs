@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Threading;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -8,6 +12,9 @@ using Oblerio.Dali.DaliDifferencesFile;
 using Oblerio.Dali.WDC;
 using Oblerio.Dali.WDC.Data;
 using Oblerio.Dali.WDC.Devices;
+using Oblerio.DaliConfigurator.Communication;
+using Oblerio.DaliConfigurator.Communication.Settings;
+using Stubs;
 using Xunit;
 
 public class DaliAccessTests
@@ -206,5 +213,136 @@ public class DaliAccessTests
     public void LoadSolutionGivesNullForNoProjectFile(string text)
     {
         Assert.Null(new ProjectDataFileHandler().LoadSolution(Stream(text)));
+    }
+
+    private class Progress : IProgressReporter
+    {
+        public readonly List<WriteProgressValue> Reports = new List<WriteProgressValue>();
+
+        public ProgressReportGranularity ProgressReportGranularity
+        {
+            get { return ProgressReportGranularity.Parameter; }
+        }
+
+        public void Report(WriteProgressValue value)
+        {
+            Reports.Add(value);
+        }
+
+        }
+
+    // Gear A (address 3, MaxLevel 200, group 1, scene 2 at 100), gear B (address 4) and the
+    // control device C (address 10) with a push button.
+    private static Solution BuildWrite(bool changed)
+    {
+        var solution = new Solution();
+        Project p = solution.Modules.AddNew().Project;
+        var a = new ControlGear(null, "A", p, changed ? (byte)5 : (byte)3, 6, null);
+        var b = new ControlGear(null, "B", p, changed ? (byte?)null : 4, 6, null);
+        var c = new ControlDeviceMultiControl(null, "C", p, 10, 0xFE, new byte[] { 1 });
+        DeviceTypeDefinitions.UpdateParameterList(p.Devices);
+        a.Parameters.First().StringValue = changed ? "180" : "200";
+        p.AddDeviceToGroup(a, p.Groups[changed ? 17 : 1], null);
+        a.SetSceneValue(2, changed ? (byte)90 : (byte)100);
+        return solution;
+    }
+
+    // The requests the module received: protocol id, then the bytes after the sequence id.
+    private static List<string> Log(string controller)
+    {
+        return ControllerNode.Get(controller).DaliModules[0].ReceivedRequests
+            .Select(m => m.ProtokollID + ":" + BitConverter.ToString(m.ToArray().Skip(1).ToArray())).ToList();
+    }
+
+    private static string Text(Stream stream)
+    {
+        return new StreamReader(stream).ReadToEnd().TrimStart('\uFEFF');
+    }
+
+    [Fact]
+    public void WriterWritesTheWholeProject()
+    {
+        var progress = new Progress();
+        var writer = new ParameterWriter();
+        writer.WriteParameter(IPAddress.Parse("127.0.0.71"), Save(BuildWrite(false)), progress, CancellationToken.None, null);
+
+        List<string> log = Log("127.0.0.71");
+        // MinLevel (1) is shared by A and B: one broadcast; MaxLevel is written to A (0x07) and B (0x09)
+        Assert.Contains("73:00-16-01-40-00-2B", log);
+        Assert.Equal(new[] { "1:00-A3-C8", "3:00-07-2A" }, log.SkipWhile(x => x != "1:00-A3-C8").Take(2));
+        Assert.Contains("3:00-09-2A", log);
+        // groups 0..15 and scenes cleared by group address, then A in group 1 and scene 2 at 100
+        Assert.Contains("1:00-81-70", log);
+        Assert.Contains("9:00-0B-1F", log);
+        Assert.Contains("1:00-81-5F", log);
+        Assert.Contains("1:00-07-61", log);
+        Assert.Equal(new[] { "1:00-A3-64", "1:00-07-42" }, log.SkipWhile(x => x != "1:00-A3-64").Take(2));
+        // C's push button (instance 0) gets its short timer 25: DTR0, then SET SHORT TIMER
+        Assert.Equal(new[] { "21:00-C1-30-19", "19:00-15-00-00" }, log.SkipWhile(x => x != "21:00-C1-30-19").Take(2));
+
+        WriteProgressValue last = progress.Reports.Last();
+        Assert.Equal(new uint[] { 0, last.TotalParameters }, new[] { progress.Reports[0].WrittenParameters, last.WrittenParameters });
+        string[] texts = progress.Reports.Select(r => r.Message).ToArray();
+        Assert.Equal("Getting the module information.", texts[0]);
+        Assert.Subset(new HashSet<string>(texts), new HashSet<string> { "Starting the synchronization.", "Synchronizing module 1.",
+            "Writing the settings by broadcast.", "Removing the groups and scenes from the devices.", "Setting the groups of A.",
+            "Setting group 1 of A.", "Setting the scenes of B.", "Setting scene 2 of A.", "Module 1 done." });
+        Assert.Equal(progress.Reports.Select(r => r.WrittenParameters).OrderBy(x => x), progress.Reports.Select(r => r.WrittenParameters));
+        Assert.Equal("Done.", last.Message);
+        Assert.Equal(Text(Save(BuildWrite(false))), Text(writer.GetMergedProjectStream()));
+    }
+
+    [Fact]
+    public void WriterWritesOnlyTheDifferences()
+    {
+        var progress = new Progress();
+        var writer = new ParameterWriter();
+        writer.WriteParameter(IPAddress.Parse("127.0.0.72"), Save(BuildWrite(false)), progress, CancellationToken.None, DiffStream(BuildWrite(false), BuildWrite(true)));
+
+        List<string> log = Log("127.0.0.72");
+        // A: short address 3 replaced by 5 (0x0B); B: short address 4 (0x09) deleted
+        Assert.Equal(new[] { "9:00-03-03-05", "9:00-19-00-FF-09-80-00" }, log.Take(2));
+        // A's 32 groups (out of group 1, into virtual group 17), scene 2 at 90, MaxLevel 180
+        Assert.Contains("1:00-0B-71", log);
+        Assert.Equal(16, log.Count(x => x.StartsWith("1:00-0B-6") || x.StartsWith("1:00-0B-7")));
+        Assert.Equal(new[] { "1:00-A3-5A", "1:00-0B-42", "1:00-A3-B4", "3:00-0B-2A" }, log.Skip(2 + 32));
+        Assert.Equal(new uint[] { 36, 36 }, new[] { progress.Reports.Last().WrittenParameters, progress.Reports.Last().TotalParameters });
+        Assert.Equal(Text(Save(BuildWrite(true))), Text(writer.GetMergedProjectStream()));
+    }
+
+    [Fact]
+    public void WriterInEmulationModeSendsNothing()
+    {
+        var settings = new ConnectionSettings { ConnectionType = ConnectionSettings.ConnectType.Ethernet, ConnectionLibrary = ConnectionSettings.ConnectLibrary.WbcCom, Address = "127.0.0.73" };
+        var progress = new Progress();
+        new ParameterWriter(new CommunicationService(settings)).WriteParameter(IPAddress.Any, Save(BuildWrite(false)), progress, CancellationToken.None, null);
+
+        Assert.Empty(Log("127.0.0.73"));
+        Assert.Equal("Done.", progress.Reports.Last().Message);
+        Assert.True(progress.Reports.Last().TotalParameters > 100);
+        Assert.Equal(progress.Reports.Last().TotalParameters, progress.Reports.Last().WrittenParameters);
+    }
+
+    [Theory]
+    [InlineData(0, typeof(WdcAccessException))]
+    [InlineData(1, typeof(WdcAccessCommunicationException))]
+    [InlineData(2, typeof(WdcAccessLoadProjectException))]
+    [InlineData(3, typeof(OperationCanceledException))]
+    public void WriterFails(int fault, Type exception)
+    {
+        Solution project = BuildWrite(false);
+        Stream diff = fault == 0 ? DiffStream(new Solution(), new Solution()) : null;
+        if (fault == 1)
+        {
+            project.Modules.AddNew();
+            project.Modules.AddNew();
+        }
+
+        var progress = new Progress();
+        Exception ex = Record.Exception(() => new ParameterWriter().WriteParameter(IPAddress.Parse(fault == 1 ? "127.0.0.74" : "0.0.0.0"),
+            fault == 2 ? Stream("<Solution><Module/>") : Save(project), progress, new CancellationToken(fault == 3), diff));
+
+        Assert.IsType(exception, ex);
+        Assert.Equal(fault == 3 ? "Cancelled." : "", progress.Reports.Select(r => r.Message).LastOrDefault(m => m == "Cancelled.") ?? "");
     }
 }

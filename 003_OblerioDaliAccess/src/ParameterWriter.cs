@@ -439,22 +439,22 @@ namespace Oblerio.Dali.Access
 		/// <summary>
 		/// parses designer string to communication library type
 		/// </summary>
-		/// <param name="type">control type designer</param>
+		/// <param name="device">device of the designer</param>
 		/// <returns>matching communication</returns>
-		protected DC.KindOfControl GetKoc(ControlType type)
+		protected DC.KindOfControl GetKoc(Device device)
 		{
-			switch (type)
+			switch (device)
 			{
-				case ControlType.MultiMaster:
-					return DC.KindOfControl.Multimaster;
-				case ControlType.BroadCast:
-					return DC.KindOfControl.Broadcast;
-				case ControlType.Gear:
-					return DC.KindOfControl.Gear;
-				case ControlType.GearLimitLevel:
-					return DC.KindOfControl.GearLimitLevel;
+				case ControlGear _:
+					return DC.KindOfControl.ControlGear;
+				case ControlDeviceMultiControl _:
+					return DC.KindOfControl.ControlDevice;
+				case OsramMultiControl _:
+					return DC.KindOfControl.ControlOsram;
+				case TridonicMultiControl _:
+					return DC.KindOfControl.ControlTridonic;
 				default:
-					throw new WdcAccessException(string.Format("Unknown control type {0}", type));
+					throw new WdcAccessException(string.Format("Unknown control type {0}", device.GetType().Name));
 			}
 		}
 
@@ -524,7 +524,7 @@ namespace Oblerio.Dali.Access
 						var oldAddress = ParseAddress(dev.Value.OldValue);
 						if (dev.Value.NewValue == "")
 						{
-							_communicationService.ModuleCommunicationService.DeleteShortAddress(dev.Key.ControlType,
+							_communicationService.ModuleCommunicationService.DeleteShortAddress(GetKoc(dev.Key),
 								oldAddress, dev.Key.DeviceType, true);
 
 							UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1,
@@ -537,7 +537,7 @@ namespace Oblerio.Dali.Access
 							var newAddress = ParseAddress(dev.Value.NewValue);
 
 							_communicationService.ModuleCommunicationService.ReplaceShortAddress(
-								GetKoc(dev.Key.ControlType), oldAddress, newAddress, byte.MaxValue,
+								GetKoc(dev.Key), oldAddress, newAddress, byte.MaxValue,
 								0,
 								0);
 
@@ -688,7 +688,7 @@ namespace Oblerio.Dali.Access
 						else
 						{
 							communication.ModuleCommunicationService.GroupAssignementStandard
-								(DC.KindOfControl.Multimaster, device.Address.Value, DC.AddressType.ShortAddress,
+								(DC.KindOfControl.ControlGear, device.Address.Value, DC.AddressType.ShortAddressCmd,
 								(byte)i, ((groups >> i) & 1) != 0, true);
 						}
 						UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1, string.Format(Properties.Resources.Progress_SetDeviceToGroup, device.Name, i));
@@ -713,7 +713,7 @@ namespace Oblerio.Dali.Access
 						// This uses device.Address.Value without a null check, unlike
 						// SendGroupCommands.
 						communication.ModuleCommunicationService.SceneAssignement(device.Address.Value,
-							DC.AddressType.ShortAddress, (byte)sceneChange.Index,
+							DC.AddressType.ShortAddressCmd, (byte)sceneChange.Index,
 							assignValue, (assignValue != 255), true);
 
 						UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1, string.Format(Properties.Resources.Progress_SetSceneForDevice, device.Name, sceneChange.Index));
@@ -789,7 +789,7 @@ namespace Oblerio.Dali.Access
 
 				if (i < 16)
 				{
-					_communicationService.ModuleCommunicationService.GroupAssignementStandard(DC.KindOfControl.Multimaster, 0, DC.AddressType.GroupAddress,
+					_communicationService.ModuleCommunicationService.GroupAssignementStandard(DC.KindOfControl.ControlGear, 0, DC.AddressType.GroupAddressCmd,
 						(byte)i, false, true);
 				}
 				else
@@ -800,14 +800,14 @@ namespace Oblerio.Dali.Access
 			}
 
 			// save standard
-			_communicationService.ModuleCommunicationService.SaveParamsToEeprom(DC.KindOfControl.Multimaster);
+			_communicationService.ModuleCommunicationService.SaveParamsToEeprom(DC.KindOfControl.ControlGear);
 
 			// clear scenes
 			for (int i = 0; i < 16; i++)
 			{
 				CheckAbortConditions(cancellationToken);
 
-				_communicationService.ModuleCommunicationService.SceneAssignement(0, DC.AddressType.GroupAddress,
+				_communicationService.ModuleCommunicationService.SceneAssignement(0, DC.AddressType.GroupAddressCmd,
 					(byte)i, 255, false, true);
 				UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1, string.Format(Properties.Resources.Progress_RemoveScene, i));
 			}
@@ -858,8 +858,8 @@ namespace Oblerio.Dali.Access
 						{
 							if (gr < 16)
 							{
-								_communicationService.ModuleCommunicationService.GroupAssignementStandard(DC.KindOfControl.Multimaster, dev.Address.Value,
-									DC.AddressType.ShortAddress, (byte)gr, true, true);
+								_communicationService.ModuleCommunicationService.GroupAssignementStandard(DC.KindOfControl.ControlGear, dev.Address.Value,
+									DC.AddressType.ShortAddressCmd, (byte)gr, true, true);
 							}
 							else
 							{
@@ -879,7 +879,7 @@ namespace Oblerio.Dali.Access
 			// store to eeprom (is needed also for old format when changed on device because this group commands are executed only post change command)
 			if (dev.ControlType == ControlType.MultiMaster && _communicationService != null && _communicationService.MbxIsConnected & virtGroup)
 			{
-				_communicationService.ModuleCommunicationService.SaveParamsToEeprom(DC.KindOfControl.Multimaster);
+				_communicationService.ModuleCommunicationService.SaveParamsToEeprom(DC.KindOfControl.ControlGear);
 			}
 		}
 
@@ -900,7 +900,7 @@ namespace Oblerio.Dali.Access
 
 		private void UpdateProgress(WdcAccessProgress progress, ProgressReportGranularity granularity, uint countUp, string message)
 		{
-			WdcExtensions.UpdateProgress(progress, granularity, countUp, message);
+			WdcExtensions.UpdateProgress(progress, (Oblerio.Dali.WDC.Utils.ProgressReportGranularity)granularity, countUp, message);
 		}
 
 		/// <summary>
@@ -910,8 +910,8 @@ namespace Oblerio.Dali.Access
 		{
 			var settings = new ConnectionSettings()
 				{
-					ConnectionType = ConnectionSettings.ConnectType.Modbus,
-					ConnectionLibrary = ConnectionSettings.ConnectLibrary.Standard,
+					ConnectionType = ConnectionSettings.ConnectType.Ethernet,
+					ConnectionLibrary = ConnectionSettings.ConnectLibrary.WbcCom,
 					CommunicationTimeout = 15,
 					RestartTimeout = 10,
 					ProcessDataImageSize = 24,

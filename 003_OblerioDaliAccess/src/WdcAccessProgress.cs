@@ -28,7 +28,7 @@ namespace Oblerio.Dali.Access
 
 		public override void Report(Oblerio.Dali.WDC.Utils.WriteProgressValue value)
 		{
-			_reporter.Report(new WriteProgressValue(value.WrittenParameters, value.TotalParameters, value.Message));
+			_reporter?.Report(new WriteProgressValue(value.WrittenParameters, value.TotalParameters, value.Message));
 		}
 
 		#endregion /Public-Methods
@@ -38,8 +38,8 @@ namespace Oblerio.Dali.Access
 		public override Oblerio.Dali.WDC.Utils.ProgressReportGranularity ProgressReportGranularity
 		{
 			// The cast maps by numeric value, so both granularity enums must keep the same member
-			// order.
-			get { return (Oblerio.Dali.WDC.Utils.ProgressReportGranularity)_reporter.ProgressReportGranularity; }
+			// order. Without a reporter (progress may be null) it is Module (0).
+			get { return (Oblerio.Dali.WDC.Utils.ProgressReportGranularity)(_reporter?.ProgressReportGranularity ?? 0); }
 		}
 
 		#endregion /Public-Properties

@@ -20,6 +20,7 @@ namespace Oblerio.Dali.DaliDifferencesFile
         Scene,
         Added,
         Removed,
+        OnlyDeleteDevices,
         // Keep this last, if new Enum values are added
         BaseType
     }

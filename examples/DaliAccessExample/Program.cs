@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Threading;
 using Oblerio.Dali.Access;
 
 namespace DaliAccessExample
@@ -33,9 +35,47 @@ namespace DaliAccessExample
                 return 0;
             }
 
+            if (args.Length >= 3 && args.Length <= 5 && args[0] == "write")
+            {
+                var writer = new ParameterWriter();
+                using (Stream project = File.OpenRead(args[2]), diff = args.Length > 3 ? File.OpenRead(args[3]) : null)
+                {
+                    writer.WriteParameter(IPAddress.Parse(args[1]), project, new ConsoleProgress(), CancellationToken.None, diff);
+                }
+
+                if (args.Length > 4)
+                {
+                    using (Stream merged = writer.GetMergedProjectStream(), output = File.Create(args[4]))
+                    {
+                        merged.CopyTo(output);
+                    }
+
+                    Console.WriteLine("Merged project written to {0}.", args[4]);
+                }
+
+                return 0;
+            }
+
             Console.WriteLine("usage: DaliAccessExample diff OLD NEW OUT");
             Console.WriteLine("       DaliAccessExample merge PROJECT DIFF OUT");
+            Console.WriteLine("       DaliAccessExample write CONTROLLER PROJECT [DIFF] [OUT]");
             return 1;
+        }
+
+        /// <summary>
+        /// Prints the progress reports of a write down to each device.
+        /// </summary>
+        private class ConsoleProgress : IProgressReporter
+        {
+            public ProgressReportGranularity ProgressReportGranularity
+            {
+                get { return ProgressReportGranularity.Device; }
+            }
+
+            public void Report(WriteProgressValue value)
+            {
+                Console.WriteLine("[{0}/{1}] {2}", value.WrittenParameters, value.TotalParameters, value.Message);
+            }
         }
     }
 }

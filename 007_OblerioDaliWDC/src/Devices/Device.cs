@@ -71,6 +71,11 @@ namespace Oblerio.Dali.WDC.Devices
             get { return Groups.Aggregate(0u, (mask, g) => mask | (1u << g.Index)); }
         }
 
+        public bool IsInGroup(int group)
+        {
+            return Groups.Any(g => g.Index == group);
+        }
+
         public IEnumerable<ParameterValue> Parameters
         {
             get { return ParameterList; }
@@ -97,6 +102,11 @@ namespace Oblerio.Dali.WDC.Devices
         public void SetSceneValue(int scene, byte value)
         {
             _sceneValues[scene] = value;
+        }
+
+        public bool IsInScene(int scene)
+        {
+            return GetSceneValue(scene) != 255;
         }
 
         /// <summary>
