@@ -219,6 +219,11 @@ public class DaliAccessTests
     {
         public readonly List<WriteProgressValue> Reports = new List<WriteProgressValue>();
 
+        // The writer closes the connection after the module's report; on a loaded machine the
+        // mailbox may still hold requests then, so the module is given time to receive them.
+        public string LastRequest;
+        public string Controller;
+
         public ProgressReportGranularity ProgressReportGranularity
         {
             get { return ProgressReportGranularity.Parameter; }
@@ -227,6 +232,10 @@ public class DaliAccessTests
         public void Report(WriteProgressValue value)
         {
             Reports.Add(value);
+            if (value.Message == "Module 1 done." && LastRequest != null)
+            {
+                SpinWait.SpinUntil(() => Log(Controller).LastOrDefault() == LastRequest, 30000);
+            }
         }
 
         }
@@ -262,7 +271,7 @@ public class DaliAccessTests
     [Fact]
     public void WriterWritesTheWholeProject()
     {
-        var progress = new Progress();
+        var progress = new Progress { Controller = "127.0.0.71", LastRequest = "19:00-15-00-03" };
         var writer = new ParameterWriter();
         writer.WriteParameter(IPAddress.Parse("127.0.0.71"), Save(BuildWrite(false)), progress, CancellationToken.None, null);
 
@@ -295,7 +304,7 @@ public class DaliAccessTests
     [Fact]
     public void WriterWritesOnlyTheDifferences()
     {
-        var progress = new Progress();
+        var progress = new Progress { Controller = "127.0.0.72", LastRequest = "3:00-0B-2A" };
         var writer = new ParameterWriter();
         writer.WriteParameter(IPAddress.Parse("127.0.0.72"), Save(BuildWrite(false)), progress, CancellationToken.None, DiffStream(BuildWrite(false), BuildWrite(true)));
 

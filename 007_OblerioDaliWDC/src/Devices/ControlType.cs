@@ -12,19 +12,9 @@ namespace Oblerio.Dali.WDC.Devices
         MultiMaster,
 
         /// <summary>
-        /// The device is reached by broadcast only.
-        /// </summary>
-        BroadCast,
-
-        /// <summary>
         /// The device controls gear itself: control devices and multi-controls.
         /// </summary>
-        Gear,
-
-        /// <summary>
-        /// As Gear, within the gear's limit levels.
-        /// </summary>
-        GearLimitLevel
+        Gear
     }
 
     /// <summary>
