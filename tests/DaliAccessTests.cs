@@ -237,8 +237,7 @@ public class DaliAccessTests
                 SpinWait.SpinUntil(() => Log(Controller).LastOrDefault() == LastRequest, 30000);
             }
         }
-
-        }
+    }
 
     // Gear A (address 3, MaxLevel 200, group 1, scene 2 at 100), gear B (address 4) and the
     // control device C (address 10) with a push button.
@@ -247,8 +246,8 @@ public class DaliAccessTests
         var solution = new Solution();
         Project p = solution.Modules.AddNew().Project;
         var a = new ControlGear(null, "A", p, changed ? (byte)5 : (byte)3, 6, null);
-        var b = new ControlGear(null, "B", p, changed ? (byte?)null : 4, 6, null);
-        var c = new ControlDeviceMultiControl(null, "C", p, 10, 0xFE, new byte[] { 1 });
+        new ControlGear(null, "B", p, changed ? (byte?)null : 4, 6, null);
+        new ControlDeviceMultiControl(null, "C", p, 10, 0xFE, new byte[] { 1 });
         DeviceTypeDefinitions.UpdateParameterList(p.Devices);
         a.Parameters.First().StringValue = changed ? "180" : "200";
         p.AddDeviceToGroup(a, p.Groups[changed ? 17 : 1], null);
@@ -352,6 +351,6 @@ public class DaliAccessTests
             fault == 2 ? Stream("<Solution><Module/>") : Save(project), progress, new CancellationToken(fault == 3), diff));
 
         Assert.IsType(exception, ex);
-        Assert.Equal(fault == 3 ? "Cancelled." : "", progress.Reports.Select(r => r.Message).LastOrDefault(m => m == "Cancelled.") ?? "");
+        Assert.Equal(fault == 3, progress.Reports.LastOrDefault()?.Message == "Cancelled.");
     }
 }

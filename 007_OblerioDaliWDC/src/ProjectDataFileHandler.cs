@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -77,7 +78,7 @@ namespace Oblerio.Dali.WDC
                 new XElement("Lines", m.Project.Lines.Select(GetSectionElement)))))).Save(stream);
         }
 
-        private static object GetNameElements(System.Collections.Generic.IEnumerable<string> names)
+        private static object GetNameElements(IEnumerable<string> names)
         {
             return names.Select(n => new XElement("Device", new XAttribute("Name", n)));
         }
