@@ -47,19 +47,19 @@ namespace Modbus.Device
 
         public void WriteSingleCoil(byte unitId, ushort coilAddress, bool value)
         {
-            this.Transact(unitId, 5, Words(coilAddress, (ushort)(value ? 0xFF00 : 0x0000)));
+            this.Transact(unitId, 5, ModbusFrame.GetBytes(coilAddress, (ushort)(value ? 0xFF00 : 0x0000)));
         }
 
         public void WriteSingleRegister(byte unitId, ushort registerAddress, ushort value)
         {
-            this.Transact(unitId, 6, Words(registerAddress, value));
+            this.Transact(unitId, 6, ModbusFrame.GetBytes(registerAddress, value));
         }
 
         public void WriteMultipleCoils(byte unitId, ushort startAddress, bool[] data)
         {
-            byte[] packed = PackBits(data);
+            byte[] packed = ModbusFrame.PackBits(data);
             byte[] request = new byte[5 + packed.Length];
-            Array.Copy(Words(startAddress, (ushort)data.Length), request, 4);
+            Array.Copy(ModbusFrame.GetBytes(startAddress, (ushort)data.Length), request, 4);
             request[4] = (byte)packed.Length;
             Array.Copy(packed, 0, request, 5, packed.Length);
             this.Transact(unitId, 15, request);
@@ -68,9 +68,9 @@ namespace Modbus.Device
         public void WriteMultipleRegisters(byte unitId, ushort startAddress, ushort[] data)
         {
             byte[] request = new byte[5 + 2 * data.Length];
-            Array.Copy(Words(startAddress, (ushort)data.Length), request, 4);
+            Array.Copy(ModbusFrame.GetBytes(startAddress, (ushort)data.Length), request, 4);
             request[4] = (byte)(2 * data.Length);
-            Array.Copy(Words(data), 0, request, 5, 2 * data.Length);
+            Array.Copy(ModbusFrame.GetBytes(data), 0, request, 5, 2 * data.Length);
             this.Transact(unitId, 16, request);
         }
 
@@ -80,28 +80,23 @@ namespace Modbus.Device
         public ushort[] ReadWriteMultipleRegisters(ushort startReadAddress, ushort numberOfPointsToRead, ushort startWriteAddress, ushort[] writeData)
         {
             byte[] request = new byte[9 + 2 * writeData.Length];
-            Array.Copy(Words(startReadAddress, numberOfPointsToRead, startWriteAddress, (ushort)writeData.Length), request, 8);
+            Array.Copy(ModbusFrame.GetBytes(startReadAddress, numberOfPointsToRead, startWriteAddress, (ushort)writeData.Length), request, 8);
             request[8] = (byte)(2 * writeData.Length);
-            Array.Copy(Words(writeData), 0, request, 9, 2 * writeData.Length);
+            Array.Copy(ModbusFrame.GetBytes(writeData), 0, request, 9, 2 * writeData.Length);
             return ToWords(this.Transact(0, 23, request), numberOfPointsToRead);
         }
 
         private bool[] ReadBits(byte unitId, byte functionCode, ushort startAddress, ushort numberOfPoints)
         {
-            byte[] reply = this.Transact(unitId, functionCode, Words(startAddress, numberOfPoints));
+            byte[] reply = this.Transact(unitId, functionCode, ModbusFrame.GetBytes(startAddress, numberOfPoints));
             if (reply.Length < 1 + (numberOfPoints + 7) / 8)
                 throw new IOException("Modbus reply too short.");
-            bool[] bits = new bool[numberOfPoints];
-            for (int i = 0; i < numberOfPoints; i++)
-            {
-                bits[i] = (reply[1 + i / 8] & (1 << (i % 8))) != 0;
-            }
-            return bits;
+            return ModbusFrame.UnpackBits(reply, 1, numberOfPoints);
         }
 
         private ushort[] ReadWords(byte unitId, byte functionCode, ushort startAddress, ushort numberOfPoints)
         {
-            return ToWords(this.Transact(unitId, functionCode, Words(startAddress, numberOfPoints)), numberOfPoints);
+            return ToWords(this.Transact(unitId, functionCode, ModbusFrame.GetBytes(startAddress, numberOfPoints)), numberOfPoints);
         }
 
         /// <summary>
@@ -115,17 +110,17 @@ namespace Modbus.Device
             {
                 ushort transactionId = ++this.m_usTransactionId;
                 byte[] frame = new byte[8 + data.Length];
-                Array.Copy(Words(transactionId, 0, (ushort)(2 + data.Length)), frame, 6);
+                Array.Copy(ModbusFrame.GetBytes(transactionId, 0, (ushort)(2 + data.Length)), frame, 6);
                 frame[6] = unitId;
                 frame[7] = functionCode;
                 Array.Copy(data, 0, frame, 8, data.Length);
                 stream.Write(frame, 0, frame.Length);
 
-                byte[] header = ReadExactly(stream, 7);
+                byte[] header = ModbusFrame.ReadExactly(stream, 7);
                 int length = (header[4] << 8) | header[5];
                 if (length < 2)
                     throw new IOException("Modbus reply with a bad length.");
-                byte[] pdu = ReadExactly(stream, length - 1);
+                byte[] pdu = ModbusFrame.ReadExactly(stream, length - 1);
                 if (((header[0] << 8) | header[1]) != transactionId)
                     throw new IOException("Modbus reply to another transaction.");
                 if (pdu[0] == (functionCode | 0x80))
@@ -138,20 +133,6 @@ namespace Modbus.Device
             }
         }
 
-        private static byte[] ReadExactly(NetworkStream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                    throw new IOException("Modbus connection closed.");
-                read += n;
-            }
-            return buffer;
-        }
-
         /// <summary>
         /// Register data after the byte count, high byte first.
         /// </summary>
@@ -159,34 +140,7 @@ namespace Modbus.Device
         {
             if (reply.Length < 1 + 2 * count)
                 throw new IOException("Modbus reply too short.");
-            ushort[] words = new ushort[count];
-            for (int i = 0; i < count; i++)
-            {
-                words[i] = (ushort)((reply[1 + 2 * i] << 8) | reply[2 + 2 * i]);
-            }
-            return words;
-        }
-
-        private static byte[] Words(params ushort[] words)
-        {
-            byte[] bytes = new byte[2 * words.Length];
-            for (int i = 0; i < words.Length; i++)
-            {
-                bytes[2 * i] = (byte)(words[i] >> 8);
-                bytes[2 * i + 1] = (byte)words[i];
-            }
-            return bytes;
-        }
-
-        private static byte[] PackBits(bool[] bits)
-        {
-            byte[] packed = new byte[(bits.Length + 7) / 8];
-            for (int i = 0; i < bits.Length; i++)
-            {
-                if (bits[i])
-                    packed[i / 8] |= (byte)(1 << (i % 8));
-            }
-            return packed;
+            return ModbusFrame.GetWords(reply, 1, count);
         }
     }
 }

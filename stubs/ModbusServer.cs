@@ -7,6 +7,7 @@ namespace Stubs
     using System.Net;
     using System.Net.Sockets;
     using System.Threading;
+    using Modbus.Device;
 
     /// <summary>
     /// Modbus TCP server over a node. Input registers (4) read the input image, holding registers
@@ -81,11 +82,11 @@ namespace Stubs
                     NetworkStream stream = client.GetStream();
                     while (true)
                     {
-                        byte[] header = ReadExactly(stream, 7);
+                        byte[] header = ModbusFrame.ReadExactly(stream, 7);
                         int length = (header[4] << 8) | header[5];
                         if (length < 2)
                             return;
-                        byte[] pdu = ReadExactly(stream, length - 1);
+                        byte[] pdu = ModbusFrame.ReadExactly(stream, length - 1);
                         byte[] reply = this.Handle(pdu);
                         byte[] frame = new byte[7 + reply.Length];
                         Array.Copy(header, frame, 4);
@@ -130,15 +131,7 @@ namespace Stubs
                             bool[] bits = new bool[count];
                             if (!this.Node.ReadBits(functionCode == 1 ? output : input, address, bits))
                                 return Exception(functionCode, IllegalDataAddress);
-                            byte[] reply = new byte[2 + (count + 7) / 8];
-                            reply[0] = functionCode;
-                            reply[1] = (byte)((count + 7) / 8);
-                            for (int i = 0; i < count; i++)
-                            {
-                                if (bits[i])
-                                    reply[2 + i / 8] |= (byte)(1 << (i % 8));
-                            }
-                            return reply;
+                            return DataReply(functionCode, ModbusFrame.PackBits(bits));
                         }
                     case 3:
                     case 4:
@@ -149,7 +142,7 @@ namespace Stubs
                             byte[] image = functionCode == 3 ? output : input;
                             if (!this.Node.ReadWords(image, 0, image.Length, (uint)address, words))
                                 return Exception(functionCode, IllegalDataAddress);
-                            return WordsReply(functionCode, words);
+                            return DataReply(functionCode, ModbusFrame.GetBytes(words));
                         }
                     case 5:
                         {
@@ -169,12 +162,7 @@ namespace Stubs
                         {
                             if (count < 1 || count > 1968 || pdu[5] != (count + 7) / 8)
                                 return Exception(functionCode, IllegalDataValue);
-                            bool[] bits = new bool[count];
-                            for (int i = 0; i < count; i++)
-                            {
-                                bits[i] = (pdu[6 + i / 8] & (1 << (i % 8))) != 0;
-                            }
-                            if (!this.Node.WriteBits(output, address, bits))
+                            if (!this.Node.WriteBits(output, address, ModbusFrame.UnpackBits(pdu, 6, count)))
                                 return Exception(functionCode, IllegalDataAddress);
                             return Echo(pdu, 5);
                         }
@@ -182,7 +170,7 @@ namespace Stubs
                         {
                             if (count < 1 || count > 123 || pdu[5] != 2 * count)
                                 return Exception(functionCode, IllegalDataValue);
-                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)address, Words(pdu, 6, count)))
+                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)address, ModbusFrame.GetWords(pdu, 6, count)))
                                 return Exception(functionCode, IllegalDataAddress);
                             return Echo(pdu, 5);
                         }
@@ -194,10 +182,10 @@ namespace Stubs
                             if (count < 1 || count > 125 || writeCount < 1 || writeCount > 121 || pdu[9] != 2 * writeCount)
                                 return Exception(functionCode, IllegalDataValue);
                             ushort[] words = new ushort[count];
-                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)writeAddress, Words(pdu, 10, writeCount)) ||
+                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)writeAddress, ModbusFrame.GetWords(pdu, 10, writeCount)) ||
                                 !this.Node.ReadWords(output, 0, output.Length, (uint)address, words))
                                 return Exception(functionCode, IllegalDataAddress);
-                            return WordsReply(functionCode, words);
+                            return DataReply(functionCode, ModbusFrame.GetBytes(words));
                         }
                 }
             }
@@ -220,46 +208,21 @@ namespace Stubs
             return reply;
         }
 
-        private static byte[] WordsReply(byte functionCode, ushort[] words)
+        /// <summary>
+        /// A read reply: the function code, the byte count, the data.
+        /// </summary>
+        private static byte[] DataReply(byte functionCode, byte[] data)
         {
-            byte[] reply = new byte[2 + 2 * words.Length];
+            byte[] reply = new byte[2 + data.Length];
             reply[0] = functionCode;
-            reply[1] = (byte)(2 * words.Length);
-            for (int i = 0; i < words.Length; i++)
-            {
-                reply[2 + 2 * i] = (byte)(words[i] >> 8);
-                reply[3 + 2 * i] = (byte)words[i];
-            }
+            reply[1] = (byte)data.Length;
+            Array.Copy(data, 0, reply, 2, data.Length);
             return reply;
         }
 
         private static int Word(byte[] bytes, int index)
         {
             return (bytes[index] << 8) | bytes[index + 1];
-        }
-
-        private static ushort[] Words(byte[] bytes, int index, int count)
-        {
-            ushort[] words = new ushort[count];
-            for (int i = 0; i < count; i++)
-            {
-                words[i] = (ushort)Word(bytes, index + 2 * i);
-            }
-            return words;
-        }
-
-        private static byte[] ReadExactly(NetworkStream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n <= 0)
-                    throw new IOException("Connection closed.");
-                read += n;
-            }
-            return buffer;
         }
     }
 }
