@@ -118,22 +118,14 @@ namespace Oblerio.Dali.WDC
             {
                 Group group = project.Groups[(int)groupElement.Attribute("Index")];
                 group.Name = (string)groupElement.Attribute("Name");
-                foreach (string name in groupElement.Elements("Device").Select(e => (string)e.Attribute("Name")))
-                {
-                    group.DeviceNames.Add(name);
-                    group.DeviceGroupMember.AddRange(project.Devices.Where(d => d.Name == name).Take(1));
-                }
+                LoadMembers(project, groupElement, group.DeviceNames, group.DeviceGroupMember);
             }
 
             foreach (XElement sceneElement in moduleElement.Element("Scenes").Elements("Scene"))
             {
                 Scene scene = project.Scenes[(int)sceneElement.Attribute("Index")];
                 scene.Name = (string)sceneElement.Attribute("Name");
-                foreach (string name in sceneElement.Elements("Device").Select(e => (string)e.Attribute("Name")))
-                {
-                    scene.DeviceNames.Add(name);
-                    scene.DeviceSceneMember.AddRange(project.Devices.Where(d => d.Name == name).Take(1));
-                }
+                LoadMembers(project, sceneElement, scene.DeviceNames, scene.DeviceSceneMember);
             }
 
             project.Lines.Clear();
@@ -142,6 +134,18 @@ namespace Oblerio.Dali.WDC
                 var line = new Line(project, (string)lineElement.Attribute("Name"));
                 LoadSection(project, line, lineElement);
                 project.AddChild(line);
+            }
+        }
+
+        /// <summary>
+        /// The members of a group or scene, by name and as the first device of that name.
+        /// </summary>
+        private static void LoadMembers(Project project, XElement element, List<string> names, List<Device> members)
+        {
+            foreach (string name in element.Elements("Device").Select(e => (string)e.Attribute("Name")))
+            {
+                names.Add(name);
+                members.AddRange(project.Devices.Where(d => d.Name == name).Take(1));
             }
         }
 
