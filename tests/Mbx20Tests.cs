@@ -227,6 +227,7 @@ public class Mbx20Tests
             Assert.True(pair.B.WaitForState(MbxEnumerations.enmMBXState.MBX_READY));
 
             Assert.False(pair.A.SendData(Message(0, 128)), "simple message longer than 127 bytes");
+            Assert.False(pair.A.SendData(Message(9, 8192)), "extended message longer than 8191 bytes");
             var sent = new Dictionary<MemoryMailbox, MbxMessage[]>
             {
                 { pair.A, new[] { Message(0, 127), Message(9, 600) } },

@@ -166,10 +166,9 @@ namespace MBX_2_0
         /// </summary>
         public static int MAX_LEN_SIMPLE_MESSAGE = 127;      //127 Bytes
         /// <summary>
-        /// 16384 needs 15 bits, but parsing reads only 13 (0x1f &lt;&lt; 8 | low byte, at most
-        /// 8191), so longer messages do not round-trip.
+        /// 8191 is the largest value the 13 length bits of the extended header can hold.
         /// </summary>
-        public static int MAX_LEN_EXTENDED_MESSAGE = 16384;  //16KB
+        public static int MAX_LEN_EXTENDED_MESSAGE = 8191;  //8191 Bytes
         public static uint FRAGMENT_HEADER_BYTES = 1;
     }
 
