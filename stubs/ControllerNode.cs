@@ -137,42 +137,6 @@ namespace Stubs
             return true;
         }
 
-        /// <summary>
-        /// Bit n of an image is bit n % 8 of byte n / 8.
-        /// </summary>
-        internal bool ReadBits(byte[] image, int bitOffset, bool[] bits)
-        {
-            if (bitOffset + bits.Length > 8 * image.Length)
-                return false;
-            lock (image)
-            {
-                for (int i = 0; i < bits.Length; i++)
-                {
-                    int n = bitOffset + i;
-                    bits[i] = (image[n / 8] & (1 << (n % 8))) != 0;
-                }
-            }
-            return true;
-        }
-
-        internal bool WriteBits(byte[] image, int bitOffset, bool[] bits)
-        {
-            if (bitOffset + bits.Length > 8 * image.Length)
-                return false;
-            lock (image)
-            {
-                for (int i = 0; i < bits.Length; i++)
-                {
-                    int n = bitOffset + i;
-                    if (bits[i])
-                        image[n / 8] |= (byte)(1 << (n % 8));
-                    else
-                        image[n / 8] &= (byte)~(1 << (n % 8));
-                }
-            }
-            return true;
-        }
-
         internal void ReadBytes(byte[] image, int byteOffset, byte[] bytes)
         {
             lock (image)

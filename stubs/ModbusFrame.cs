@@ -7,7 +7,21 @@ namespace Modbus.Device
 
     internal static class ModbusFrame
     {
-        public static byte[] ReadExactly(NetworkStream stream, int count)
+        /// <summary>
+        /// Reads one frame: the 7-byte MBAP header, then the PDU (function code and data) of the
+        /// length the header gives.
+        /// </summary>
+        public static byte[] ReadFrame(NetworkStream stream, out byte[] pdu)
+        {
+            byte[] header = ReadExactly(stream, 7);
+            int length = (header[4] << 8) | header[5];
+            if (length < 2)
+                throw new IOException("Modbus frame with a bad length.");
+            pdu = ReadExactly(stream, length - 1);
+            return header;
+        }
+
+        private static byte[] ReadExactly(NetworkStream stream, int count)
         {
             byte[] buffer = new byte[count];
             int read = 0;

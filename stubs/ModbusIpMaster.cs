@@ -116,11 +116,8 @@ namespace Modbus.Device
                 Array.Copy(data, 0, frame, 8, data.Length);
                 stream.Write(frame, 0, frame.Length);
 
-                byte[] header = ModbusFrame.ReadExactly(stream, 7);
-                int length = (header[4] << 8) | header[5];
-                if (length < 2)
-                    throw new IOException("Modbus reply with a bad length.");
-                byte[] pdu = ModbusFrame.ReadExactly(stream, length - 1);
+                byte[] pdu;
+                byte[] header = ModbusFrame.ReadFrame(stream, out pdu);
                 if (((header[0] << 8) | header[1]) != transactionId)
                     throw new IOException("Modbus reply to another transaction.");
                 if (pdu[0] == (functionCode | 0x80))

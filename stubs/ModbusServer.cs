@@ -11,8 +11,7 @@ namespace Stubs
 
     /// <summary>
     /// Modbus TCP server over a node. Input registers (4) read the input image, holding registers
-    /// (3, 6, 16, 23) the output image; discrete inputs (2) and coils (1, 5, 15) are the bits of
-    /// the input and output image. The unit id is not checked.
+    /// (3, 16, 23) the output image. The unit id is not checked.
     /// </summary>
     public class ModbusServer
     {
@@ -20,7 +19,7 @@ namespace Stubs
         private const byte IllegalDataAddress = 2;
         private const byte IllegalDataValue = 3;
 
-        private static readonly byte[] FunctionCodes = { 1, 2, 3, 4, 5, 6, 15, 16, 23 };
+        private static readonly byte[] FunctionCodes = { 3, 4, 16, 23 };
 
         private TcpListener m_Listener;
 
@@ -46,14 +45,6 @@ namespace Stubs
             new Thread(this.Accept) { IsBackground = true, Name = "Modbus server" }.Start();
         }
 
-        /// <summary>
-        /// Stops listening; clients already connected are served until they close.
-        /// </summary>
-        public void Stop()
-        {
-            this.m_Listener.Stop();
-        }
-
         private void Accept()
         {
             try
@@ -66,7 +57,7 @@ namespace Stubs
             }
             catch (SocketException)
             {
-                // Stop ends the listener.
+                // The listener was closed.
             }
             catch (ObjectDisposedException)
             {
@@ -82,11 +73,8 @@ namespace Stubs
                     NetworkStream stream = client.GetStream();
                     while (true)
                     {
-                        byte[] header = ModbusFrame.ReadExactly(stream, 7);
-                        int length = (header[4] << 8) | header[5];
-                        if (length < 2)
-                            return;
-                        byte[] pdu = ModbusFrame.ReadExactly(stream, length - 1);
+                        byte[] pdu;
+                        byte[] header = ModbusFrame.ReadFrame(stream, out pdu);
                         byte[] reply = this.Handle(pdu);
                         byte[] frame = new byte[7 + reply.Length];
                         Array.Copy(header, frame, 4);
@@ -99,7 +87,7 @@ namespace Stubs
                 }
                 catch (IOException)
                 {
-                    // The client closed the connection.
+                    // The client closed the connection or sent a frame with a bad length.
                 }
                 catch (ObjectDisposedException)
                 {
@@ -119,20 +107,11 @@ namespace Stubs
             byte[] output = this.Node.OutputImage;
             try
             {
-                int address = Word(pdu, 1);
-                int count = Word(pdu, 3);
+                ushort[] fields = ModbusFrame.GetWords(pdu, 1, functionCode == 23 ? 4 : 2);
+                int address = fields[0];
+                int count = fields[1];
                 switch (functionCode)
                 {
-                    case 1:
-                    case 2:
-                        {
-                            if (count < 1 || count > 2000)
-                                return Exception(functionCode, IllegalDataValue);
-                            bool[] bits = new bool[count];
-                            if (!this.Node.ReadBits(functionCode == 1 ? output : input, address, bits))
-                                return Exception(functionCode, IllegalDataAddress);
-                            return DataReply(functionCode, ModbusFrame.PackBits(bits));
-                        }
                     case 3:
                     case 4:
                         {
@@ -143,28 +122,6 @@ namespace Stubs
                             if (!this.Node.ReadWords(image, 0, image.Length, (uint)address, words))
                                 return Exception(functionCode, IllegalDataAddress);
                             return DataReply(functionCode, ModbusFrame.GetBytes(words));
-                        }
-                    case 5:
-                        {
-                            if (count != 0xFF00 && count != 0)
-                                return Exception(functionCode, IllegalDataValue);
-                            if (!this.Node.WriteBits(output, address, new[] { count == 0xFF00 }))
-                                return Exception(functionCode, IllegalDataAddress);
-                            return Echo(pdu, 5);
-                        }
-                    case 6:
-                        {
-                            if (!this.Node.WriteWords(output, 0, output.Length, (uint)address, new[] { (ushort)count }))
-                                return Exception(functionCode, IllegalDataAddress);
-                            return Echo(pdu, 5);
-                        }
-                    case 15:
-                        {
-                            if (count < 1 || count > 1968 || pdu[5] != (count + 7) / 8)
-                                return Exception(functionCode, IllegalDataValue);
-                            if (!this.Node.WriteBits(output, address, ModbusFrame.UnpackBits(pdu, 6, count)))
-                                return Exception(functionCode, IllegalDataAddress);
-                            return Echo(pdu, 5);
                         }
                     case 16:
                         {
@@ -177,8 +134,8 @@ namespace Stubs
                     default:
                         {
                             // 23: the write goes first, then the read.
-                            int writeAddress = Word(pdu, 5);
-                            int writeCount = Word(pdu, 7);
+                            int writeAddress = fields[2];
+                            int writeCount = fields[3];
                             if (count < 1 || count > 125 || writeCount < 1 || writeCount > 121 || pdu[9] != 2 * writeCount)
                                 return Exception(functionCode, IllegalDataValue);
                             ushort[] words = new ushort[count];
@@ -218,11 +175,6 @@ namespace Stubs
             reply[1] = (byte)data.Length;
             Array.Copy(data, 0, reply, 2, data.Length);
             return reply;
-        }
-
-        private static int Word(byte[] bytes, int index)
-        {
-            return (bytes[index] << 8) | bytes[index + 1];
         }
     }
 }
