@@ -25,6 +25,8 @@ public class Mbx20Tests
         public volatile int ZeroReads;
         public int GlitchAtFragment;
         public Thread StateMachineThread;
+        public ManualResetEventSlim ReadGate = new ManualResetEventSlim(true);
+        public volatile bool ReadBlocked;
 
         public MemoryMailbox(byte[] input, byte[] output)
         {
@@ -83,6 +85,8 @@ public class Mbx20Tests
         protected override bool ReadInputBytes(ref byte[] Bytes)
         {
             StateMachineThread = Thread.CurrentThread;
+            ReadBlocked = !ReadGate.IsSet;
+            ReadGate.Wait();
             lock (m_input)
             {
                 if (ZeroReads > 0)
@@ -282,6 +286,23 @@ public class Mbx20Tests
             Assert.False(pair.A.IsMailboxRunning);
             Assert.Equal(MbxEnumerations.enmMBXState.MBX_CLOSED, pair.A.States().Last());
             Assert.True(thread.Join(Timeout));
+            Assert.False(pair.A.SendData(Message(1, 10)));
+        }
+    }
+
+    [Fact]
+    public void InitMailboxAgainEndsAThreadStillBlockedInItsRead()
+    {
+        using (var pair = Pair.Ready(Config, Config, Config, Config))
+        {
+            pair.A.ReadGate.Reset();
+            while (!pair.A.ReadBlocked)
+                Thread.Sleep(1);
+            Thread oldThread = pair.A.StateMachineThread;
+            Assert.True(pair.A.InitMailbox(Config, Config));
+            pair.A.ReadGate.Set();
+            Assert.True(oldThread.Join(Timeout), "old thread still runs");
+            Assert.True(pair.A.WaitForState(MbxEnumerations.enmMBXState.MBX_READY, 2), "A READY again");
         }
     }
 

@@ -143,6 +143,7 @@ namespace MBX_2_0
         if (!Connect())
         {
           // When Connect fails, the thread has already been suspended and is not restarted.
+          m_MBX_State = MbxEnumerations.enmMBXState.MBX_CLOSED;
           return false;
         }
       }
@@ -193,7 +194,8 @@ namespace MBX_2_0
 
       if (m_MBXStateMachineThread != null)
       {
-        // Waits up to 5000 ms. If the thread has not finished by then, the method returns anyway.
+        // Waits up to 5000 ms. If the thread has not finished by then, the method returns anyway;
+        // that thread leaves its loop once a new thread has replaced it.
         m_MBXStateMachineThread.Join(iTimeout);
       }
     }
@@ -235,7 +237,8 @@ namespace MBX_2_0
         Disconnect();
       }
 
-      SendMailboxStateEvent(MbxEnumerations.enmMBXState.MBX_CLOSED);
+      m_MBX_State = MbxEnumerations.enmMBXState.MBX_CLOSED;
+      SendMailboxStateEvent(m_MBX_State);
     }
 
     /// <summary>
@@ -374,7 +377,7 @@ namespace MBX_2_0
       MbxConfig receiverConfig, senderConfig;
       Byte[] arrReadData, arrWriteData = null;
 
-      while (IsMailboxRunning)
+      while (IsMailboxRunning && m_MBXStateMachineThread == Thread.CurrentThread)
       {
         //lock some thread related variables for atomic updating 
         lock (m_objLockVar)

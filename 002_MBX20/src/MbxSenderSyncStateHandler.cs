@@ -343,11 +343,12 @@ namespace MBX_2_0
                         nextState = enmSyncronisationState.TX_ERROR;
                     }
                     break;
-                // TX_ERROR has no exit here. It keeps returning the initial RESET_REQ with data 0
-                // until PrepareForNewInitialization is called.
+                // TX_ERROR has no exit here. It keeps returning ERROR_REQ with data 0 until
+                // PrepareForNewInitialization is called.
                 case (enmSyncronisationState.TX_ERROR):
                     //Can't set toggle bit to one again, so we have to stop here.
                     //Let the receiver know that we have detected an error.
+                    resultCMD = MbxEnumerations.enmSyncCommand.ERROR_REQ;
                     break;
 
                 default:

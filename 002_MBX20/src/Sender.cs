@@ -35,6 +35,11 @@ namespace MBX_2_0
         private SenderPriorityList m_lstPriorities = null;
 
         /// <summary>
+        /// Guards m_lstPriorities, which AfterInit and PrepareForNewInitialization replace.
+        /// </summary>
+        private readonly object m_objLock = new object();
+
+        /// <summary>
         /// Last PrioState Toggle
         /// </summary>
         private bool m_bToggleStatePrioSwitch = true;
@@ -80,7 +85,7 @@ namespace MBX_2_0
                 return false;
             }
 
-            lock (m_lstPriorities)
+            lock (m_objLock)
             {
                 //Put Message into selected Queue
                 bResult = m_lstPriorities.EnqueMessage(mbxMessage);
@@ -91,7 +96,7 @@ namespace MBX_2_0
 
         public void AfterInit()
         {
-            lock (m_lstPriorities)
+            lock (m_objLock)
             {
                 m_lstPriorities = new SenderPriorityList(m_Synchronizator.Config.Prio, m_Synchronizator.Config.Mux, m_Synchronizator.Config.WindowSize - MbxMessage.FRAGMENT_HEADER_BYTES);
             }
@@ -115,7 +120,7 @@ namespace MBX_2_0
 
             int iPrio = -1;
 
-            lock (m_lstPriorities)
+            lock (m_objLock)
             {
                 iPrio = m_lstPriorities.GetHighestNonVoidPriority();
 
@@ -170,7 +175,7 @@ namespace MBX_2_0
             bool bCurrentToggleBit = receivedBits[2];
 
             //do the data confirmation if handshake is okay
-            lock (m_lstPriorities)
+            lock (m_objLock)
             {
                 // Confirms against the priority last accepted in IsPrioSwitched, not the one used
                 // by SendFragment.
@@ -240,8 +245,10 @@ namespace MBX_2_0
         public void PrepareForNewInitialization()
         {
             m_Synchronizator.PrepareForNewInitialization(m_InitialConfiguration);
-            m_lstPriorities = new SenderPriorityList(1, 1, 1);
-           
+            lock (m_objLock)
+            {
+                m_lstPriorities = new SenderPriorityList(1, 1, 1);
+            }
         }
 
         /// <summary>
