@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Linq;
 using System.Text;
@@ -154,8 +155,14 @@ public class DaliAccessTests
     [Fact]
     public void MergerTurnsTheOldProjectIntoTheNewOne()
     {
+        // a feature setting that no feature of C has is skipped
+        XDocument diff = XDocument.Load(DiffStream(Build(false), Build(true)));
+        diff.XPathSelectElement("//ControlDeviceMultiControl[@Id='3']").Add(XElement.Parse("<Change Type=\"FeatureParameter\" NewValue=\"1\" Key=\"Light.Unknown\" />"));
+        var diffStream = new MemoryStream();
+        diff.Save(diffStream);
+        diffStream.Position = 0;
         var merged = new MemoryStream();
-        new ProjectFileMerger().UpdateProjectData(Save(Build(false)), DiffStream(Build(false), Build(true)), merged);
+        new ProjectFileMerger().UpdateProjectData(Save(Build(false)), diffStream, merged);
 
         Assert.Equal(Encoding.UTF8.GetString(Save(Build(true)).ToArray()), Encoding.UTF8.GetString(merged.ToArray()));
     }
@@ -307,6 +314,10 @@ public class DaliAccessTests
     {
         var progress = new Progress { Controller = "127.0.0.72", LastRequest = "3:00-0B-2A" };
         var writer = new ParameterWriter();
+        // an earlier run to another controller, then a mailbox error
+        writer.WriteParameter(IPAddress.Parse("127.0.0.75"), Save(BuildWrite(false)), new Progress { Controller = "127.0.0.75", LastRequest = "3:00-0B-2A" },
+            CancellationToken.None, DiffStream(BuildWrite(false), BuildWrite(true)));
+        typeof(ParameterWriter).GetMethod("_communicationService_OnMailBoxError", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(writer, new object[] { null, EventArgs.Empty });
         writer.WriteParameter(IPAddress.Parse("127.0.0.72"), Save(BuildWrite(false)), progress, CancellationToken.None, DiffStream(BuildWrite(false), BuildWrite(true)));
 
         List<string> log = Log("127.0.0.72");

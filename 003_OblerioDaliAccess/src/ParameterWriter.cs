@@ -29,6 +29,7 @@ namespace Oblerio.Dali.Access
 
 		// Fields
 		private ICommunicationService _communicationService;
+		private readonly ICommunicationService _injectedCommunicationService;
 		/// <summary>
 		/// module type id of the DALI sub bus modules (647)
 		/// </summary>
@@ -52,7 +53,7 @@ namespace Oblerio.Dali.Access
 		/// <param name="communicationService"></param>
 		public ParameterWriter(ICommunicationService communicationService)
 		{
-			_communicationService = communicationService;
+			_communicationService = _injectedCommunicationService = communicationService;
 		}
 
 		#endregion Constructor
@@ -141,10 +142,10 @@ namespace Oblerio.Dali.Access
 				var settings = GetBasicConnectionSettings();
 				settings.Address = controllerAddress.ToString();
 				settings.ModulePosition = 0;
-				// An injected service is kept. Otherwise one is built from these settings only on
-				// the first run, so a later call with a different controller address reuses the
-				// old service.
-				_communicationService = _communicationService ?? new CommunicationService(settings);
+				// An injected service is kept. Otherwise one is built from these settings for each
+				// run, so each call talks to its own controller address.
+				_communicationService = _injectedCommunicationService ?? new CommunicationService(settings);
+				_mbxErrorOccurs = false;
 				List<ModuleInformation> modulesInformation = null;
 				if (!wdcProgress.IsEmulationMode)
 				{
@@ -177,8 +178,7 @@ namespace Oblerio.Dali.Access
 						}
 
 						// The handlers are attached for each module and detached after it is
-						// synced. On an exception they stay attached, because the detach is
-						// outside the finally block.
+						// synced, or in the finally block on an exception.
 						_communicationService.OnMailBoxSynchronize += new System.EventHandler<MbxSync>(_communicationService_OnMailBoxSynchronize);
 						_communicationService.OnMailBoxError += new System.EventHandler(_communicationService_OnMailBoxError);
 
@@ -273,6 +273,11 @@ namespace Oblerio.Dali.Access
 			}
 			finally
 			{
+				if (_communicationService != null)
+				{
+					_communicationService.OnMailBoxSynchronize -= _communicationService_OnMailBoxSynchronize;
+					_communicationService.OnMailBoxError -= _communicationService_OnMailBoxError;
+				}
 				_communicationService?.CloseConnection();
 			}
 		}
@@ -708,10 +713,8 @@ namespace Oblerio.Dali.Access
 					CheckAbortConditions(cancellationToken);
 
 					byte assignValue;
-					if (byte.TryParse(sceneChange.NewValue, out assignValue))
+					if (device.Address != null && byte.TryParse(sceneChange.NewValue, out assignValue))
 					{
-						// This uses device.Address.Value without a null check, unlike
-						// SendGroupCommands.
 						communication.ModuleCommunicationService.SceneAssignement(device.Address.Value,
 							DC.AddressType.ShortAddressCmd, (byte)sceneChange.Index,
 							assignValue, (assignValue != 255), true);
@@ -960,8 +963,7 @@ namespace Oblerio.Dali.Access
 
 		protected void CheckAbortConditions(CancellationToken cancellationToken)
 		{
-			// The flag is set by the mailbox error event and is never cleared, so after one error
-			// every later check on this instance throws.
+			// The flag is set by the mailbox error event and cleared when a run starts.
 			if (_mbxErrorOccurs)
 			{
 				throw new WdcAccessCommunicationException("Mailbox error occurs. Communication closed...");

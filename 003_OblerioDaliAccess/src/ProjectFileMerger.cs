@@ -446,7 +446,7 @@ namespace Oblerio.Dali.Access
                 if (change.InstanceIndex != null)
                 {
                     var directChildren = ((Item)device).GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
-                    if (directChildren.Count < change.InstanceIndex.Value)
+                    if (directChildren.Count <= change.InstanceIndex.Value)
                     {
                         throw new WdcAccessMergerDataException("Invalid instance index {0} for device {1} (ID {2}).", change.InstanceIndex.Value, ((Item)device).Name, diffDevice.Id);
                     }
@@ -462,7 +462,7 @@ namespace Oblerio.Dali.Access
                 }
 
                 // Parameters are matched by their definition path, which is the full change key.
-                var newVal = dev.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
+                var newVal = dev?.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
                 if (newVal != null) // Not every settings exist in every device
                 {
                     newVal.StringValue = change.NewValue;
