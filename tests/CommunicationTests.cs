@@ -183,6 +183,8 @@ public class CommunicationTests
         Assert.True(service.WriteRegister(0, 5, new ushort[] { 0x1234, 0x5678 }));
         Assert.Equal(new ushort[] { 0x1234, 0x5678 }, service.ReadRegister(0, 5, 2));
         Assert.Equal(new ushort[] { 0 }, service.ReadRegister(0, 31, 1));
+        // the module has 64 registers: a write past them is refused
+        Assert.False(service.WriteRegister(0, 63, new ushort[] { 1, 2 }));
         service.CloseConnection();
     }
 
@@ -289,6 +291,10 @@ public class CommunicationTests
 
             Assert.True(dali.SendBroadcastOnOff(true));
             WaitFor(() => Logged(module, since, ProtocolId.CommandGear, (byte)(scene.SequenceId + 1), 0, 0xFF, (byte)GearCommand.RecallMaxLevel));
+
+            // three device-config steps, each answered
+            WaitFor(() => dali.StoreParameterByChannel(1, 5, 2, 0x10, 7));
+            Assert.True(dali.StopOsramIdentification(5, AddressType.ShortAddressCmd));
         }
         finally
         {

@@ -422,6 +422,8 @@ namespace Oblerio.DaliConfigurator.Communication {
                         result = ScanResult.InvalidPosition;
                     }
                 }
+                else
+                    result = ScanResult.GeneralError;
             }
 
             return result;
@@ -580,9 +582,7 @@ namespace Oblerio.DaliConfigurator.Communication {
         /// Shuts down the mailbox communication.
         /// </summary>
         public void StopMailBox() {
-            // A mailbox that is no longer active is left as it is, with its handler still
-            // attached.
-            if (Mailbox != null && Mailbox.IsActive) {
+            if (Mailbox != null) {
                 Mailbox.on_MBX_Evt -= OnMailBoxEvent;
                 Mailbox.CloseMBX();
                 Mailbox = null;
@@ -652,14 +652,13 @@ namespace Oblerio.DaliConfigurator.Communication {
                 }
                 else if (WbcCommunication != null) {
                     // Register 31 is written with 45054 before the data and with 0 afterwards. The
-                    // data write is retried once if either earlier step failed. The method returns
-                    // true whatever the outcome.
+                    // data write is retried once if either earlier step failed.
                     bool bSuccess = WbcCommunication.WriteRegister(tableNo, 31, new ushort[] { 45054 });
                     bSuccess &= WbcCommunication.WriteRegister(tableNo, startRegister, regs);
                     if (!bSuccess)
                         bSuccess = WbcCommunication.WriteRegister(tableNo, startRegister, regs);
                     bSuccess &= WbcCommunication.WriteRegister(tableNo, 31, new ushort[] { 0 });
-                    return true;
+                    return bSuccess;
                 }
             }
             catch {

@@ -146,9 +146,8 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
         }
 
         /// <summary>
-        /// Read-modify-write of one register. The current word is read from the input-register
-        /// table but written back as a holding register, and another writer can change the other
-        /// byte between the two calls.
+        /// Read-modify-write of one holding register. Another writer can change the other byte
+        /// between the two calls.
         /// </summary>
         internal bool WriteByte(ushort usStartAddress, bool bHighByte, byte byData, out ushort[] aWordData, byte byUnitID)
         {
@@ -156,7 +155,7 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
             ushort[] numArray = new ushort[1];
             try
             {
-                numArray = this.m_objTCPMasterNMODBUS.ReadInputRegisters(byUnitID, usStartAddress, 1);
+                numArray = this.m_objTCPMasterNMODBUS.ReadHoldingRegisters(byUnitID, usStartAddress, 1);
                 // Only the selected half is replaced. For example, word 0x1234 with byte 0xAB as
                 // the high byte becomes 0xAB34.
                 numArray[0] = this.SetByteInWord(numArray[0], byData, bHighByte);

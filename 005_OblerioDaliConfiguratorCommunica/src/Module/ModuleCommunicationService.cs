@@ -123,6 +123,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     0x00
                                 });
                 result &= CommunicationService.Mailbox.SendData(message);
+                return result;
             }
             return false;
         }
@@ -960,9 +961,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             {
                 return false;
             }
-            // The outcome of this third step is not checked.
-            MacroDeviceConfig(KindOfControl.ControlTridonic, 0x00, value, deviceType, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, addressDevice), 0x52, true);
-            return false;
+            return MacroDeviceConfig(KindOfControl.ControlTridonic, 0x00, value, deviceType, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, addressDevice), 0x52, true) != null;
         }
 
         public QueryResult QueryParameterByChannel(byte deviceType, byte addressDevice, byte channel, byte addressParameter)
