@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.ServiceModel;
+using System.ServiceModel.Web;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -68,6 +69,7 @@ public class RestServiceTests : IDisposable
             string.Equals(x.ServiceId, _id, StringComparison.OrdinalIgnoreCase) && x.InstanceId == second.Guid.ToString());
         first.Stop();
         second.Stop();
+        first.Dispose();
         Assert.Null(registry.FindServiceUri(_id, first.Guid.ToString()));
         Assert.Empty(registry.FindServiceInstanceIds(_id));
     }
@@ -110,6 +112,14 @@ public class RestServiceTests : IDisposable
         Assert.Contains("<span class=\"method method-get\">GET</span> <span class=\"uri\">doc</span> " +
             "<span class=\"paramlist\">()</span> : <span class=\"type\">Stream</span>", doc.Body);
         Assert.Contains("<span class=\"param\">deviceIpAddress</span> : <span class=\"type\">String</span>", doc.Body);
+        Assert.Equal("GET projects/{id} ( id)", new ContractDocumenter().Document<IProjects>().Single().Operations.Single().ToString());
+    }
+
+    [ServiceContract]
+    public interface IProjects
+    {
+        [OperationContract, WebInvoke(Method = "GET", UriTemplate = "projects/{id}")]
+        ProjectData Get(string id);
     }
 
     [Fact]

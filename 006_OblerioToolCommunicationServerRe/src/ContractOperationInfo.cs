@@ -57,9 +57,7 @@ namespace Oblerio.ToolCommunicationServer.RestService
         public override string ToString()
         {
             var paramList = string.Join(", ", Parameters);
-            // No format placeholders are used, so a literal brace in the URI would make Format
-            // throw.
-            return string.Format(Method + " " + Contract.Uri + " (" + paramList + ")");
+            return Method + " " + Contract.Uri + " (" + paramList + ")";
         }
     }
 }

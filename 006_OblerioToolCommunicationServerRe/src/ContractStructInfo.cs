@@ -54,15 +54,16 @@ namespace Oblerio.ToolCommunicationServer.RestService
         /// <param name="typesInStack">The types already on the stack.</param>
         protected ContractStructInfo(Type type, IEnumerable<Type> typesInStack)
         {
-            if (type == null)
+            if (type == null || type == typeof(void))
             {
                 TypeName = "void";
                 return;
             }
-            // A generic type implementing IEnumerable<>, IList<> or ICollection<> is documented as
-            // its first type argument, e.g. List<ResultItem> becomes "List of ResultItem".
+            // A generic type that is or implements IEnumerable<>, IList<> or ICollection<> is
+            // documented as its first type argument, e.g. List<ResultItem> becomes "List of
+            // ResultItem".
             if (type.IsGenericType &&
-                type.GetInterfaces().Where(i => i.IsGenericType).Select(i => i.GetGenericTypeDefinition()).Any(i => ListTypes.Contains(i)))
+                type.GetInterfaces().Concat(new[] { type }).Where(i => i.IsGenericType).Select(i => i.GetGenericTypeDefinition()).Any(i => ListTypes.Contains(i)))
             {
                 type = type.GetGenericArguments().FirstOrDefault();
                 IsList = true;
@@ -82,8 +83,6 @@ namespace Oblerio.ToolCommunicationServer.RestService
                     // ignore
                 }
             }
-            // A null ReturnType becomes "void" above; a real System.Void reflects as "Void", so
-            // IsVoid does not match it.
             TypeName = IsList ? $"List of {type.Name}" :  type.Name;
             TypeDescription = type.GetAttribute<ContractDocumentationAttribute>()?.Text;
             // Tracking the types on the current path stops infinite recursion on self-referencing

@@ -18,7 +18,9 @@ namespace Oblerio.ToolCommunicationServer.RestService {
 		}
 
 		public void Dispose() {
-			if (_host != null) {
+			if (_host?.State == CommunicationState.Faulted) {
+				_host.Abort();
+			} else if (_host != null) {
 				_host.Close();
 			}
 			_host = null;

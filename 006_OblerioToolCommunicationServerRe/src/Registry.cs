@@ -34,7 +34,7 @@ namespace Oblerio.ToolCommunicationServer.RestService {
 		public void UnregisterService() {
 			using (RegistryKey rootKey = CreateRegistryRoot()) {
 				using (RegistryKey oblerioKey = rootKey.CreateSubKey(ServiceId, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryOptions.Volatile)) {
-					oblerioKey.DeleteValue(ServiceGuid.ToString());
+					oblerioKey.DeleteValue(ServiceGuid.ToString(), false);
 				}
 			}
 		}

@@ -57,6 +57,9 @@ namespace Oblerio.ToolCommunicationServer.RestService {
 				} catch (Exception e) when (e is AddressAlreadyInUseException || e is HttpListenerException
 						|| (e as SocketException)?.SocketErrorCode == SocketError.AddressAlreadyInUse) {
 					// Under Mono a port taken in this process raises HttpListenerException, one taken by another process SocketException.
+					_host.Dispose();
+					if (port == MaxPort)
+						throw;
 					continue;
 				}
 				break;

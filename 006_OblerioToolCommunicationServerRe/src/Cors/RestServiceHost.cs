@@ -49,7 +49,7 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 				Dictionary<UriTemplate, IOperationBehavior> uriTemplates) {
 			WebInvokeAttribute willAdd = operation.Behaviors.Find<WebInvokeAttribute>();
 			// GET Operations are not required to be CORS Pre-Flight
-			if (willAdd?.Method == WebRequestMethods.Http.Get || operation.IsOneWay) {
+			if (willAdd?.Method == WebRequestMethods.Http.Get || operation.Behaviors.Find<WebGetAttribute>() != null || operation.IsOneWay) {
 				return;
 			}
 
