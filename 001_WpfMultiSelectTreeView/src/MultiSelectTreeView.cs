@@ -90,6 +90,7 @@ namespace WpfMultiSelectTreeView {
 		}
 
 		protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<Object> e) {
+			base.OnSelectedItemChanged(e);
 			// While the left button is held, selection is left to the mouse-up handler, so a left
 			// click is not applied twice, once here and once there.
 			if (Mouse.LeftButton != MouseButtonState.Pressed) {
