@@ -83,6 +83,14 @@ public class DaliAccessTests
         return stream;
     }
 
+    private static MemoryStream Save(XDocument diff)
+    {
+        var stream = new MemoryStream();
+        diff.Save(stream);
+        stream.Position = 0;
+        return stream;
+    }
+
     private static MemoryStream Stream(string text)
     {
         return new MemoryStream(Encoding.UTF8.GetBytes(text));
@@ -158,11 +166,8 @@ public class DaliAccessTests
         // a feature setting that no feature of C has is skipped
         XDocument diff = XDocument.Load(DiffStream(Build(false), Build(true)));
         diff.XPathSelectElement("//ControlDeviceMultiControl[@Id='3']").Add(XElement.Parse("<Change Type=\"FeatureParameter\" NewValue=\"1\" Key=\"Light.Unknown\" />"));
-        var diffStream = new MemoryStream();
-        diff.Save(diffStream);
-        diffStream.Position = 0;
         var merged = new MemoryStream();
-        new ProjectFileMerger().UpdateProjectData(Save(Build(false)), diffStream, merged);
+        new ProjectFileMerger().UpdateProjectData(Save(Build(false)), Save(diff), merged);
 
         Assert.Equal(Encoding.UTF8.GetString(Save(Build(true)).ToArray()), Encoding.UTF8.GetString(merged.ToArray()));
     }
@@ -184,10 +189,7 @@ public class DaliAccessTests
             element.SetAttributeValue(attribute, value);
         }
 
-        var diffStream = new MemoryStream();
-        diff.Save(diffStream);
-        diffStream.Position = 0;
-        var ex = Assert.Throws<WdcAccessMergerDataException>(() => new ProjectFileMerger().UpdateProjectData(Save(Build(false)), diffStream, new MemoryStream()));
+        var ex = Assert.Throws<WdcAccessMergerDataException>(() => new ProjectFileMerger().UpdateProjectData(Save(Build(false)), Save(diff), new MemoryStream()));
         Assert.Equal("Inconsistent data: " + message, ex.Message);
     }
 
