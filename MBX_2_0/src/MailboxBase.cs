@@ -585,7 +585,7 @@ namespace MBX_2_0
     {
       // In INIT, the code waits until the partner's low nibble is 0x02, and keeps sending PREPARE
       // until then.
-      if (0x02 == (ReadData & 0x0F))
+      if ((int)MbxEnumerations.enmSyncCommand.RESET_REQ == (ReadData & 0x0F))
       {
         SwitchMBXState(MbxEnumerations.enmMBXState.MBX_SYNC);
       }
@@ -701,7 +701,7 @@ namespace MBX_2_0
         {
           // If the partner answers with 5 or with PRIO_REQ itself instead of confirming, the cycle
           // fails and the mailbox goes to error.
-          if ((bySenderInNibble == 5)
+          if ((bySenderInNibble == MBX_DEFINES.SYNC_ACK_ERROR_ACK0)
               || (bySenderInNibble == (int)MbxEnumerations.enmMBXCommunicationCommand.PRIO_REQ))
           {
             return false;

@@ -196,7 +196,7 @@ namespace MBX_2_0
 
                     // In reset, only ACK value 2 lets the sequence move on; anything else repeats
                     // RESET_REQ.
-                    if (SyncACK == 2)
+                    if (SyncACK == (byte)MbxEnumerations.enmSyncAcknowledge.RESET_ACK)
                     {
                         //Indicate start of init cfg with toggle bit for ACK == 0
                         m_bLastSentToggleStateInit = true;
@@ -318,7 +318,7 @@ namespace MBX_2_0
                 case (enmSyncronisationState.TX_SYNC_CHECK):
                     // Only ACK value 1 means the receiver is ready. Any other value keeps sending
                     // HOLD_REQ.
-                    if (SyncACK == 1)
+                    if (SyncACK == (byte)MbxEnumerations.enmSyncAcknowledge.HOLD_ACK)
                     {
                         m_bSyncDone = true;
                         nextState = enmSyncronisationState.TX_SYNC_READY;
@@ -332,7 +332,7 @@ namespace MBX_2_0
                 case (enmSyncronisationState.TX_SYNC_READY):
                     // Once ready, each further ACK 1 keeps sending HOLD_REQ. Any other value
                     // leaves ready and enters TX_ERROR.
-                    if (SyncACK == 1)
+                    if (SyncACK == (byte)MbxEnumerations.enmSyncAcknowledge.HOLD_ACK)
                     {
                         m_bSyncDone = true;
                         resultCMD = MbxEnumerations.enmSyncCommand.HOLD_REQ;
