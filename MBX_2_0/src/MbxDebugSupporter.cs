@@ -169,15 +169,15 @@ namespace MBX_2_0
       if (MbxHelper.ArrayEqual(WriteData, m_lastDebugWrittenBytes))
         return;
 
-      string LocMBX_State = GetHandShakeByteReceiver(WriteData[0]);
+      string localReceiver = GetHandShakeByteReceiver(WriteData[0]);
       // Decodes the sender part with data 0 first. When a second byte exists, it is decoded again
       // with the real value.
-      string LocMBX_Send = GetHandShakeByteSender(WriteData[0], 0);
+      string localSender = GetHandShakeByteSender(WriteData[0], 0);
 
       if (WriteData.Length > 1)
-        LocMBX_Send = GetHandShakeByteSender(WriteData[0], WriteData[1]);
+        localSender = GetHandShakeByteSender(WriteData[0], WriteData[1]);
 
-      MbxOutput(String.Format("--> loc. Sender: {0}  || loc. Receiver {1}", LocMBX_Send, LocMBX_State));
+      MbxOutput(String.Format("--> loc. Sender: {0}  || loc. Receiver {1}", localSender, localReceiver));
 
       // The array reference is stored, not a copy.
       m_lastDebugWrittenBytes = WriteData;
@@ -195,22 +195,22 @@ namespace MBX_2_0
         return;
 
 
-      string HSB_MBX_State = "";
-      string HSB_MBX_Send = "";
+      string remoteSender = "";
+      string remoteReceiver = "";
 
       if (ReadData.Length > 1)        
       {
-        HSB_MBX_State = GetHandShakeByteSender(ReadData[0], ReadData[1]);
+        remoteSender = GetHandShakeByteSender(ReadData[0], ReadData[1]);
       }
       else
       {
         // 0xFF marks that no data byte was read. It is shown in place of a value.
-        HSB_MBX_State = GetHandShakeByteSender(ReadData[0], 0xFF);
+        remoteSender = GetHandShakeByteSender(ReadData[0], 0xFF);
       }
 
-      HSB_MBX_Send = GetHandShakeByteReceiver(ReadData[0]);
+      remoteReceiver = GetHandShakeByteReceiver(ReadData[0]);
       
-      MbxOutput(String.Format("<--rem. Sender: {0}  || rem. Receiver {1}", HSB_MBX_State, HSB_MBX_Send));
+      MbxOutput(String.Format("<--rem. Sender: {0}  || rem. Receiver {1}", remoteSender, remoteReceiver));
       
       m_lastDebugReadBytes = ReadData;
 
