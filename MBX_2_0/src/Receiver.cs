@@ -121,7 +121,7 @@ namespace MBX_2_0
         /// <returns>Received prio</returns>
         internal byte SwitchPrio(int PrioRequested)
         {
-            byte sync_aknkowledge = (byte)0;
+            byte sync_aknkowledge = 0;
 
             if (PrioRequested < m_rcvSyncHanlder.Config.Prio)
             {
@@ -162,7 +162,7 @@ namespace MBX_2_0
 
             // Header byte layout: bit 3 is set for data, bit 2 is the toggle, and bits 0-1 select
             // the mux channel, so at most 4 channels can be addressed.
-            byte MuxChannelSelector = (byte)((byte)arrReceivedBytes[0] & 0x03);   //Last 2 bits of sync_nibble
+            byte MuxChannelSelector = (byte)(arrReceivedBytes[0] & 0x03);   //Last 2 bits of sync_nibble
 
             //BitArray Array with dont care (remaining bytes)
             BitArray receivedBits = new BitArray(arrReceivedBytes);

@@ -113,7 +113,7 @@ namespace MBX_2_0
             // the payload to fit.
             DataToSend = new byte[m_Synchronizator.Config.WindowSize];
 
-            DataToSend[0] = (byte)0x01;
+            DataToSend[0] = 0x01;
 
             int byteHeaderBlockPosition = 0;
             int byteFragmentBlockPosition = 1;
