@@ -615,11 +615,11 @@ namespace MBX_2_0
     /// <returns></returns>
     private bool HandleMBXReceiver(byte[] ReadData, byte byReceiverInNibble, ref byte byReceiverOutNibble)
     {
-      System.Collections.BitArray ba = new System.Collections.BitArray(new byte[] { byReceiverInNibble });
+      BitArray nibbleBits = new BitArray(new byte[] { byReceiverInNibble });
 
       // Bit 3 of the nibble marks a data fragment. Anything without that bit must be PRIO_REQ or
       // ACK_0, or the cycle fails.
-      if (ba[3]) //toggle bit set
+      if (nibbleBits[3]) //data bit set
       {
         List<MbxMessage> MessageList = m_Receiver.ReceiveFragment(ReadData, m_iCurrentReceivePrio, out byReceiverOutNibble);
         if (MessageList.Count > 0)

@@ -39,11 +39,11 @@ namespace MBX_2_0
                 byte byStartChannel = m_byCurrentReceivingMuxChannel;
                 for (byte uiCurrChannelCounter = 0; uiCurrChannelCounter < m_DictMultiplexChannels.Count; uiCurrChannelCounter++)
                 {
-                    MuxChannelReceiver tmpStream = (MuxChannelReceiver)m_DictMultiplexChannels[byStartChannel];
+                    MuxChannelReceiver channel = (MuxChannelReceiver)m_DictMultiplexChannels[byStartChannel];
 
-                    if (tmpStream.GetNumberFragments() > uiNumCatchedFragments)
+                    if (channel.GetNumberFragments() > uiNumCatchedFragments)
                     {
-                        collectedBytes.AddRange(tmpStream.GetFragmentbyId(uiNumCatchedFragments).FragmentBytes);
+                        collectedBytes.AddRange(channel.GetFragmentbyId(uiNumCatchedFragments).FragmentBytes);
                     }
                     else
                     {
@@ -112,7 +112,7 @@ namespace MBX_2_0
         /// </summary>
         public override MbxMessage GetLastMessage()
         {
-            int i = 0;
+            int skippedZeroBytes = 0;
             bool headerBytesRead = false;
 
             List<byte> receivedBytes = new List<byte>();
@@ -121,7 +121,7 @@ namespace MBX_2_0
             {
 
                 if(m_lstReceivedBytes[currentIndex]==MBX_DEFINES.zerobyte && !headerBytesRead){
-                    i++;
+                    skippedZeroBytes++;
                 } else if(m_lstReceivedBytes[currentIndex]!=MBX_DEFINES.zerobyte && !headerBytesRead) {
                     headerBytesRead = true;
                 }
@@ -141,7 +141,7 @@ namespace MBX_2_0
             }
             else
             {
-                m_lstReceivedBytes.RemoveRange(0, (int)rcvMsg.MessageLength+i);
+                m_lstReceivedBytes.RemoveRange(0, (int)rcvMsg.MessageLength+skippedZeroBytes);
                 return rcvMsg;
             }
         }

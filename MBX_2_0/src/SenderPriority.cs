@@ -60,7 +60,7 @@ namespace MBX_2_0
         /// <returns>byte number of the next non empty channel, or of the last checked channel if all are empty</returns>
         public byte DetermineNextNonEmptyMuxChannel()
         {
-            for (byte uiTmp = 0; uiTmp < m_DictMultiplexChannels.Count; uiTmp++)
+            for (byte i = 0; i < m_DictMultiplexChannels.Count; i++)
             {
                 SetNextSendingChannel();
 
@@ -77,13 +77,13 @@ namespace MBX_2_0
 
         public int GetNumFragments()
         {
-            int num = 0;
+            int numFragments = 0;
             foreach (KeyValuePair<byte, MbxMuxChannelBase> item in m_DictMultiplexChannels)
             {
-                num += item.Value.GetNumberFragments();
+                numFragments += item.Value.GetNumberFragments();
             }
 
-            return num;
+            return numFragments;
         }
 
         public override  MbxMessage GetLastMessage()
