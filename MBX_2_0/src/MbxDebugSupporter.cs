@@ -148,14 +148,13 @@ namespace MBX_2_0
       // Configure trace output: create and register the text writer listener if not done yet 
       if (Debug.Listeners.Count == 0)   //we might have more because of other sw
       {
-        var newListener = new[] { new TextWriterTraceListener(Console.Out) };
-        Debug.Listeners.AddRange(newListener);
+        Debug.Listeners.AddRange(new[] { new TextWriterTraceListener(Console.Out) });
       }
 
       // Prefixes each line with the name of the assembly that called this method.
-      string strOut = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
+      string callerName = System.Reflection.Assembly.GetCallingAssembly().GetName().Name;
 
-      Debug.WriteLine(strOut + ": " + strOutString);
+      Debug.WriteLine(callerName + ": " + strOutString);
     }
 
     public void LocalDebugOutput(byte [] WriteData)
