@@ -585,7 +585,7 @@ namespace MBX_2_0
     {
       // In INIT, the code waits until the partner's low nibble is 0x02, and keeps sending PREPARE
       // until then.
-      if (0x02 == (ReadData & 0x0F))
+      if ((int)MbxEnumerations.enmSyncCommand.RESET_REQ == (ReadData & 0x0F))
       {
         SwitchMBXState(MbxEnumerations.enmMBXState.MBX_SYNC);
       }
@@ -615,11 +615,11 @@ namespace MBX_2_0
     /// <returns></returns>
     private bool HandleMBXReceiver(byte[] ReadData, byte byReceiverInNibble, ref byte byReceiverOutNibble)
     {
-      System.Collections.BitArray ba = new System.Collections.BitArray(new byte[] { byReceiverInNibble });
+      BitArray nibbleBits = new BitArray(new byte[] { byReceiverInNibble });
 
       // Bit 3 of the nibble marks a data fragment. Anything without that bit must be PRIO_REQ or
       // ACK_0, or the cycle fails.
-      if (ba[3]) //toggle bit set
+      if (nibbleBits[3]) //data bit set
       {
         List<MbxMessage> MessageList = m_Receiver.ReceiveFragment(ReadData, m_iCurrentReceivePrio, out byReceiverOutNibble);
         if (MessageList.Count > 0)
@@ -701,7 +701,7 @@ namespace MBX_2_0
         {
           // If the partner answers with 5 or with PRIO_REQ itself instead of confirming, the cycle
           // fails and the mailbox goes to error.
-          if ((bySenderInNibble == 5)
+          if ((bySenderInNibble == MBX_DEFINES.SYNC_ACK_ERROR_ACK0)
               || (bySenderInNibble == (int)MbxEnumerations.enmMBXCommunicationCommand.PRIO_REQ))
           {
             return false;
