@@ -30,11 +30,11 @@ namespace Oblerio.Dali.DaliDifferencesFile
                     module.Change = moduleElement.Element("Change").Attribute("Type").Value.ParseEnum<ChangeType>();
                 }
 
-                var deviceElements = moduleElement.Element("Devices");
+                var devicesElement = moduleElement.Element("Devices");
                 // A missing or empty Devices element leaves the device list empty.
-                if (deviceElements != null && deviceElements.HasElements)
+                if (devicesElement != null && devicesElement.HasElements)
                 {
-                    foreach (var deviceElement in deviceElements.Elements())
+                    foreach (var deviceElement in devicesElement.Elements())
                     {
                         module.Devices.Add(GetDifferencesDevice(deviceElement));
                     }

@@ -52,13 +52,13 @@ namespace Oblerio.Dali.DaliDifferencesFile
             this.Index = (int)element.Attribute("Index");
 
             this.Devices = new List<DifferencesDeviceRef>();
-            var deviceElements = element.Elements("Devices").ToList();
+            var devicesElements = element.Elements("Devices").ToList();
             // Id elements from every Devices child are collected, not only the first.
-            if (deviceElements.Any())
+            if (devicesElements.Any())
             {
-                foreach (var deviceElement in deviceElements.Elements("Id"))
+                foreach (var idElement in devicesElements.Elements("Id"))
                 {
-                    this.Devices.Add(new DifferencesDeviceRef((uint)deviceElement));
+                    this.Devices.Add(new DifferencesDeviceRef((uint)idElement));
                 }
             }
         }
@@ -154,23 +154,23 @@ namespace Oblerio.Dali.DaliDifferencesFile
                 throw new DaliDifferencesFileMissingAttributeException("Name");
             }
 
-            var subSectionElements = element.Element("Sections");
-            if (subSectionElements != null)
+            var sectionsElement = element.Element("Sections");
+            if (sectionsElement != null)
             {
                 // Only child elements named Section are read; the top level is read as Line by
                 // DifferencesLine.
-                foreach (var sectionElement in subSectionElements.Elements("Section"))
+                foreach (var sectionElement in sectionsElement.Elements("Section"))
                 {
                     this.Sections.Add(new DifferencesSection(sectionElement));
                 }
             }
 
-            var deviceElements = element.Element("Devices");
-            if (deviceElements != null)
+            var devicesElement = element.Element("Devices");
+            if (devicesElement != null)
             {
-                foreach (var deviceElement in deviceElements.Elements("Id"))
+                foreach (var idElement in devicesElement.Elements("Id"))
                 {
-                    this.Devices.Add(new DifferencesDeviceRef((uint)deviceElement));
+                    this.Devices.Add(new DifferencesDeviceRef((uint)idElement));
                 }
             }
         }
