@@ -226,8 +226,8 @@ namespace Oblerio.Dali.Access
 
                 if (device is ControlDeviceMultiControl dev)
                 {
-                    var other2 = other as ControlDeviceMultiControl;
-                    var otherChildren = other2?.Children;
+                    var otherMultiControl = other as ControlDeviceMultiControl;
+                    var otherChildren = otherMultiControl?.Children;
 
                     foreach (Device child in dev.Children)
                     {
@@ -252,7 +252,7 @@ namespace Oblerio.Dali.Access
                         // parent, so a reordered child compares against a different old child and
                         // its parameters show as changed at the new index.
                         int index = dev.IndexOf(child);
-                        var comparedDevice = otherChildren?.FirstOrDefault(i => i.DeviceType == child.DeviceType && other2.IndexOf(i) == index);
+                        var comparedDevice = otherChildren?.FirstOrDefault(i => i.DeviceType == child.DeviceType && otherMultiControl.IndexOf(i) == index);
 
                         foreach (DeviceParameter.ParameterValue parameter in child.Parameters)
                         {
