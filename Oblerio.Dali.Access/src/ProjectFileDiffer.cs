@@ -370,7 +370,7 @@ namespace Oblerio.Dali.Access
 
                 foreach (ControlDeviceChildControl child in controlDevice.Children.OfType<ControlDeviceChildControl>())
                 {
-                    int index = (sourceDevice as MultiControl).IndexOf(child);
+                    int index = controlDevice.IndexOf(child);
 
                     foreach (DeviceParameter.ParameterValue changed in child.Parameters)
                     {
