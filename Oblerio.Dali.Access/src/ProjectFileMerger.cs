@@ -349,9 +349,9 @@ namespace Oblerio.Dali.Access
                 newDevice = new ControlDeviceMultiControl(null, name, null, shortAddress, 0xFE, null);
 
                 // We will only pick the first itmerator so that we only create each instance type once
-                foreach (var childControl in diffDevice.Changes.OfType<ChangeParameter>().Where(x => x.InstanceIndex != null).GroupBy(i => i.InstanceIndex).OrderBy(i => i.Key))
+                foreach (var instanceChanges in diffDevice.Changes.OfType<ChangeParameter>().Where(x => x.InstanceIndex != null).GroupBy(i => i.InstanceIndex).OrderBy(i => i.Key))
                 {
-                    var change = childControl.FirstOrDefault();
+                    var change = instanceChanges.FirstOrDefault();
                     // The key must have exactly two dot-separated parts. The second part is
                     // matched against the settings of control-device instance and feature types.
                     var split = change.Key?.Split('.');
@@ -369,9 +369,9 @@ namespace Oblerio.Dali.Access
                         throw new WdcAccessMergerDataException("Unknown parameter key {0}.", change.Key);
                     }
                     // Setting.parent has to be a ControlDevice DeviceType with this constructor
-                    var addDevic = new ControlDeviceChildControl((ControlDeviceMultiControl)newDevice, null, (byte)setting.Parent.DeviceType.Value);
-                    addDevic.Name = addDevic.DeviceTypeString;
-                    ((ControlDeviceMultiControl)newDevice).AddDevice(addDevic);
+                    var childControl = new ControlDeviceChildControl((ControlDeviceMultiControl)newDevice, null, setting.Parent.DeviceType.Value);
+                    childControl.Name = childControl.DeviceTypeString;
+                    ((ControlDeviceMultiControl)newDevice).AddDevice(childControl);
                 }
             }
             else if (diffDevice.BaseType == DifferencesDeviceBaseType.OsramMultiControl)
