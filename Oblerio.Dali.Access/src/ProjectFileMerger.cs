@@ -445,10 +445,10 @@ namespace Oblerio.Dali.Access
                 var dev = device;
                 if (change.InstanceIndex != null)
                 {
-                    var directChildren = ((Item)device).GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
+                    var directChildren = device.GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
                     if (directChildren.Count <= change.InstanceIndex.Value)
                     {
-                        throw new WdcAccessMergerDataException("Invalid instance index {0} for device {1} (ID {2}).", change.InstanceIndex.Value, ((Item)device).Name, diffDevice.Id);
+                        throw new WdcAccessMergerDataException("Invalid instance index {0} for device {1} (ID {2}).", change.InstanceIndex.Value, device.Name, diffDevice.Id);
                     }
                     // InstanceIndex is a zero-based position among the direct
                     // ControlDeviceChildControl children.
@@ -458,7 +458,7 @@ namespace Oblerio.Dali.Access
                 // Features are hidden in the childcontols
                 if (change.Type == ChangeType.FeatureParameter)
                 {
-                    dev = ((Item)dev).GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
+                    dev = dev.GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
                 }
 
                 // Parameters are matched by their definition path, which is the full change key.
