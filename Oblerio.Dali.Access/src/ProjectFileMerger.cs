@@ -442,7 +442,7 @@ namespace Oblerio.Dali.Access
         {
             foreach (var change in diffDevice.Changes.OfType<ChangeParameter>())
             {
-                var dev = device;
+                var target = device;
                 if (change.InstanceIndex != null)
                 {
                     var directChildren = device.GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
@@ -452,20 +452,20 @@ namespace Oblerio.Dali.Access
                     }
                     // InstanceIndex is a zero-based position among the direct
                     // ControlDeviceChildControl children.
-                    dev = directChildren[change.InstanceIndex.Value];
+                    target = directChildren[change.InstanceIndex.Value];
                 }
 
                 // Features are hidden in the childcontols
                 if (change.Type == ChangeType.FeatureParameter)
                 {
-                    dev = dev.GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
+                    target = target.GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
                 }
 
                 // Parameters are matched by their definition path, which is the full change key.
-                var newVal = dev?.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
-                if (newVal != null) // Not every settings exist in every device
+                var parameter = target?.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
+                if (parameter != null) // Not every settings exist in every device
                 {
-                    newVal.StringValue = change.NewValue;
+                    parameter.StringValue = change.NewValue;
                 }
             }
         }
