@@ -230,10 +230,10 @@ namespace Oblerio.Dali.Access
                 root.AddChild(newSection);
             }
 
-            foreach (var xDevice in devices)
+            foreach (var deviceRef in devices)
             {
                 // Device references whose ID is not in the project are skipped without an error.
-                var device = project.Devices.FirstOrDefault(d => d.Id == xDevice.Id);
+                var device = project.Devices.FirstOrDefault(d => d.Id == deviceRef.Id);
                 if (device != null)
                 {
                     device.Parent = root;
