@@ -255,8 +255,8 @@ namespace Oblerio.Dali.Access
                         {
                             // Module added. Will always be last one.
                             var offset = differencesModules.Count - original.Modules.Count;
-                            var modulesToAdd = differencesModules.Where(d => d.Change == ChangeType.Added).ToList().OrderBy(m => m.LogicalIndex).ToList();
-                            if (modulesToAdd.Count() != offset)
+                            var modulesToAdd = differencesModules.Where(d => d.Change == ChangeType.Added).OrderBy(m => m.LogicalIndex).ToList();
+                            if (modulesToAdd.Count != offset)
                             {
                                 throw new WdcAccessMergerDataException("Expected {0} modules to add but can add {1}.", modulesToAdd.Count, offset);
                             }
