@@ -187,7 +187,7 @@ namespace Oblerio.Dali.Access
 						// PositionRelative larger than the number found still throws an index
 						// exception, which is wrapped as an unexpected error.
 						_communicationService.ResetConnectionSettings(
-							(uint)modulesInformation[module.PositionRelative - 1]
+							modulesInformation[module.PositionRelative - 1]
 								.AbsoluteModulePosition,
 							modulesInformation[module.PositionRelative - 1].ProcessDataInputByteOffset,
 							modulesInformation[module.PositionRelative - 1].ProcessDataOutputByteOffset);
