@@ -735,7 +735,7 @@ namespace Oblerio.Dali.Access
 			List<ParameterValue> parameterResult = new List<Oblerio.Dali.WDC.Devices.DeviceParameter.ParameterValue>();
 
 			UInt32 deviceId = device.Id;
-			int? InstanceIndex = null;
+			int? instanceIndex = null;
 			// Child controls and features carry their changes under the owning device's Id. The
 			// instance index tells which child of that device a change belongs to. A feature
 			// directly under a multi-control has a null index.
@@ -746,12 +746,12 @@ namespace Oblerio.Dali.Access
 					if ((device.Parent) is ControlDeviceMultiControl)
 					{
 						deviceId = ((Device)device.Parent).Id;
-						InstanceIndex = (device is ControlDeviceFeature) ? (int?)null : device.Parent.IndexOf(device);
+						instanceIndex = (device is ControlDeviceFeature) ? (int?)null : device.Parent.IndexOf(device);
 					}
 					else
 					{
 						deviceId = ((Device)(device.Parent.Parent)).Id;
-						InstanceIndex = device.Parent.Parent.IndexOf(device.Parent);
+						instanceIndex = device.Parent.Parent.IndexOf(device.Parent);
 					}
 				}
 			}
@@ -770,7 +770,7 @@ namespace Oblerio.Dali.Access
 				{
 					// Only changes for this instance are applied. Comparing nullable ints means a
 					// null index matches only a null index.
-					if (diffParameter.InstanceIndex == InstanceIndex)
+					if (diffParameter.InstanceIndex == instanceIndex)
 					{
 						// Setting StringValue changes the project's parameter value itself, so the
 						// written value is also what GetMergedProjectStream later saves.
