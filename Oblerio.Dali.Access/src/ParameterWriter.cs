@@ -566,7 +566,7 @@ namespace Oblerio.Dali.Access
 				return;
 			}
 
-			List<Device> lndevs = CreateDevList(devs);
+			List<Device> readWriteDevices = CreateDevList(devs);
 
 			List<ParameterValue> broadcastParameterValues = new List<ParameterValue>();
 
@@ -587,7 +587,7 @@ namespace Oblerio.Dali.Access
 					{
 						broadcastParameterValues.Add(value);
 						//send broadcast only for main device (not created in UpdateParameterList)
-						if (lndevs.Any())
+						if (readWriteDevices.Any())
 						{
 							if (wdcProgress != null)
 							{
@@ -606,7 +606,7 @@ namespace Oblerio.Dali.Access
 			}
 
 			// create groups and scenes only for main devices
-			if (lndevs.Count(d => d.ControlType == ControlType.MultiMaster) > 0)
+			if (readWriteDevices.Count(d => d.ControlType == ControlType.MultiMaster) > 0)
 			{
 				// remove all groups and scenes
 				if (differences == null)
@@ -617,7 +617,7 @@ namespace Oblerio.Dali.Access
 					// before the clear would wipe them out.
 					ClearAllGroupsAndScenes(wdcProgress, cancellationToken);
 					UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 0, Properties.Resources.Progress_RemoveGroupsAndScenesFromDeviceFinished);
-					foreach (Device dev in lndevs.Where(d => d.ControlType == ControlType.MultiMaster))
+					foreach (Device dev in readWriteDevices.Where(d => d.ControlType == ControlType.MultiMaster))
 					{
 						CheckAbortConditions(cancellationToken);
 
@@ -630,7 +630,7 @@ namespace Oblerio.Dali.Access
 				}
 				else
 				{
-					foreach (Device dev in lndevs.Where(d => d.ControlType == ControlType.MultiMaster))
+					foreach (Device dev in readWriteDevices.Where(d => d.ControlType == ControlType.MultiMaster))
 					{
 						DifferencesDevice diffDevice = GetDifferencesDevice(differences, dev.Id);
 						if (diffDevice != null)
@@ -647,7 +647,7 @@ namespace Oblerio.Dali.Access
 			}
 
 			//write parameters, skip broadcasts
-			foreach (Device dev in lndevs)
+			foreach (Device dev in readWriteDevices)
 			{
 				CheckAbortConditions(cancellationToken);
 
