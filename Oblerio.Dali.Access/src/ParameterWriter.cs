@@ -520,35 +520,35 @@ namespace Oblerio.Dali.Access
 					}
 				}
 
-				foreach (var dev in addresses)
+				foreach (var addressChange in addresses)
 				{
 					// A change with no old address creates no command here. An empty new address
 					// means the short address is deleted instead of replaced.
-					if (dev.Value.OldValue != "")
+					if (addressChange.Value.OldValue != "")
 					{
-						var oldAddress = ParseAddress(dev.Value.OldValue);
-						if (dev.Value.NewValue == "")
+						var oldAddress = ParseAddress(addressChange.Value.OldValue);
+						if (addressChange.Value.NewValue == "")
 						{
-							_communicationService.ModuleCommunicationService.DeleteShortAddress(GetKoc(dev.Key),
-								oldAddress, dev.Key.DeviceType, true);
+							_communicationService.ModuleCommunicationService.DeleteShortAddress(GetKoc(addressChange.Key),
+								oldAddress, addressChange.Key.DeviceType, true);
 
 							UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1,
 								string.Format(
-								Properties.Resources.Progress_DeleteShortAddress, oldAddress, dev.Key.Name));
+								Properties.Resources.Progress_DeleteShortAddress, oldAddress, addressChange.Key.Name));
 
 						}
 						else
 						{
-							var newAddress = ParseAddress(dev.Value.NewValue);
+							var newAddress = ParseAddress(addressChange.Value.NewValue);
 
 							_communicationService.ModuleCommunicationService.ReplaceShortAddress(
-								GetKoc(dev.Key), oldAddress, newAddress, byte.MaxValue,
+								GetKoc(addressChange.Key), oldAddress, newAddress, byte.MaxValue,
 								0,
 								0);
 
 							UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1,
 								string.Format(
-								Properties.Resources.Progress_ReplaceShortAddress, dev.Key.Name, oldAddress, newAddress));
+								Properties.Resources.Progress_ReplaceShortAddress, addressChange.Key.Name, oldAddress, newAddress));
 
 						}
 					}
