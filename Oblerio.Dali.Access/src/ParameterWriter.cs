@@ -911,7 +911,7 @@ namespace Oblerio.Dali.Access
 		/// </summary>
 		private ConnectionSettings GetBasicConnectionSettings()
 		{
-			var settings = new ConnectionSettings()
+			return new ConnectionSettings()
 				{
 					ConnectionType = ConnectionSettings.ConnectType.Ethernet,
 					ConnectionLibrary = ConnectionSettings.ConnectLibrary.WbcCom,
@@ -925,8 +925,6 @@ namespace Oblerio.Dali.Access
 					MailboxSize = 23,
 					WaitAfterZeroInMs = 1500
 				};
-
-			return settings;
 		}
 
 		/// <summary>
