@@ -286,7 +286,7 @@ namespace Oblerio.Dali.Access
 		/// Creates and returns a stream containing the merged project.
 		/// </summary>
 		/// <returns>Stream containing the merged project</returns>
-		public System.IO.Stream GetMergedProjectStream()
+		public Stream GetMergedProjectStream()
 		{
 			// This is available only after WriteParameter has loaded a project. It reflects the
 			// parameter values applied during the sync.
@@ -299,7 +299,7 @@ namespace Oblerio.Dali.Access
 			new ProjectDataFileHandler().SaveSolution(_mergedSolution, outputStream);
 			// The stream is rewound so callers can read it from the start. The caller owns and
 			// disposes it.
-			outputStream.Seek(0, System.IO.SeekOrigin.Begin);
+			outputStream.Seek(0, SeekOrigin.Begin);
 			return outputStream;
 		}
 
@@ -501,7 +501,7 @@ namespace Oblerio.Dali.Access
 			if (differences != null)
 			{
 				devs = new SortableBindingList<Device>();
-				Dictionary<Device, ChangeAddress> addresses = new Dictionary<Device, Oblerio.Dali.DaliDifferencesFile.ChangeAddress>();
+				Dictionary<Device, ChangeAddress> addresses = new Dictionary<Device, ChangeAddress>();
 				foreach (DifferencesDevice device in differences.Devices)
 				{
 					var pdev = FindDeviceInProject(activeProject, device);
@@ -732,7 +732,7 @@ namespace Oblerio.Dali.Access
 
 		private List<ParameterValue> GetChangedParameter(Device device, DifferencesModule differences)
 		{
-			List<ParameterValue> parameterResult = new List<Oblerio.Dali.WDC.Devices.DeviceParameter.ParameterValue>();
+			List<ParameterValue> parameterResult = new List<ParameterValue>();
 
 			UInt32 deviceId = device.Id;
 			int? instanceIndex = null;
@@ -760,7 +760,7 @@ namespace Oblerio.Dali.Access
 
 			if (diffParameters == null)
 			{
-				diffParameters = new List<Oblerio.Dali.DaliDifferencesFile.ChangeParameter>();
+				diffParameters = new List<ChangeParameter>();
 			}
 
 			foreach (ChangeParameter diffParameter in diffParameters)
