@@ -39,7 +39,7 @@ namespace Oblerio.Dali.Access
 		{
 			// The cast maps by numeric value, so both granularity enums must keep the same member
 			// order. Without a reporter (progress may be null) it is Module (0).
-			get { return (Oblerio.Dali.WDC.Utils.ProgressReportGranularity)(_reporter?.ProgressReportGranularity ?? 0); }
+			get { return (Oblerio.Dali.WDC.Utils.ProgressReportGranularity)(_reporter?.ProgressReportGranularity ?? Oblerio.Dali.Access.ProgressReportGranularity.Module); }
 		}
 
 		#endregion /Public-Properties
