@@ -69,7 +69,7 @@ namespace Oblerio.Dali.Access
         {
             foreach (string name in names)
             {
-                Device device = project.Devices.FirstOrDefault(g => g.Name == name);
+                Device device = project.Devices.FirstOrDefault(d => d.Name == name);
 
                 if (device == null)
                 {
