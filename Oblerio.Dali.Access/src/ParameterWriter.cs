@@ -187,7 +187,7 @@ namespace Oblerio.Dali.Access
 						// PositionRelative larger than the number found still throws an index
 						// exception, which is wrapped as an unexpected error.
 						_communicationService.ResetConnectionSettings(
-							(uint)modulesInformation[module.PositionRelative - 1]
+							modulesInformation[module.PositionRelative - 1]
 								.AbsoluteModulePosition,
 							modulesInformation[module.PositionRelative - 1].ProcessDataInputByteOffset,
 							modulesInformation[module.PositionRelative - 1].ProcessDataOutputByteOffset);
@@ -286,7 +286,7 @@ namespace Oblerio.Dali.Access
 		/// Creates and returns a stream containing the merged project.
 		/// </summary>
 		/// <returns>Stream containing the merged project</returns>
-		public System.IO.Stream GetMergedProjectStream()
+		public Stream GetMergedProjectStream()
 		{
 			// This is available only after WriteParameter has loaded a project. It reflects the
 			// parameter values applied during the sync.
@@ -299,7 +299,7 @@ namespace Oblerio.Dali.Access
 			new ProjectDataFileHandler().SaveSolution(_mergedSolution, outputStream);
 			// The stream is rewound so callers can read it from the start. The caller owns and
 			// disposes it.
-			outputStream.Seek(0, System.IO.SeekOrigin.Begin);
+			outputStream.Seek(0, SeekOrigin.Begin);
 			return outputStream;
 		}
 
@@ -501,7 +501,7 @@ namespace Oblerio.Dali.Access
 			if (differences != null)
 			{
 				devs = new SortableBindingList<Device>();
-				Dictionary<Device, ChangeAddress> addresses = new Dictionary<Device, Oblerio.Dali.DaliDifferencesFile.ChangeAddress>();
+				Dictionary<Device, ChangeAddress> addresses = new Dictionary<Device, ChangeAddress>();
 				foreach (DifferencesDevice device in differences.Devices)
 				{
 					var pdev = FindDeviceInProject(activeProject, device);
@@ -520,35 +520,35 @@ namespace Oblerio.Dali.Access
 					}
 				}
 
-				foreach (var dev in addresses)
+				foreach (var addressChange in addresses)
 				{
 					// A change with no old address creates no command here. An empty new address
 					// means the short address is deleted instead of replaced.
-					if (dev.Value.OldValue != "")
+					if (addressChange.Value.OldValue != "")
 					{
-						var oldAddress = ParseAddress(dev.Value.OldValue);
-						if (dev.Value.NewValue == "")
+						var oldAddress = ParseAddress(addressChange.Value.OldValue);
+						if (addressChange.Value.NewValue == "")
 						{
-							_communicationService.ModuleCommunicationService.DeleteShortAddress(GetKoc(dev.Key),
-								oldAddress, dev.Key.DeviceType, true);
+							_communicationService.ModuleCommunicationService.DeleteShortAddress(GetKoc(addressChange.Key),
+								oldAddress, addressChange.Key.DeviceType, true);
 
 							UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1,
 								string.Format(
-								Properties.Resources.Progress_DeleteShortAddress, oldAddress, dev.Key.Name));
+								Properties.Resources.Progress_DeleteShortAddress, oldAddress, addressChange.Key.Name));
 
 						}
 						else
 						{
-							var newAddress = ParseAddress(dev.Value.NewValue);
+							var newAddress = ParseAddress(addressChange.Value.NewValue);
 
 							_communicationService.ModuleCommunicationService.ReplaceShortAddress(
-								GetKoc(dev.Key), oldAddress, newAddress, byte.MaxValue,
+								GetKoc(addressChange.Key), oldAddress, newAddress, byte.MaxValue,
 								0,
 								0);
 
 							UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 1,
 								string.Format(
-								Properties.Resources.Progress_ReplaceShortAddress, dev.Key.Name, oldAddress, newAddress));
+								Properties.Resources.Progress_ReplaceShortAddress, addressChange.Key.Name, oldAddress, newAddress));
 
 						}
 					}
@@ -566,7 +566,7 @@ namespace Oblerio.Dali.Access
 				return;
 			}
 
-			List<Device> lndevs = CreateDevList(devs);
+			List<Device> readWriteDevices = CreateDevList(devs);
 
 			List<ParameterValue> broadcastParameterValues = new List<ParameterValue>();
 
@@ -587,7 +587,7 @@ namespace Oblerio.Dali.Access
 					{
 						broadcastParameterValues.Add(value);
 						//send broadcast only for main device (not created in UpdateParameterList)
-						if (lndevs.Any())
+						if (readWriteDevices.Any())
 						{
 							if (wdcProgress != null)
 							{
@@ -606,7 +606,7 @@ namespace Oblerio.Dali.Access
 			}
 
 			// create groups and scenes only for main devices
-			if (lndevs.Count(d => d.ControlType == ControlType.MultiMaster) > 0)
+			if (readWriteDevices.Count(d => d.ControlType == ControlType.MultiMaster) > 0)
 			{
 				// remove all groups and scenes
 				if (differences == null)
@@ -617,7 +617,7 @@ namespace Oblerio.Dali.Access
 					// before the clear would wipe them out.
 					ClearAllGroupsAndScenes(wdcProgress, cancellationToken);
 					UpdateProgress(wdcProgress, ProgressReportGranularity.Parameter, 0, Properties.Resources.Progress_RemoveGroupsAndScenesFromDeviceFinished);
-					foreach (Device dev in lndevs.Where(d => d.ControlType == ControlType.MultiMaster))
+					foreach (Device dev in readWriteDevices.Where(d => d.ControlType == ControlType.MultiMaster))
 					{
 						CheckAbortConditions(cancellationToken);
 
@@ -630,7 +630,7 @@ namespace Oblerio.Dali.Access
 				}
 				else
 				{
-					foreach (Device dev in lndevs.Where(d => d.ControlType == ControlType.MultiMaster))
+					foreach (Device dev in readWriteDevices.Where(d => d.ControlType == ControlType.MultiMaster))
 					{
 						DifferencesDevice diffDevice = GetDifferencesDevice(differences, dev.Id);
 						if (diffDevice != null)
@@ -647,7 +647,7 @@ namespace Oblerio.Dali.Access
 			}
 
 			//write parameters, skip broadcasts
-			foreach (Device dev in lndevs)
+			foreach (Device dev in readWriteDevices)
 			{
 				CheckAbortConditions(cancellationToken);
 
@@ -732,10 +732,10 @@ namespace Oblerio.Dali.Access
 
 		private List<ParameterValue> GetChangedParameter(Device device, DifferencesModule differences)
 		{
-			List<ParameterValue> parameterResult = new List<Oblerio.Dali.WDC.Devices.DeviceParameter.ParameterValue>();
+			List<ParameterValue> parameterResult = new List<ParameterValue>();
 
 			UInt32 deviceId = device.Id;
-			int? InstanceIndex = null;
+			int? instanceIndex = null;
 			// Child controls and features carry their changes under the owning device's Id. The
 			// instance index tells which child of that device a change belongs to. A feature
 			// directly under a multi-control has a null index.
@@ -746,12 +746,12 @@ namespace Oblerio.Dali.Access
 					if ((device.Parent) is ControlDeviceMultiControl)
 					{
 						deviceId = ((Device)device.Parent).Id;
-						InstanceIndex = (device is ControlDeviceFeature) ? (int?)null : device.Parent.IndexOf(device);
+						instanceIndex = (device is ControlDeviceFeature) ? (int?)null : device.Parent.IndexOf(device);
 					}
 					else
 					{
 						deviceId = ((Device)(device.Parent.Parent)).Id;
-						InstanceIndex = device.Parent.Parent.IndexOf(device.Parent);
+						instanceIndex = device.Parent.Parent.IndexOf(device.Parent);
 					}
 				}
 			}
@@ -760,7 +760,7 @@ namespace Oblerio.Dali.Access
 
 			if (diffParameters == null)
 			{
-				diffParameters = new List<Oblerio.Dali.DaliDifferencesFile.ChangeParameter>();
+				diffParameters = new List<ChangeParameter>();
 			}
 
 			foreach (ChangeParameter diffParameter in diffParameters)
@@ -770,7 +770,7 @@ namespace Oblerio.Dali.Access
 				{
 					// Only changes for this instance are applied. Comparing nullable ints means a
 					// null index matches only a null index.
-					if (diffParameter.InstanceIndex == InstanceIndex)
+					if (diffParameter.InstanceIndex == instanceIndex)
 					{
 						// Setting StringValue changes the project's parameter value itself, so the
 						// written value is also what GetMergedProjectStream later saves.
@@ -911,7 +911,7 @@ namespace Oblerio.Dali.Access
 		/// </summary>
 		private ConnectionSettings GetBasicConnectionSettings()
 		{
-			var settings = new ConnectionSettings()
+			return new ConnectionSettings()
 				{
 					ConnectionType = ConnectionSettings.ConnectType.Ethernet,
 					ConnectionLibrary = ConnectionSettings.ConnectLibrary.WbcCom,
@@ -925,8 +925,6 @@ namespace Oblerio.Dali.Access
 					MailboxSize = 23,
 					WaitAfterZeroInMs = 1500
 				};
-
-			return settings;
 		}
 
 		/// <summary>

@@ -230,10 +230,10 @@ namespace Oblerio.Dali.Access
                 root.AddChild(newSection);
             }
 
-            foreach (var xDevice in devices)
+            foreach (var deviceRef in devices)
             {
                 // Device references whose ID is not in the project are skipped without an error.
-                var device = project.Devices.FirstOrDefault(d => d.Id == xDevice.Id);
+                var device = project.Devices.FirstOrDefault(d => d.Id == deviceRef.Id);
                 if (device != null)
                 {
                     device.Parent = root;
@@ -255,8 +255,8 @@ namespace Oblerio.Dali.Access
                         {
                             // Module added. Will always be last one.
                             var offset = differencesModules.Count - original.Modules.Count;
-                            var modulesToAdd = differencesModules.Where(d => d.Change == ChangeType.Added).ToList().OrderBy(m => m.LogicalIndex).ToList();
-                            if (modulesToAdd.Count() != offset)
+                            var modulesToAdd = differencesModules.Where(d => d.Change == ChangeType.Added).OrderBy(m => m.LogicalIndex).ToList();
+                            if (modulesToAdd.Count != offset)
                             {
                                 throw new WdcAccessMergerDataException("Expected {0} modules to add but can add {1}.", modulesToAdd.Count, offset);
                             }
@@ -349,9 +349,9 @@ namespace Oblerio.Dali.Access
                 newDevice = new ControlDeviceMultiControl(null, name, null, shortAddress, 0xFE, null);
 
                 // We will only pick the first itmerator so that we only create each instance type once
-                foreach (var childControl in diffDevice.Changes.OfType<ChangeParameter>().Where(x => x.InstanceIndex != null).GroupBy(i => i.InstanceIndex).OrderBy(i => i.Key))
+                foreach (var instanceChanges in diffDevice.Changes.OfType<ChangeParameter>().Where(x => x.InstanceIndex != null).GroupBy(i => i.InstanceIndex).OrderBy(i => i.Key))
                 {
-                    var change = childControl.FirstOrDefault();
+                    var change = instanceChanges.FirstOrDefault();
                     // The key must have exactly two dot-separated parts. The second part is
                     // matched against the settings of control-device instance and feature types.
                     var split = change.Key?.Split('.');
@@ -369,9 +369,9 @@ namespace Oblerio.Dali.Access
                         throw new WdcAccessMergerDataException("Unknown parameter key {0}.", change.Key);
                     }
                     // Setting.parent has to be a ControlDevice DeviceType with this constructor
-                    var addDevic = new ControlDeviceChildControl((ControlDeviceMultiControl)newDevice, null, (byte)setting.Parent.DeviceType.Value);
-                    addDevic.Name = addDevic.DeviceTypeString;
-                    ((ControlDeviceMultiControl)newDevice).AddDevice(addDevic);
+                    var childControl = new ControlDeviceChildControl((ControlDeviceMultiControl)newDevice, null, setting.Parent.DeviceType.Value);
+                    childControl.Name = childControl.DeviceTypeString;
+                    ((ControlDeviceMultiControl)newDevice).AddDevice(childControl);
                 }
             }
             else if (diffDevice.BaseType == DifferencesDeviceBaseType.OsramMultiControl)
@@ -442,30 +442,30 @@ namespace Oblerio.Dali.Access
         {
             foreach (var change in diffDevice.Changes.OfType<ChangeParameter>())
             {
-                var dev = device;
+                var target = device;
                 if (change.InstanceIndex != null)
                 {
-                    var directChildren = ((Item)device).GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
+                    var directChildren = device.GetDirectChildItems().OfType<ControlDeviceChildControl>().ToList();
                     if (directChildren.Count <= change.InstanceIndex.Value)
                     {
-                        throw new WdcAccessMergerDataException("Invalid instance index {0} for device {1} (ID {2}).", change.InstanceIndex.Value, ((Item)device).Name, diffDevice.Id);
+                        throw new WdcAccessMergerDataException("Invalid instance index {0} for device {1} (ID {2}).", change.InstanceIndex.Value, device.Name, diffDevice.Id);
                     }
                     // InstanceIndex is a zero-based position among the direct
                     // ControlDeviceChildControl children.
-                    dev = directChildren[change.InstanceIndex.Value];
+                    target = directChildren[change.InstanceIndex.Value];
                 }
 
                 // Features are hidden in the childcontols
                 if (change.Type == ChangeType.FeatureParameter)
                 {
-                    dev = ((Item)dev).GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
+                    target = target.GetDirectChildItems().OfType<ControlDeviceFeature>().FirstOrDefault(x => x.Parameters.Any(p => p.DefinitionPath == change.Key));
                 }
 
                 // Parameters are matched by their definition path, which is the full change key.
-                var newVal = dev?.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
-                if (newVal != null) // Not every settings exist in every device
+                var parameter = target?.Parameters.FirstOrDefault(p => p.DefinitionPath == change.Key);
+                if (parameter != null) // Not every settings exist in every device
                 {
-                    newVal.StringValue = change.NewValue;
+                    parameter.StringValue = change.NewValue;
                 }
             }
         }
