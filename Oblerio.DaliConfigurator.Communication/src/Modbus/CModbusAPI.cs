@@ -44,7 +44,7 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool Connect(string sSlaveAddress)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 // A reconnect always closes the old socket first, so the else branch below is
@@ -69,14 +69,14 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
                     this.m_TCPClient.Client.Connect(sSlaveAddress, 0x1f6);
                 }
                 this.CreateTCP();
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         /// <summary>
@@ -84,16 +84,16 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
         /// </summary>
         internal bool Disconnect()
         {
-            bool flag = false;
+            bool success = false;
             if (this.m_TCPClient != null)
             {
                 Thread.Sleep(100);
                 this.m_TCPClient.Close();
                 this.m_TCPClient = null;
                 this.m_objTCPMasterNMODBUS = null;
-                flag = true;
+                success = true;
             }
-            return flag;
+            return success;
         }
 
         internal bool WriteSingleCoil(ushort usStartAddress, bool bCoil)
@@ -103,20 +103,20 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool WriteSingleCoil(ushort usStartAddress, bool bCoil, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 // Throws NullReferenceException, caught here, if Connect has not succeeded,
                 // because the master is still null.
                 this.m_objTCPMasterNMODBUS.WriteSingleCoil(byUnitID, usStartAddress, bCoil);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
-                flag = false;
+                success = false;
                 Console.WriteLine(exception.ToString());
             }
-            return flag;
+            return success;
         }
 
         internal bool WriteMultipleCoils(ushort usStartAddress, bool[] aData)
@@ -126,18 +126,18 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool WriteMultipleCoils(ushort usStartAddress, bool[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 this.m_objTCPMasterNMODBUS.WriteMultipleCoils(byUnitID, usStartAddress, aData);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         internal bool WriteByte(ushort usStartAddress, bool bHighByte, byte byData, out ushort[] aWordData)
@@ -151,26 +151,26 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
         /// </summary>
         internal bool WriteByte(ushort usStartAddress, bool bHighByte, byte byData, out ushort[] aWordData, byte byUnitID)
         {
-            bool flag = false;
-            ushort[] numArray = new ushort[1];
+            bool success = false;
+            ushort[] words = new ushort[1];
             try
             {
-                numArray = this.m_objTCPMasterNMODBUS.ReadHoldingRegisters(byUnitID, usStartAddress, 1);
+                words = this.m_objTCPMasterNMODBUS.ReadHoldingRegisters(byUnitID, usStartAddress, 1);
                 // Only the selected half is replaced. For example, word 0x1234 with byte 0xAB as
                 // the high byte becomes 0xAB34.
-                numArray[0] = this.SetByteInWord(numArray[0], byData, bHighByte);
-                this.m_objTCPMasterNMODBUS.WriteSingleRegister(byUnitID, usStartAddress, numArray[0]);
-                flag = true;
+                words[0] = this.SetByteInWord(words[0], byData, bHighByte);
+                this.m_objTCPMasterNMODBUS.WriteSingleRegister(byUnitID, usStartAddress, words[0]);
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            // If the call fails, the caller receives whatever numArray held at that point: the
+            // If the call fails, the caller receives whatever words held at that point: the
             // empty word, or the read value if only the write failed.
-            aWordData = numArray;
-            return flag;
+            aWordData = words;
+            return success;
         }
 
         internal bool WriteSingleWord(ushort usStartAddress, ushort usWord)
@@ -180,39 +180,39 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool WriteSingleWord(ushort usStartAddress, ushort usWord, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 this.m_objTCPMasterNMODBUS.WriteSingleRegister(byUnitID, usStartAddress, usWord);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
-        internal bool WriteMultipleWords(ushort usStartAddress, ushort[] usWord)
+        internal bool WriteMultipleWords(ushort usStartAddress, ushort[] aData)
         {
-            return this.WriteMultipleWords(usStartAddress, usWord, 0);
+            return this.WriteMultipleWords(usStartAddress, aData, 0);
         }
 
         internal bool WriteMultipleWords(ushort usStartAddress, ushort[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 this.m_objTCPMasterNMODBUS.WriteMultipleRegisters(byUnitID, usStartAddress, aData);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         internal bool ReadCoil(ushort usStartAddress, ref bool[] aData)
@@ -226,18 +226,18 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
         /// </summary>
         internal bool ReadCoil(ushort usStartAddress, ref bool[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 aData = this.m_objTCPMasterNMODBUS.ReadCoils(byUnitID, usStartAddress, (ushort)aData.Length);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         internal bool ReadDiscreteInput(ushort usStartAddress, ref bool[] aData)
@@ -247,18 +247,18 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool ReadDiscreteInput(ushort usStartAddress, ref bool[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 aData = this.m_objTCPMasterNMODBUS.ReadInputs(byUnitID, usStartAddress, (ushort)aData.Length);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         internal bool ReadByte(ushort usStartAddress, ref byte byData, bool bHighByte)
@@ -268,22 +268,22 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool ReadByte(ushort usStartAddress, ref byte byData, bool bHighByte, byte byUnitID)
         {
-            bool flag = false;
-            ushort[] numArray = new ushort[1];
+            bool success = false;
+            ushort[] words = new ushort[1];
             try
             {
-                numArray = this.m_objTCPMasterNMODBUS.ReadInputRegisters(byUnitID, usStartAddress, (ushort)numArray.Length);
-                flag = true;
+                words = this.m_objTCPMasterNMODBUS.ReadInputRegisters(byUnitID, usStartAddress, (ushort)words.Length);
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
             // Runs even after a failure, so on error byData is set from the initial zero word,
             // giving 0.
-            byData = this.GetByteInWord(numArray[0], bHighByte);
-            return flag;
+            byData = this.GetByteInWord(words[0], bHighByte);
+            return success;
         }
 
         internal bool ReadHoldingRegisters(ushort usStartAddress, ref ushort[] aData)
@@ -300,71 +300,71 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
 
         internal bool ReadHoldingRegisters(ushort usStartAddress, ref ushort[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 // The element count of aData is the register count requested; the array is
                 // replaced on success.
                 aData = this.m_objTCPMasterNMODBUS.ReadHoldingRegisters(byUnitID, usStartAddress, (ushort)aData.Length);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
-        internal bool ReadInputRegisters(ushort usStartAddress, ref ushort[] usWord)
+        internal bool ReadInputRegisters(ushort usStartAddress, ref ushort[] aData)
         {
-            return this.ReadInputRegisters(usStartAddress, ref usWord, 0);
+            return this.ReadInputRegisters(usStartAddress, ref aData, 0);
         }
 
         internal bool ReadInputRegisters(ushort usStartAddress, ref ushort[] aData, byte byUnitID)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 aData = this.m_objTCPMasterNMODBUS.ReadInputRegisters(byUnitID, usStartAddress, (ushort)aData.Length);
-                flag = true;
+                success = true;
             }
             catch (Exception exception)
             {
                 Console.WriteLine(exception.ToString());
-                flag = false;
+                success = false;
             }
-            return flag;
+            return success;
         }
 
         private ushort SetByteInWord(ushort usWord, byte byByte, bool bHighByte)
         {
-            ushort num = 0;
+            ushort result = 0;
             if (bHighByte)
             {
                 // The high byte takes byByte and the low byte is kept. For example, 0x1234 with
                 // 0xAB gives 0xAB34; with bHighByte false the result is 0x12AB.
-                num = (ushort)((usWord & 0xff) | (byByte << 8));
+                result = (ushort)((usWord & 0xff) | (byByte << 8));
             }
             else
             {
-                num = (ushort)((usWord & 0xff00) | byByte);
+                result = (ushort)((usWord & 0xff00) | byByte);
             }
-            return num;
+            return result;
         }
 
         private byte GetByteInWord(ushort usWord, bool bHighByte)
         {
-            byte num = 0;
+            byte value = 0;
             if (bHighByte)
             {
-                num = (byte)((usWord & 0xff00) >> 8);
+                value = (byte)((usWord & 0xff00) >> 8);
             }
             else
             {
-                num = (byte)(usWord & 0xff);
+                value = (byte)(usWord & 0xff);
             }
-            return num;
+            return value;
         }
 
         /// <summary>
@@ -373,13 +373,13 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
         /// </summary>
         public static bool IsValidIPAddress(string sAddress)
         {
-            bool flag = true;
+            bool valid = true;
             try
             {
                 char[] anySeparator = new char[] { '.' };
-                int num;
-                string[] strArray = sAddress.Split(anySeparator);
-                if (strArray.Length != 4)
+                int value;
+                string[] parts = sAddress.Split(anySeparator);
+                if (parts.Length != 4)
                 {
                     return false;
                 }
@@ -387,12 +387,12 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
                 {
                     // IsNumericInt32 also lets through signs and surrounding spaces, so the range
                     // check below is still needed to reject negative values.
-                    if (!IsNumericInt32(strArray[i]))
+                    if (!IsNumericInt32(parts[i]))
                     {
                         return false;
                     }
-                    num = int.Parse(strArray[i]);
-                    if ((num < 0) || (num > 0xff))
+                    value = int.Parse(parts[i]);
+                    if ((value < 0) || (value > 0xff))
                     {
                         return false;
                     }
@@ -400,23 +400,23 @@ namespace Oblerio.DaliConfigurator.Communication.Modbus
             }
             catch
             {
-                flag = false;
+                valid = false;
             }
-            return flag;
+            return valid;
         }
 
         public static bool IsNumericInt32(string sValue)
         {
-            bool flag = false;
+            bool success = false;
             try
             {
                 Convert.ToInt32(sValue);
-                flag = true;
+                success = true;
             }
             catch
             {
             }
-            return flag;
+            return success;
         }
     }
 }
