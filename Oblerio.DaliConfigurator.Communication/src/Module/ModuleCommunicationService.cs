@@ -132,7 +132,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
-                ProtocolId pid = pid = DaliCommandExtension.GetControlCommandProtocolIdByKindOfControl(KindOfControl.ControlOsram);
+                ProtocolId pid = DaliCommandExtension.GetControlCommandProtocolIdByKindOfControl(KindOfControl.ControlOsram);
                 byte sid = InkrementSequenceId(pid);
 
                 MBX_2_0.MbxMessage message = new MBX_2_0.MbxMessage((UInt32)pid, 0);
@@ -725,7 +725,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool BroadcastConfig(byte dtrValue, byte eClass, byte cmd)
         {
             // True means the request was sent; no reply is awaited.
-            return BroadcastConfig(dtrValue, eClass, cmd, false) == null ? false : true;
+            return BroadcastConfig(dtrValue, eClass, cmd, false) != null;
         }
 
         /// <summary>
@@ -765,9 +765,8 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
-                byte param0 = DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address);
-                byte param1 = 0;
-                return MacroDeviceConfig(KindOfControl.ControlTridonic, param1, dtrValue, eDaliClass, param0, cmd, waitForResponse) == null ? false : true;
+                byte addressByte = DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address);
+                return MacroDeviceConfig(KindOfControl.ControlTridonic, 0x00, dtrValue, eDaliClass, addressByte, cmd, waitForResponse) != null;
             }
             return false;
         }
@@ -777,15 +776,15 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
                 AddressType addressType = isPlugAndPlayAddress ? AddressType.PlugAndPlayOsram:AddressType.ShortAddressCmd;
-                byte param0 = DaliCommandExtension.GetAddressByte(addressType, address);
-                return MacroDeviceConfig(KindOfControl.ControlOsram, dtr1Value, dtrValue, param0, extendedDataByte, channelByte, waitForResponse) == null ? false : true;
+                byte addressByte = DaliCommandExtension.GetAddressByte(addressType, address);
+                return MacroDeviceConfig(KindOfControl.ControlOsram, dtr1Value, dtrValue, addressByte, extendedDataByte, channelByte, waitForResponse) != null;
             }
             return false;
         }
 
         private bool MacroDeviceConfig(KindOfControl kod, byte dtr1Value, byte dtrValue, byte param0, byte param1, byte param2)
         {
-            return MacroDeviceConfig(kod, dtr1Value, dtrValue, param0, param1, param2, false) == null ? false : true;
+            return MacroDeviceConfig(kod, dtr1Value, dtrValue, param0, param1, param2, false) != null;
         }
 
         private QueryResult MacroDeviceConfig(KindOfControl kod, byte dtr1Value, byte dtrValue, byte param0, byte param1, byte param2, bool waitForResponse)
@@ -866,14 +865,14 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                         adr,
                                         (byte)GearCommand.SetTemporaryWafDimlevel,
                                         DtrMode.WithAllDtr,
-                                        true) == null ? false : true;
+                                        true) != null;
         }
 
         public bool StoreRgbWafDimlevel(byte adr, byte r, byte g, byte b, byte w, byte a, byte f, byte dimmValue, byte cmd)
         {
             // The temporary colour has to be loaded before the store command, which uses it.
             SetTemporaryRgbWafDimLevel(adr, r, g, b, w, a, f);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByRgbWafValue(byte adr, byte r, byte g, byte b, byte w, byte a, byte f)
@@ -914,7 +913,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool StoreXyCoordinate(byte adr, ushort xCoordinate, ushort yCoordinate, byte dimmValue, byte cmd)
         {
             SetTemporaryXyCoordinate(adr, xCoordinate, yCoordinate);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByXyCoordinate(byte adr, ushort xCoordinate, ushort yCoordinate)
@@ -942,7 +941,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool StoreTcValue(byte adr, ushort mired, byte dimmValue, byte cmd)
         {
             SetTemporaryTcValue(adr, mired);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByTcValue(byte adr, ushort mired)
@@ -979,7 +978,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool SendGearConfigCommand(byte deviceType, byte dtrValue, byte address, byte storeCmd)
         {
-            return SendGearConfigCommand(deviceType, dtrValue, address, storeCmd, false) == null ? false : true;
+            return SendGearConfigCommand(deviceType, dtrValue, address, storeCmd, false) != null;
         }
 
         public QueryResult SendGearConfigCommand(byte deviceType, byte dtrValue, byte address, byte storeCmd, bool waitForResponse)
@@ -1496,7 +1495,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool SceneAssignement(byte address, AddressType adrt, byte scene, byte level, bool add)
         {
-            return SceneAssignement(address, adrt, scene, level, add, false) == null ? false : true;
+            return SceneAssignement(address, adrt, scene, level, add, false) != null;
         }
 
         public QueryResult SceneAssignement(byte address, AddressType adrt, byte scene, byte level, bool add, bool waitForResponse)
@@ -1535,7 +1534,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool GroupAssignementStandard(KindOfControl kod, byte address, AddressType adrt, byte group, bool add)
         {
-            return GroupAssignementStandard(kod, address, adrt, group, add, false) == null ? false : true;
+            return GroupAssignementStandard(kod, address, adrt, group, add, false) != null;
         }
 
         public QueryResult GroupAssignementStandard(KindOfControl kod, byte address, AddressType adrt, byte group, bool add, bool waitForResponse)
@@ -1575,7 +1574,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         /// <returns></returns>
         public bool SendConfigurationCommand(KindOfControl kod, byte address, AddressType adrt, byte dataByte, byte cmd)
         {
-            return SendConfigurationCommand(kod, address, adrt, dataByte, cmd, false) == null ? false : true;
+            return SendConfigurationCommand(kod, address, adrt, dataByte, cmd, false) != null;
         }
 
         public QueryResult SendConfigurationCommand(KindOfControl kod, byte address, AddressType adrt, byte dataByte, byte cmd, bool waitForResponse)
@@ -1618,11 +1617,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool BroadcastSilent(bool shutUp)
         {
-            bool result = SendConfigurationCommand(KindOfControl.ControlOsram, 0x00, AddressType.BcastAddressCmd, 0xC0, (byte)(shutUp ? 0x29 : 0x2A), true) == null ? false : true;
+            bool result = SendConfigurationCommand(KindOfControl.ControlOsram, 0x00, AddressType.BcastAddressCmd, 0xC0, (byte)(shutUp ? 0x29 : 0x2A), true) != null;
             if (shutUp)
             {
-                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x40) == null ? false : true);
-                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x41) == null ? false : true);
+                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x40) != null);
+                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x41) != null);
             }
             // The control-device silence or shut-down is sent in both directions, after the
             // kind-specific commands.
@@ -1922,7 +1921,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)0x01
+                                    0x01
                                 });
                 IsAwaitingResponse = waitForResponse;
                 if (!CommunicationService.Mailbox.SendData(message)) return null;
