@@ -886,21 +886,21 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             // The coordinate is split low byte to DTR and high byte to DTR1; for example 0x1A2B
             // gives 0x2B and 0x1A. The second call sends the Y coordinate the same way.
-            byte r = (byte)(xCoordinate &0xFF);
-            byte g = (byte)((xCoordinate >> 8)&0xFF);
+            byte low = (byte)(xCoordinate &0xFF);
+            byte high = (byte)((xCoordinate >> 8)&0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryXCoordinate,
                                  DtrMode.WithoutDtr2,
                                  true);
-            r = (byte)(yCoordinate &0xFF);
-            g = (byte)((yCoordinate >> 8) &0xFF);
+            low = (byte)(yCoordinate &0xFF);
+            high = (byte)((yCoordinate >> 8) &0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryYCoordinate,
@@ -924,11 +924,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         private bool SetTemporaryTcValue(byte adr, ushort mired)
         {
-            byte r = (byte)(mired & 0xFF);
-            byte g = (byte)((mired >> 8) & 0xFF);
+            byte low = (byte)(mired & 0xFF);
+            byte high = (byte)((mired >> 8) & 0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryColourTemperatureTc,
@@ -2171,11 +2171,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                     // combined DTR2/DTR1 frame. Any other pattern sends each non-null value on its
                     // own to DTR index i. A failed single send stops before the configuration
                     // command; the results of the combined sends are not checked.
-                    bool combiDtr1Dtr2 = ((dtrValues.Length == 3) && dtrValues[0].HasValue && dtrValues[1].HasValue && (dtrValues[2] == null));
-                    bool combiDtr2Dtr3 = ((dtrValues.Length == 3) && (dtrValues[0] == null) && dtrValues[1].HasValue && dtrValues[2].HasValue);
-                    if (combiDtr1Dtr2 || combiDtr2Dtr3)
+                    bool combiDtr1Dtr0 = ((dtrValues.Length == 3) && dtrValues[0].HasValue && dtrValues[1].HasValue && (dtrValues[2] == null));
+                    bool combiDtr2Dtr1 = ((dtrValues.Length == 3) && (dtrValues[0] == null) && dtrValues[1].HasValue && dtrValues[2].HasValue);
+                    if (combiDtr1Dtr0 || combiDtr2Dtr1)
                     {
-                        if (combiDtr1Dtr2)
+                        if (combiDtr1Dtr0)
                         {
                             SendControlDeviceCombiDtr(ControlDeviceCommmand.Dtr1Dtr0, new[] { dtrValues[0].Value, dtrValues[1].Value });
                         }
