@@ -81,7 +81,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    0x04,
+                                    (byte)MacroCode.PerformSequence,
                                     0xA3,
                                     0xFF,
                                     0x01,
@@ -113,7 +113,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    0x04,
+                                    (byte)MacroCode.PerformSequence,
                                     0xA3,
                                     0xFF,
                                     0x00,
@@ -1252,7 +1252,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 // This command is sent without waiting; only the query that follows collects a
                 // reply.
                 if (!CommunicationService.Mailbox.SendData(message)) return null;
-                return QueryCommand(KindOfControl.ControlGear, address, 00, new byte[] { 0xFF }, 0);
+                return QueryCommand(KindOfControl.ControlGear, address, 0x00, new byte[] { (byte)GearCommand.QueryExtendedVersionNumber }, 0);
             }
             return null;
         }
@@ -1384,7 +1384,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     {
                                         sid,
                                         0x00,
-                                        0x1B,
+                                        (byte)MacroCode.DoubleQuery,
                                         DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address),
                                         0xC6,
                                         0x01,
@@ -1428,15 +1428,15 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             switch (kod)
             {
                 case KindOfControl.ControlGear:
-                    cmdbyte = new byte[] { 0x90 }; break;
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus }; break;
                 case KindOfControl.ControlDevice:
-                    cmdbyte = new byte[] { 0xFE, 0x30 }; break;
+                    cmdbyte = new byte[] { 0xFE, (byte)ControlDeviceCommmand.QueryDeviceStatus }; break;
                 case KindOfControl.ControlOsram:
                     cmdbyte = new byte[] { 0xC0, 0x90 }; break;
                 case KindOfControl.ControlTridonic:
                     cmdbyte = new byte[] { eDaliType, 0x31 }; break;
                default:
-                    cmdbyte = new byte[] { 0x90 }; break;
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus }; break;
 
             }
             return QueryCommand(kod, address, deviceType, cmdbyte, retries);
@@ -1448,7 +1448,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             switch (kod)
             {
                 case KindOfControl.ControlGear:
-                    cmdbyte = new byte[] { 0x90 };
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus };
                     break;
                 case KindOfControl.ControlDevice:
                     cmdbyte = new byte[] { deviceType, 0x30 };
@@ -1467,7 +1467,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                     }
                     break;
                 default:
-                    cmdbyte = new byte[] { 0x90 };
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus };
                     break;
             }
 
@@ -1514,7 +1514,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 byte sid = InkrementSequenceId(ProtocolId.CommandGear);
                 // The scene number is OR-ed into the opcode, so it must stay within 0 to 15. For
                 // example adding scene 3 gives 0x43 and removing it gives 0x53.
-                int opCode = add ? 0x40 : 0x50;
+                int opCode = add ? (int)GearCommand.StoreTheDtrAsScene : (int)GearCommand.RemoveFromScene;
                 message.Enqueue(new byte[]
                                 {
                                     sid,
@@ -1546,7 +1546,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 MBX_2_0.MbxMessage message = new MBX_2_0.MbxMessage((UInt32)pid, 0);
                 // The group number is OR-ed into the opcode and must stay within 0 to 15; for
                 // example adding group 5 gives 0x65.
-                int opCode = add ? 0x60 : 0x70;
+                int opCode = add ? (int)GearCommand.AddToGroup : (int)GearCommand.RemoveFromGroup;
                 message.Enqueue(new byte[]
                                 {
                                     sid,
@@ -1684,7 +1684,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             bool result = false;
             if (kod == KindOfControl.ControlGear)
             {
-                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x80, 0x00, waitForResponse).IsValid(0);
+                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), (byte)GearCommand.StoreTheDtrAsShortAddress, 0x00, waitForResponse).IsValid(0);
             }
             else if (kod == KindOfControl.ControlOsram)
             {
@@ -1692,7 +1692,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             }
             else if (kod == KindOfControl.ControlDevice)
             {
-                result = ControlDeviceConfig(address, 0xFE, new byte?[] { 0xFF }, 0x14, waitForResponse);
+                result = ControlDeviceConfig(address, 0xFE, new byte?[] { 0xFF }, (byte)ControlDeviceCommmand.SetShortAddress, waitForResponse);
             }
             else if (kod == KindOfControl.ControlTridonic)
             {
@@ -1963,7 +1963,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     {
                                         sid,
                                         deviceType,
-                                        0x1B,
+                                        (byte)MacroCode.DoubleQuery,
                                         DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address),
                                         param0,
                                         param1,
@@ -2045,11 +2045,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             // If group # >= 16, use Group-2 part of DT25
             if (group > 15)
             {
-                group1Cmd = add ? (byte)0x1A : (byte)0x1C;
+                group1Cmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups16To31 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups1631;
             }
             else
             {
-                group1Cmd = add ? (byte)0x19 : (byte)0x1B;
+                group1Cmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups00To15 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups0015;
             }
             return ControlDeviceConfig(address, 0xFE, new byte?[] { null, dpt0, dpt1 }, group1Cmd, waitForResponse);
         }
@@ -2066,14 +2066,14 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             // DPT0_1 if not zero
             if (bytes[2] != 0 || bytes[3] != 0)
             {
-                result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[2], bytes[3] }, 0x1A, waitForResponse);
+                result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[2], bytes[3] }, (byte)ControlDeviceCommmand.AddToDeviceGroups16To31, waitForResponse);
             }
             if (result)
             {
                 // DPT0_2 if not zero
                 if (bytes[0] != 0 || bytes[1] != 0)
                 {
-                    result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[0], bytes[1] }, 0x19, waitForResponse);
+                    result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[0], bytes[1] }, (byte)ControlDeviceCommmand.AddToDeviceGroups00To15, waitForResponse);
                 }
             }
             return result;
@@ -2151,11 +2151,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if (controlType == KindOfControl.ControlGear)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { 0x98 }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { (byte)GearCommand.QueryContentDtr }, 0);
             }
             if (controlType == KindOfControl.ControlDevice)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, 0x36 }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, (byte)ControlDeviceCommmand.QueryContentDtr0 }, 0);
             }
             return null;
         }
