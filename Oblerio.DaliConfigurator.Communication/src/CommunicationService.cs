@@ -104,7 +104,7 @@ namespace Oblerio.DaliConfigurator.Communication {
                 // WBC is checked first. If both libraries were set, the Modbus state would be
                 // ignored.
                 if (WbcCommunication != null)
-                    return WbcConnection != null && WbcConnection.IsOpen() && WbcConnection.IsConnected((uint)Settings.ModulePosition);
+                    return WbcConnection != null && WbcConnection.IsOpen() && WbcConnection.IsConnected(Settings.ModulePosition);
                 else if (ModbusCommunication != null)
                     return ModbusCommunication.IsConnected();
                 return false;
@@ -314,7 +314,6 @@ namespace Oblerio.DaliConfigurator.Communication {
         /// <returns></returns>
         public ScanResult GetModulInfoByRelativePosition(uint moduleId, uint relativePosition, out uint absolutePosition, out uint offsetIn, out uint offsetOut) {
             absolutePosition = offsetIn = offsetOut = 0;
-            ScanResult result = ScanResult.NoError;
             if (WbcCommunication == null || WbcConnection == null || !WbcConnection.IsOpen())
                 return ScanResult.GeneralError;
 
@@ -351,7 +350,7 @@ namespace Oblerio.DaliConfigurator.Communication {
                 }
             }
 
-            return result;
+            return ScanResult.NoError;
         }
 
         /// <summary>
@@ -689,9 +688,9 @@ namespace Oblerio.DaliConfigurator.Communication {
                 extraByte = 0;
             }
             ushort[] usArrRegisters = new ushort[bytes.Length / 2 + extraByte];
-            byte[] tmp = new byte[bytes.Length + 2];
+            byte[] wordBytes = new byte[bytes.Length + 2];
             // An odd start means the first wanted byte is the high byte of the first word read, so
-            // copying starts one byte into tmp.
+            // copying starts one byte into wordBytes.
             if (iOffset % 2 != 0) {
                 iByteOffset = 1;
             }
@@ -706,17 +705,17 @@ namespace Oblerio.DaliConfigurator.Communication {
             {
                 int i = 0;
                 // Splits each word low byte first, matching the byte order used by
-                // WriteOutputBytes. tmp has two spare bytes, so it always holds every word read.
+                // WriteOutputBytes. wordBytes has two spare bytes, so it always holds every word read.
                 foreach (ushort usVal in usArrRegisters) {
-                    tmp[i] = (byte)(usVal & 0xFF);
+                    wordBytes[i] = (byte)(usVal & 0xFF);
                     i++;
-                    tmp[i] = (byte)(usVal >> 8);
+                    wordBytes[i] = (byte)(usVal >> 8);
                     i++;
                 }
             }
 
             for (int i = 0; i < bytes.Length; i++) {
-                bytes[i] = tmp[i + iByteOffset];
+                bytes[i] = wordBytes[i + iByteOffset];
             }
 
             return bSuccess;
@@ -751,7 +750,7 @@ namespace Oblerio.DaliConfigurator.Communication {
                 extraByte = 0;
             }
             ushort[] usArrRegisters = new ushort[bytes.Length / 2 + extraByte];
-            byte[] tmp = new byte[bytes.Length + 2];
+            byte[] wordBytes = new byte[bytes.Length + 2];
             if (byteOffset % 2 != 0) {
                 iByteOffset = 1;
             }
@@ -769,14 +768,14 @@ namespace Oblerio.DaliConfigurator.Communication {
 
             int j = 0;
             foreach (ushort usVal in usArrRegisters) {
-                tmp[j] = (byte)(usVal & 0xFF);
+                wordBytes[j] = (byte)(usVal & 0xFF);
                 j++;
-                tmp[j] = (byte)(usVal >> 8);
+                wordBytes[j] = (byte)(usVal >> 8);
                 j++;
             }
             
             for (int i = 0; i < bytes.Length; i++) {
-                bytes[i] = tmp[i + iByteOffset];
+                bytes[i] = wordBytes[i + iByteOffset];
             }
 
             return bSuccess;
@@ -793,14 +792,14 @@ namespace Oblerio.DaliConfigurator.Communication {
             // and byte n+1 is its high byte. When the start offset is odd or the length is odd,
             // the partner bytes in the first or last word are read back first and carried over.
             // This keeps a whole-word write from changing neighbouring output bytes.
-            int byteOffset = 0;
+            int iByteOffset = 0;
             byte[] existingBytes;
             int i = 0;
             ushort[] usArrIOData = new ushort[bytes.Length / 2 + 1];
             long lOffset = Settings.ProcessDataOutputByteOffset + (useMailbox ? Settings.MailboxOutputStartOffset : 0);
             if (lOffset % 2 != 0)
-                byteOffset = 1;
-            if (byteOffset > 0 && bytes.Length % 2 == 0) {
+                iByteOffset = 1;
+            if (iByteOffset > 0 && bytes.Length % 2 == 0) {
                 existingBytes = new byte[bytes.Length + 2];
                 usArrIOData = new ushort[bytes.Length / 2 + 1];
 
@@ -815,7 +814,7 @@ namespace Oblerio.DaliConfigurator.Communication {
                 // existingBytes[2*i+1] is the byte just after the written range.
                 usArrIOData[i] = (ushort)((existingBytes[2 * i+1] << 8) + bytes[2 * i - 1]);
             }
-            else if (byteOffset > 0 && bytes.Length % 2 == 1) {
+            else if (iByteOffset > 0 && bytes.Length % 2 == 1) {
                 existingBytes = new byte[bytes.Length + 1];
                 usArrIOData = new ushort[bytes.Length / 2 + 1];
 
