@@ -7,7 +7,7 @@ namespace Oblerio.DaliConfigurator.Communication.Mailbox
 {
     /// <summary>
     /// Same layout as the message args: byte 0 is the sequence, byte 1 the result code, and bytes 2
-    /// onward the data. With three or fewer bytes, ResponseData is null.
+    /// onward the data. With two or fewer bytes, ResponseData is null.
     /// </summary>
     public class QueryResult
     {
@@ -30,19 +30,19 @@ namespace Oblerio.DaliConfigurator.Communication.Mailbox
         public QueryResult(MailboxEvent eventObject)
         {
             this.ProtocolId = (ProtocolId)eventObject.Message.ProtokollID;
-            var tmp = eventObject.Message.ToArray<byte>();
-            if (tmp.Length > 0)
+            var rawValue = eventObject.Message.ToArray<byte>();
+            if (rawValue.Length > 0)
             {
-                this.SequenceId = tmp[0];
+                this.SequenceId = rawValue[0];
             }
-            if (tmp.Length > 1)
+            if (rawValue.Length > 1)
             {
-                this.ResultCode = tmp[1];
+                this.ResultCode = rawValue[1];
             }
-            if (tmp.Length > 2)
+            if (rawValue.Length > 2)
             {
-                var resValue = new byte[tmp.Length - 2];
-                Array.Copy(tmp, 2, resValue, 0, tmp.Length - 2);
+                var resValue = new byte[rawValue.Length - 2];
+                Array.Copy(rawValue, 2, resValue, 0, rawValue.Length - 2);
                 this.ResponseData = resValue;
             }
             else
