@@ -2041,17 +2041,17 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             int bitGroup = 1 << (group % 16);
             byte dpt0 = bitGroup > 128 ? (byte)0 : (byte)bitGroup;
             byte dpt1 = bitGroup > 128 ? (byte)(bitGroup >> 8) : (byte)0;
-            byte group1Cmd;
+            byte groupCmd;
             // If group # >= 16, use Group-2 part of DT25
             if (group > 15)
             {
-                group1Cmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups16To31 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups1631;
+                groupCmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups16To31 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups1631;
             }
             else
             {
-                group1Cmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups00To15 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups0015;
+                groupCmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups00To15 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups0015;
             }
-            return ControlDeviceConfig(address, 0xFE, new byte?[] { null, dpt0, dpt1 }, group1Cmd, waitForResponse);
+            return ControlDeviceConfig(address, 0xFE, new byte?[] { null, dpt0, dpt1 }, groupCmd, waitForResponse);
         }
 
         public bool AddSensorGroups(byte address, UInt32 groups, bool waitForResponse)
