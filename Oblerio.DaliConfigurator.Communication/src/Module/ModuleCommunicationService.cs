@@ -81,7 +81,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    0x04,
+                                    (byte)MacroCode.PerformSequence,
                                     0xA3,
                                     0xFF,
                                     0x01,
@@ -113,7 +113,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    0x04,
+                                    (byte)MacroCode.PerformSequence,
                                     0xA3,
                                     0xFF,
                                     0x00,
@@ -132,7 +132,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
-                ProtocolId pid = pid = DaliCommandExtension.GetControlCommandProtocolIdByKindOfControl(KindOfControl.ControlOsram);
+                ProtocolId pid = DaliCommandExtension.GetControlCommandProtocolIdByKindOfControl(KindOfControl.ControlOsram);
                 byte sid = InkrementSequenceId(pid);
 
                 MBX_2_0.MbxMessage message = new MBX_2_0.MbxMessage((UInt32)pid, 0);
@@ -725,7 +725,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool BroadcastConfig(byte dtrValue, byte eClass, byte cmd)
         {
             // True means the request was sent; no reply is awaited.
-            return BroadcastConfig(dtrValue, eClass, cmd, false) == null ? false : true;
+            return BroadcastConfig(dtrValue, eClass, cmd, false) != null;
         }
 
         /// <summary>
@@ -765,9 +765,8 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
-                byte param0 = DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address);
-                byte param1 = 0;
-                return MacroDeviceConfig(KindOfControl.ControlTridonic, param1, dtrValue, eDaliClass, param0, cmd, waitForResponse) == null ? false : true;
+                byte addressByte = DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address);
+                return MacroDeviceConfig(KindOfControl.ControlTridonic, 0x00, dtrValue, eDaliClass, addressByte, cmd, waitForResponse) != null;
             }
             return false;
         }
@@ -777,15 +776,15 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             if ((CommunicationService.Mailbox != null) && CommunicationService.Mailbox.IsActive)
             {
                 AddressType addressType = isPlugAndPlayAddress ? AddressType.PlugAndPlayOsram:AddressType.ShortAddressCmd;
-                byte param0 = DaliCommandExtension.GetAddressByte(addressType, address);
-                return MacroDeviceConfig(KindOfControl.ControlOsram, dtr1Value, dtrValue, param0, extendedDataByte, channelByte, waitForResponse) == null ? false : true;
+                byte addressByte = DaliCommandExtension.GetAddressByte(addressType, address);
+                return MacroDeviceConfig(KindOfControl.ControlOsram, dtr1Value, dtrValue, addressByte, extendedDataByte, channelByte, waitForResponse) != null;
             }
             return false;
         }
 
         private bool MacroDeviceConfig(KindOfControl kod, byte dtr1Value, byte dtrValue, byte param0, byte param1, byte param2)
         {
-            return MacroDeviceConfig(kod, dtr1Value, dtrValue, param0, param1, param2, false) == null ? false : true;
+            return MacroDeviceConfig(kod, dtr1Value, dtrValue, param0, param1, param2, false) != null;
         }
 
         private QueryResult MacroDeviceConfig(KindOfControl kod, byte dtr1Value, byte dtrValue, byte param0, byte param1, byte param2, bool waitForResponse)
@@ -866,14 +865,14 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                         adr,
                                         (byte)GearCommand.SetTemporaryWafDimlevel,
                                         DtrMode.WithAllDtr,
-                                        true) == null ? false : true;
+                                        true) != null;
         }
 
         public bool StoreRgbWafDimlevel(byte adr, byte r, byte g, byte b, byte w, byte a, byte f, byte dimmValue, byte cmd)
         {
             // The temporary colour has to be loaded before the store command, which uses it.
             SetTemporaryRgbWafDimLevel(adr, r, g, b, w, a, f);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByRgbWafValue(byte adr, byte r, byte g, byte b, byte w, byte a, byte f)
@@ -887,21 +886,21 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             // The coordinate is split low byte to DTR and high byte to DTR1; for example 0x1A2B
             // gives 0x2B and 0x1A. The second call sends the Y coordinate the same way.
-            byte r = (byte)(xCoordinate &0xFF);
-            byte g = (byte)((xCoordinate >> 8)&0xFF);
+            byte low = (byte)(xCoordinate &0xFF);
+            byte high = (byte)((xCoordinate >> 8)&0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryXCoordinate,
                                  DtrMode.WithoutDtr2,
                                  true);
-            r = (byte)(yCoordinate &0xFF);
-            g = (byte)((yCoordinate >> 8) &0xFF);
+            low = (byte)(yCoordinate &0xFF);
+            high = (byte)((yCoordinate >> 8) &0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryYCoordinate,
@@ -914,7 +913,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool StoreXyCoordinate(byte adr, ushort xCoordinate, ushort yCoordinate, byte dimmValue, byte cmd)
         {
             SetTemporaryXyCoordinate(adr, xCoordinate, yCoordinate);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByXyCoordinate(byte adr, ushort xCoordinate, ushort yCoordinate)
@@ -925,11 +924,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         private bool SetTemporaryTcValue(byte adr, ushort mired)
         {
-            byte r = (byte)(mired & 0xFF);
-            byte g = (byte)((mired >> 8) & 0xFF);
+            byte low = (byte)(mired & 0xFF);
+            byte high = (byte)((mired >> 8) & 0xFF);
             ExtGearConfiguration(8,
-                                 r,
-                                 g,
+                                 low,
+                                 high,
                                  0,
                                  adr,
                                  (byte)GearCommand.SetTemporaryColourTemperatureTc,
@@ -942,7 +941,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         public bool StoreTcValue(byte adr, ushort mired, byte dimmValue, byte cmd)
         {
             SetTemporaryTcValue(adr, mired);
-            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) == null ? false : true;
+            return SendGearConfigCommand(8, dimmValue, adr, cmd, true) != null;
         }
 
         public void RecallByTcValue(byte adr, ushort mired)
@@ -979,7 +978,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool SendGearConfigCommand(byte deviceType, byte dtrValue, byte address, byte storeCmd)
         {
-            return SendGearConfigCommand(deviceType, dtrValue, address, storeCmd, false) == null ? false : true;
+            return SendGearConfigCommand(deviceType, dtrValue, address, storeCmd, false) != null;
         }
 
         public QueryResult SendGearConfigCommand(byte deviceType, byte dtrValue, byte address, byte storeCmd, bool waitForResponse)
@@ -1253,7 +1252,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 // This command is sent without waiting; only the query that follows collects a
                 // reply.
                 if (!CommunicationService.Mailbox.SendData(message)) return null;
-                return QueryCommand(KindOfControl.ControlGear, address, 00, new byte[] { 0xFF }, 0);
+                return QueryCommand(KindOfControl.ControlGear, address, 0x00, new byte[] { (byte)GearCommand.QueryExtendedVersionNumber }, 0);
             }
             return null;
         }
@@ -1385,7 +1384,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     {
                                         sid,
                                         0x00,
-                                        0x1B,
+                                        (byte)MacroCode.DoubleQuery,
                                         DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address),
                                         0xC6,
                                         0x01,
@@ -1429,15 +1428,15 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             switch (kod)
             {
                 case KindOfControl.ControlGear:
-                    cmdbyte = new byte[] { 0x90 }; break;
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus }; break;
                 case KindOfControl.ControlDevice:
-                    cmdbyte = new byte[] { 0xFE, 0x30 }; break;
+                    cmdbyte = new byte[] { 0xFE, (byte)ControlDeviceCommmand.QueryDeviceStatus }; break;
                 case KindOfControl.ControlOsram:
                     cmdbyte = new byte[] { 0xC0, 0x90 }; break;
                 case KindOfControl.ControlTridonic:
                     cmdbyte = new byte[] { eDaliType, 0x31 }; break;
                default:
-                    cmdbyte = new byte[] { 0x90 }; break;
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus }; break;
 
             }
             return QueryCommand(kod, address, deviceType, cmdbyte, retries);
@@ -1449,7 +1448,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             switch (kod)
             {
                 case KindOfControl.ControlGear:
-                    cmdbyte = new byte[] { 0x90 };
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus };
                     break;
                 case KindOfControl.ControlDevice:
                     cmdbyte = new byte[] { deviceType, 0x30 };
@@ -1468,7 +1467,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                     }
                     break;
                 default:
-                    cmdbyte = new byte[] { 0x90 };
+                    cmdbyte = new byte[] { (byte)GearCommand.QueryStatus };
                     break;
             }
 
@@ -1496,7 +1495,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool SceneAssignement(byte address, AddressType adrt, byte scene, byte level, bool add)
         {
-            return SceneAssignement(address, adrt, scene, level, add, false) == null ? false : true;
+            return SceneAssignement(address, adrt, scene, level, add, false) != null;
         }
 
         public QueryResult SceneAssignement(byte address, AddressType adrt, byte scene, byte level, bool add, bool waitForResponse)
@@ -1515,7 +1514,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 byte sid = InkrementSequenceId(ProtocolId.CommandGear);
                 // The scene number is OR-ed into the opcode, so it must stay within 0 to 15. For
                 // example adding scene 3 gives 0x43 and removing it gives 0x53.
-                int opCode = add ? 0x40 : 0x50;
+                int opCode = add ? (int)GearCommand.StoreTheDtrAsScene : (int)GearCommand.RemoveFromScene;
                 message.Enqueue(new byte[]
                                 {
                                     sid,
@@ -1535,7 +1534,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool GroupAssignementStandard(KindOfControl kod, byte address, AddressType adrt, byte group, bool add)
         {
-            return GroupAssignementStandard(kod, address, adrt, group, add, false) == null ? false : true;
+            return GroupAssignementStandard(kod, address, adrt, group, add, false) != null;
         }
 
         public QueryResult GroupAssignementStandard(KindOfControl kod, byte address, AddressType adrt, byte group, bool add, bool waitForResponse)
@@ -1547,7 +1546,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                 MBX_2_0.MbxMessage message = new MBX_2_0.MbxMessage((UInt32)pid, 0);
                 // The group number is OR-ed into the opcode and must stay within 0 to 15; for
                 // example adding group 5 gives 0x65.
-                int opCode = add ? 0x60 : 0x70;
+                int opCode = add ? (int)GearCommand.AddToGroup : (int)GearCommand.RemoveFromGroup;
                 message.Enqueue(new byte[]
                                 {
                                     sid,
@@ -1575,7 +1574,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         /// <returns></returns>
         public bool SendConfigurationCommand(KindOfControl kod, byte address, AddressType adrt, byte dataByte, byte cmd)
         {
-            return SendConfigurationCommand(kod, address, adrt, dataByte, cmd, false) == null ? false : true;
+            return SendConfigurationCommand(kod, address, adrt, dataByte, cmd, false) != null;
         }
 
         public QueryResult SendConfigurationCommand(KindOfControl kod, byte address, AddressType adrt, byte dataByte, byte cmd, bool waitForResponse)
@@ -1618,11 +1617,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
 
         public bool BroadcastSilent(bool shutUp)
         {
-            bool result = SendConfigurationCommand(KindOfControl.ControlOsram, 0x00, AddressType.BcastAddressCmd, 0xC0, (byte)(shutUp ? 0x29 : 0x2A), true) == null ? false : true;
+            bool result = SendConfigurationCommand(KindOfControl.ControlOsram, 0x00, AddressType.BcastAddressCmd, 0xC0, (byte)(shutUp ? 0x29 : 0x2A), true) != null;
             if (shutUp)
             {
-                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x40) == null ? false : true);
-                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x41) == null ? false : true);
+                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x40) != null);
+                result &= (BroadcastConfig(0xFF, 0x0F, 0xD0, true, 0x41) != null);
             }
             // The control-device silence or shut-down is sent in both directions, after the
             // kind-specific commands.
@@ -1685,7 +1684,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             bool result = false;
             if (kod == KindOfControl.ControlGear)
             {
-                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), 0x80, 0x00, waitForResponse).IsValid(0);
+                result = MacroDeviceConfig(kod, 0x00, 0xFF, DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address), (byte)GearCommand.StoreTheDtrAsShortAddress, 0x00, waitForResponse).IsValid(0);
             }
             else if (kod == KindOfControl.ControlOsram)
             {
@@ -1693,7 +1692,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             }
             else if (kod == KindOfControl.ControlDevice)
             {
-                result = ControlDeviceConfig(address, 0xFE, new byte?[] { 0xFF }, 0x14, waitForResponse);
+                result = ControlDeviceConfig(address, 0xFE, new byte?[] { 0xFF }, (byte)ControlDeviceCommmand.SetShortAddress, waitForResponse);
             }
             else if (kod == KindOfControl.ControlTridonic)
             {
@@ -1922,7 +1921,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                 {
                                     sid,
                                     0x00,
-                                    (byte)0x01
+                                    0x01
                                 });
                 IsAwaitingResponse = waitForResponse;
                 if (!CommunicationService.Mailbox.SendData(message)) return null;
@@ -1964,7 +1963,7 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                                     {
                                         sid,
                                         deviceType,
-                                        0x1B,
+                                        (byte)MacroCode.DoubleQuery,
                                         DaliCommandExtension.GetAddressByte(AddressType.ShortAddressCmd, address),
                                         param0,
                                         param1,
@@ -2042,17 +2041,17 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             int bitGroup = 1 << (group % 16);
             byte dpt0 = bitGroup > 128 ? (byte)0 : (byte)bitGroup;
             byte dpt1 = bitGroup > 128 ? (byte)(bitGroup >> 8) : (byte)0;
-            byte group1Cmd;
+            byte groupCmd;
             // If group # >= 16, use Group-2 part of DT25
             if (group > 15)
             {
-                group1Cmd = add ? (byte)0x1A : (byte)0x1C;
+                groupCmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups16To31 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups1631;
             }
             else
             {
-                group1Cmd = add ? (byte)0x19 : (byte)0x1B;
+                groupCmd = add ? (byte)ControlDeviceCommmand.AddToDeviceGroups00To15 : (byte)ControlDeviceCommmand.RemoveFromDeviceGroups0015;
             }
-            return ControlDeviceConfig(address, 0xFE, new byte?[] { null, dpt0, dpt1 }, group1Cmd, waitForResponse);
+            return ControlDeviceConfig(address, 0xFE, new byte?[] { null, dpt0, dpt1 }, groupCmd, waitForResponse);
         }
 
         public bool AddSensorGroups(byte address, UInt32 groups, bool waitForResponse)
@@ -2067,14 +2066,14 @@ namespace Oblerio.DaliConfigurator.Communication.Module
             // DPT0_1 if not zero
             if (bytes[2] != 0 || bytes[3] != 0)
             {
-                result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[2], bytes[3] }, 0x1A, waitForResponse);
+                result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[2], bytes[3] }, (byte)ControlDeviceCommmand.AddToDeviceGroups16To31, waitForResponse);
             }
             if (result)
             {
                 // DPT0_2 if not zero
                 if (bytes[0] != 0 || bytes[1] != 0)
                 {
-                    result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[0], bytes[1] }, 0x19, waitForResponse);
+                    result = ControlDeviceConfig(address, 0xFE, new byte?[] { null, bytes[0], bytes[1] }, (byte)ControlDeviceCommmand.AddToDeviceGroups00To15, waitForResponse);
                 }
             }
             return result;
@@ -2152,11 +2151,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
         {
             if (controlType == KindOfControl.ControlGear)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { 0x98 }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { (byte)GearCommand.QueryContentDtr }, 0);
             }
             if (controlType == KindOfControl.ControlDevice)
             {
-                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, 0x36 }, 0);
+                return QueryCommand(controlType, address, 0x00, new byte[] { 0xFE, (byte)ControlDeviceCommmand.QueryContentDtr0 }, 0);
             }
             return null;
         }
@@ -2172,11 +2171,11 @@ namespace Oblerio.DaliConfigurator.Communication.Module
                     // combined DTR2/DTR1 frame. Any other pattern sends each non-null value on its
                     // own to DTR index i. A failed single send stops before the configuration
                     // command; the results of the combined sends are not checked.
-                    bool combiDtr1Dtr2 = ((dtrValues.Length == 3) && dtrValues[0].HasValue && dtrValues[1].HasValue && (dtrValues[2] == null));
-                    bool combiDtr2Dtr3 = ((dtrValues.Length == 3) && (dtrValues[0] == null) && dtrValues[1].HasValue && dtrValues[2].HasValue);
-                    if (combiDtr1Dtr2 || combiDtr2Dtr3)
+                    bool combiDtr1Dtr0 = ((dtrValues.Length == 3) && dtrValues[0].HasValue && dtrValues[1].HasValue && (dtrValues[2] == null));
+                    bool combiDtr2Dtr1 = ((dtrValues.Length == 3) && (dtrValues[0] == null) && dtrValues[1].HasValue && dtrValues[2].HasValue);
+                    if (combiDtr1Dtr0 || combiDtr2Dtr1)
                     {
-                        if (combiDtr1Dtr2)
+                        if (combiDtr1Dtr0)
                         {
                             SendControlDeviceCombiDtr(ControlDeviceCommmand.Dtr1Dtr0, new[] { dtrValues[0].Value, dtrValues[1].Value });
                         }
