@@ -25,8 +25,7 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 			List<OperationDescription> collectionCorsPreflights = new List<OperationDescription>();
 			foreach (OperationDescription operation in originalContract.Operations) {
 				DataContractSerializerOperationBehavior dataContractBehavior =
-						operation.Behaviors.Find<DataContractSerializerOperationBehavior>() as
-								DataContractSerializerOperationBehavior;
+						operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
 				// Under Mono the contract has none, and one added here would replace the web formatter.
 				if (dataContractBehavior != null) {
@@ -47,14 +46,13 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 
 		private static void AddPreflightOperation(ContractDescription contract, OperationDescription operation,
 				Dictionary<UriTemplate, IOperationBehavior> uriTemplates) {
-			WebInvokeAttribute willAdd = operation.Behaviors.Find<WebInvokeAttribute>();
+			WebInvokeAttribute originalInvokeAttribute = operation.Behaviors.Find<WebInvokeAttribute>();
 			// GET Operations are not required to be CORS Pre-Flight
-			if (willAdd?.Method == WebRequestMethods.Http.Get || operation.Behaviors.Find<WebGetAttribute>() != null || operation.IsOneWay) {
+			if (originalInvokeAttribute?.Method == WebRequestMethods.Http.Get || operation.Behaviors.Find<WebGetAttribute>() != null || operation.IsOneWay) {
 				return;
 			}
 
 			UriTemplate originalUriTemplate;
-			WebInvokeAttribute originalInvokeAttribute = operation.Behaviors.Find<WebInvokeAttribute>();
 			if ((originalInvokeAttribute != null) && (originalInvokeAttribute.UriTemplate != null)) {
 				originalUriTemplate = new UriTemplate(originalInvokeAttribute.UriTemplate);
 			}
@@ -64,10 +62,8 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 			string originalMethod = (originalInvokeAttribute != null) && (originalInvokeAttribute.Method != null) ?
 					originalInvokeAttribute.Method : WebRequestMethods.Http.Post;
 
-			UriTemplate equivalentTemplate = originalUriTemplate;
-
 			// Get an existing preflight operation, if one exists.
-			UriTemplate first = System.Linq.Enumerable.FirstOrDefault(uriTemplates.Keys, u => u.IsEquivalentTo(equivalentTemplate));
+			UriTemplate first = System.Linq.Enumerable.FirstOrDefault(uriTemplates.Keys, u => u.IsEquivalentTo(originalUriTemplate));
 
 			if (first != null) {
 				PreflightOperationBehavior corsPreflight = uriTemplates[first] as PreflightOperationBehavior;
