@@ -63,10 +63,10 @@ namespace Oblerio.ToolCommunicationServer.RestService.Cors {
 					originalInvokeAttribute.Method : WebRequestMethods.Http.Post;
 
 			// Get an existing preflight operation, if one exists.
-			UriTemplate first = System.Linq.Enumerable.FirstOrDefault(uriTemplates.Keys, u => u.IsEquivalentTo(originalUriTemplate));
+			UriTemplate existingTemplate = System.Linq.Enumerable.FirstOrDefault(uriTemplates.Keys, u => u.IsEquivalentTo(originalUriTemplate));
 
-			if (first != null) {
-				PreflightOperationBehavior corsPreflight = uriTemplates[first] as PreflightOperationBehavior;
+			if (existingTemplate != null) {
+				PreflightOperationBehavior corsPreflight = uriTemplates[existingTemplate] as PreflightOperationBehavior;
 				corsPreflight.AddAllowedMethod(originalMethod);
 				return;
 			}
