@@ -14,18 +14,18 @@ namespace Oblerio.ToolCommunicationServer.RestService
         /// Gets an attribute for a contract attribute provider in a generic way.
         /// </summary>
         /// <typeparam name="TAttribute">The attribute type to search.</typeparam>
-        /// <param name="type">An attribute provider.</param>
+        /// <param name="provider">An attribute provider.</param>
         /// <returns>The found attribute or <c>null</c>, if the given attribute does not exist.</returns>
-        internal static TAttribute GetAttribute<TAttribute>(this ICustomAttributeProvider type)
+        internal static TAttribute GetAttribute<TAttribute>(this ICustomAttributeProvider provider)
             where TAttribute : Attribute =>
-            type.GetCustomAttributes(typeof(TAttribute), true).OfType<TAttribute>().FirstOrDefault();
+            provider.GetCustomAttributes(typeof(TAttribute), true).OfType<TAttribute>().FirstOrDefault();
 
         /// <summary>
         /// Gets the URI template of a method except for <see cref="WebGetAttribute"/>, which is URI only.
         /// </summary>
-        /// <param name="type">An attribute provider.</param>
+        /// <param name="method">A method.</param>
         /// <returns>The found URI or <c>null</c>, if the given attribute does not exist.</returns>
-        internal static string GetUriTemplate(this MethodInfo type) =>
-            type.GetAttribute<WebInvokeAttribute>()?.UriTemplate;
+        internal static string GetUriTemplate(this MethodInfo method) =>
+            method.GetAttribute<WebInvokeAttribute>()?.UriTemplate;
     }
 }
