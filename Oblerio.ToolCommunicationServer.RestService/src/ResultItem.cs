@@ -55,12 +55,12 @@ namespace Oblerio.ToolCommunicationServer.RestService
             get { return ResultCode.ToString(); }
             set
             {
-                ResultCode type;
+                ResultCode code;
                 // Text that names no ResultCode value leaves the current code unchanged instead of
                 // failing deserialization.
-                if(Enum.TryParse(value, out type))
+                if(Enum.TryParse(value, out code))
                 {
-                    ResultCode = type;
+                    ResultCode = code;
                 }
             }
         }
