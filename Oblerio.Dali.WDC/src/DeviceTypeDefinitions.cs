@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblerio.Dali.WDC.Devices;
 using Oblerio.Dali.WDC.Devices.DeviceParameter;
+using Oblerio.DaliConfigurator.Communication.Enumerations;
 
 namespace Oblerio.Dali.WDC
 {
@@ -14,17 +15,17 @@ namespace Oblerio.Dali.WDC
         {
             // IEC 62386-102, all control gear: DTR0 stored with STORE THE DTR AS ...
             new DeviceTypeDefinition("ControlGear", typeof(ControlGear), null, MultiType.None,
-                new Parameter("MaxLevel", 0x2A, 254, true),
-                new Parameter("MinLevel", 0x2B, 1, true),
-                new Parameter("SystemFailureLevel", 0x2C, 254, true),
-                new Parameter("PowerOnLevel", 0x2D, 254, true),
-                new Parameter("FadeTime", 0x2E, 0, true),
-                new Parameter("FadeRate", 0x2F, 7, true),
-                new Parameter("PhysicalMinLevel", 0x9A, 1, isReadOnly: true)),
+                new Parameter("MaxLevel", (byte)GearCommand.StoreTheDtrAsMaxLevel, 254, true),
+                new Parameter("MinLevel", (byte)GearCommand.StoreTheDtrAsMinLevel, 1, true),
+                new Parameter("SystemFailureLevel", (byte)GearCommand.StoreTheDtrAsSystemFailureLevel, 254, true),
+                new Parameter("PowerOnLevel", (byte)GearCommand.StoreTheDtrAsPowerOnLevel, 254, true),
+                new Parameter("FadeTime", (byte)GearCommand.StoreTheDtrAsFadeTime, 0, true),
+                new Parameter("FadeRate", (byte)GearCommand.StoreTheDtrAsFadeRate, 7, true),
+                new Parameter("PhysicalMinLevel", (byte)GearCommand.QueryPhysicalMinimumLevel, 1, isReadOnly: true)),
             // IEC 62386-202, emergency lighting (device type 1)
             new DeviceTypeDefinition("Emergency", typeof(ControlGear), 1, MultiType.None,
-                new Parameter("EmergencyLevel", 0xE9, 254, true),
-                new Parameter("ProlongTime", 0xEF, 0, true)),
+                new Parameter("EmergencyLevel", (byte)GearCommand.StoreDtrAsEmergencyLevel, 254, true),
+                new Parameter("ProlongTime", (byte)GearCommand.StoreProlongTime, 0, true)),
             // IEC 62386-103, the control device itself (instance byte 0xFE)
             new DeviceTypeDefinition("ControlDevice", typeof(ControlDeviceMultiControl), 0xFE, MultiType.None,
                 new Parameter("OperatingMode", 0x18, 0)),
